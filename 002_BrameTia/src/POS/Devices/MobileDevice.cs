@@ -1,0 +1,9 @@
+namespace BrameTia.POS.Devices
+{
+    /// <summary>
+    /// Marker type that CreatePOSDevice builds for the Mobile device type.
+    /// </summary>
+    public class MobileDevice : POSDevice
+    {
+    }
+}

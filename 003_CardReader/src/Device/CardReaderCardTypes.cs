@@ -1,0 +1,11 @@
+namespace CardReader.Device
+{
+    /// <summary>
+    /// LegicAdvant is zero, the default for an unset card type.
+    /// </summary>
+    public enum CardReaderCardTypes
+    {
+        LegicAdvant,
+        MifareClassic
+    }
+}
