@@ -299,7 +299,7 @@ namespace BrameTia
                 else
                 {
                     Log.Info($"Response result for {command.ToUpper()} Terminal #{tid} : FAILED!!!");
-                    SendResponse(eventargs, datacontainer.ErrorCode);
+                    SendResponse(eventargs, datacontainer.ErrorCode, datacontainer);
                 }
             }
             catch (Exception ex)

@@ -56,7 +56,7 @@ namespace BrameTia.Plugin
                     string Loadfile = $"{section.SectionInformation.Type.Split(',')[1]}.dll";
                     string FullyQualifiedClassName = $"{section.SectionInformation.Type.Split('.')[0]}.Component";
 
-                    Assembly cyretix = Assembly.LoadFile(System.IO.Path.Combine(Environment.CurrentDirectory, Loadfile));
+                    Assembly cyretix = Assembly.LoadFrom(System.IO.Path.Combine(Environment.CurrentDirectory, Loadfile));
                     MPECAssembly pluginAttribute = cyretix.GetCustomAttribute<MPECAssembly>();
                     if (pluginAttribute == null)
                     {

@@ -1,0 +1,3 @@
+using BrameTia.Plugin;
+
+[assembly: MPECAssembly(Info = "EFSTA", State = 1)]
