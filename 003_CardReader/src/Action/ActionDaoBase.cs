@@ -106,7 +106,12 @@ namespace CardReader.Action
             transliterate,
             revalidation_transliterate,
             reevaluation,
-            reevaluation_web
+            reevaluation_web,
+            Chargment = 1,
+            Booking = 5,
+            SperrungVermindert,
+            Sperrung,
+            Kartensperrung
         }
     }
 }

@@ -23,6 +23,7 @@ namespace CardReader.Action
         /// </summary>
         None = -1,
         Nicht_gesperrt = 0,
-        Komplett_gesperrt = 5
+        Komplett_gesperrt = 5,
+        Freigeschaltet = Nicht_gesperrt
     }
 }

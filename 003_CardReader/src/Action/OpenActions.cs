@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
 using CardReader.Logging;
-using CardReader.API_TOOL;
 using System.Data.SQLite;
 using CardReader.Files;
 using CardReader.Extenstions;
-using CardReader.Threads;
 using System.Net;
 using System.Data;
-using CardReader.ActionResult;
 using CardReader.DataBase;
 using System.Data.SqlClient;
 

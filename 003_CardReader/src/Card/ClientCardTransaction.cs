@@ -2,14 +2,12 @@
 
 using System;
 using System.Collections.Generic;
-using DravotorLoader;
 using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.Text.RegularExpressions;
 using System.Net.NetworkInformation;
 using System.Xml.XPath;
 using Microsoft.Win32;
-using CardReader.DB;
 
 #endregion
 

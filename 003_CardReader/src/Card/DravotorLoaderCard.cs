@@ -185,7 +185,7 @@ namespace CardReader.Card
             }
         }
 
-        public int ProgressCounter 
+        public long ProgressCounter 
         {
             get 
             {
@@ -288,7 +288,7 @@ namespace CardReader.Card
         protected bool _BuyAbleCard = false;
         protected OpenTransaction _OpenTransactionAmount;
         protected decimal _CardCaution;
-        protected int _ProgressCounter;
+        protected long _ProgressCounter;
         protected int _ActionBooked;
         protected string _CardUID;
         /// <summary>

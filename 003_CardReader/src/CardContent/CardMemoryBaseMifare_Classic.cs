@@ -3,17 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using CardReader.Logging;
 using CardReader.Device;
-using CardReader.MediaDevice;
-using CardReader.Config;
 using CardReader.CardContent.Base;
-using CardReader.CardContent.Base.CardFile;
 using CardReader.CardContent.Base.ValueStorageHandling;
-using CardReader.Com;
-using CardReader.CardContent.ValueConvert;
 using CardReader.Helper;
 using CardReader.Control;
-using CardReader.CardContent.Base.StampsFile;
-using CardReader.CardContent.Base.ValueStorageHandling.Parameters;
 
 
 namespace CardReader.CardContent
@@ -626,7 +619,7 @@ namespace CardReader.CardContent
                             {
                                 if(citem.Type.ToLower().StartsWith("c_"))
                                 {
-                                    byte[] RValue = GetCalculatetCRC(this.GetMemoryValue(Name));
+                                    byte[] RValue = GetCalculatetCRC(citem);
 
                                     int result = MemoryValueConverter.GetInt(RValue);
 

@@ -1,14 +1,8 @@
 using System.Collections.Generic;
-using CardReader.CardContent.Base.Appmanager;
 using CardReader.CardContent.Base.ValueStorageHandling;
 using CardReader.Device;
-using CardReader.Config;
-using CardReader.CardContent.Base.CardFile;
 using CardReader.Control;
-using CardReader.CardContent.ValueConvert;
 using CardReader.Helper;
-using CardReader.Com;
-using CardReader.MediaDevice;
 using CardReader.Logging;
 
 

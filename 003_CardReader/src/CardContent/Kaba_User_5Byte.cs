@@ -1,18 +1,9 @@
 using System.Collections.Generic;
 using CardReader.Logging;
 using CardReader.Device;
-using CardReader.MediaDevice;
-using CardReader.Config;
-using CardReader.Com;
-using CardReader.CardContent.Base.StampsFile;
-using CardReader.CardContent.ValueConvert;
 using CardReader.Helper;
-using CardReader.CardContent.Base.CardFile;
 using CardReader.CardContent.Base.ValueStorageHandling;
-using CardReader.CardContent.Base.CardFile.SegmentBlocks;
 using CardReader.Control;
-using CardReader.CardContent.Base.Appmanager;
-using CardReader.CardContent.Base.ValueStorageHandling.Parameters;
 
 
 namespace CardReader.CardContent

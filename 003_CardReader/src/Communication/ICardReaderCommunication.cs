@@ -3,7 +3,6 @@ using System;
 using CardReader.Device;
 using CardReader.Logging;
 using CardReader.Card;
-using CardReader.Devices.SerialComunication;
 
 namespace CardReader.Communication
 {

@@ -257,6 +257,14 @@ namespace CardReader.Communication
         #endregion
 
 
+        /// <summary>
+        /// A serial reader reports no card events by itself; it is polled with its own commands.
+        /// </summary>
+        public override uint StatusChange()
+        {
+            return 0;
+        }
+
         public bool AnalyzeCardType()
         {
             return false;

@@ -25,5 +25,7 @@ namespace CardReader.Communication
         public static int WithoutResponse = 9;
 
         public static int WithConnect = 3;
+
+        public static int With_t_Response = 8;
     }
 }

@@ -11,6 +11,7 @@ namespace CardReader.Device
         READEREMPTY = -1,           //kein Leser gefunden
         CARDINVALID = -2,
         CARDVIRGIN = -3,            //neue Karte (keine verwertbare UID)
-        CARDREADINGERROR = -4       //Fehler beim Lesen der Karte
+        CARDREADINGERROR = -4,      //Fehler beim Lesen der Karte
+        NOERROR = OK
     }
 }

@@ -6,6 +6,11 @@ namespace CardReader.Device
     public enum CardReaderCardTypes
     {
         LegicAdvant,
-        MifareClassic
+        MifareClassic,
+        Legic = LegicAdvant,
+        Mifare = 2,
+        MifareClassic10X,
+        MifareDesfiro,
+        MifareUltralight
     }
 }

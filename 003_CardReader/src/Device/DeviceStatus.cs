@@ -8,5 +8,6 @@ namespace CardReader.Device
         OK,                     //Device ist im Funktionszustand
         NOTAVAILABLE,           //Device nicht am Port auffindbar.
         ERROR,                  //der Operationszustand ist fehlerhaft
+        NONE,                   //noch kein Zustand gemeldet
     }
 }

@@ -12,7 +12,7 @@ namespace CardReader.Files
 		public enum SupportedObjectTypes { NULL, Integer, UInterger, Byte }
 
 
-		public static bool IsInterfaceImplemented(object obj, Type interfaceType)
+		public static bool IsInterfaceImplemented(this object obj, Type interfaceType)
 		{
 			if (obj != null)
 			{

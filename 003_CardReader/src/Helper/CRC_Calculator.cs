@@ -2,7 +2,6 @@ using System;
 
 using CardReader.Device;
 using CardReader.Card;
-using CardReader.Devices.SerialComunication;
 using CardReader.Extenstions;
 using CardReader.Logging;
 
@@ -16,7 +15,7 @@ namespace CardReader.Helper
     {
         private CRCPolynom _type;
         private uint _StartWert = 0x00;
-        public CRC_Calculator(CRCPolynom type, uint StartWert)
+        public CRC_Calculator(CRCPolynom type, uint StartWert = 0)
         {
             _type = type;
             _StartWert = StartWert;

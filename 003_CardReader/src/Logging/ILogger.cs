@@ -12,7 +12,7 @@ namespace CardReader.Logging
         Settings_Logger Settings { get; set; }
 
 	    void WriteLine(string LineToWrite);
-        void WriteLine(CardReader.Settings.Settings_Logger.Settings_LoggerToWrite ToWrite);
+        void WriteLine(Settings_LoggerToWrite ToWrite);
         /// <summary>
         /// Level defaults to DebugLevel.None when the caller omits it.
         /// </summary>

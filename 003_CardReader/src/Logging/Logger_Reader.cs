@@ -59,7 +59,7 @@ namespace CardReader.Logging
         /// <summary>
         /// Schreibt Log zum Projekt.
         /// </summary>
-        public static void WriteEntry(string Vorgang, string Meldung, DebugLevel LevelfromMessage, string Filename = "")
+        public static void WriteEntry(string Vorgang, string Meldung, DebugLevel LevelfromMessage = DebugLevel.None, string Filename = "")
         {
             Settings_LoggerToWrite settings = GetSettingsToWrite(Vorgang, Meldung, LevelfromMessage, Filename);
             Logger.WriteLine(settings);

@@ -1,6 +1,4 @@
 using System.IO;
-using CardReader.Generic;
-using CardReader.IO;
 using CardReader.Reflection;
 
 namespace CardReader.Logging

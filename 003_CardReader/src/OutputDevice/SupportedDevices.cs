@@ -8,6 +8,7 @@ namespace CardReader.OutputDevice
         None,
         Console,
         Ika_Hid,
-        AdaFruit
+        AdaFruit,
+        CrystalFonts
     }
 }

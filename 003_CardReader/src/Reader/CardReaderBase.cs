@@ -128,7 +128,7 @@ namespace CardReader.Reader
 
         #region Protected Function Parts
 
-        protected abstract void KeyHandling();
+        protected abstract override void KeyHandling();
 
         protected abstract void SearchandSelectCard();
 

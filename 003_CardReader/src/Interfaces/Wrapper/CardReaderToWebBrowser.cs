@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using CardReader.Interfaces.Web;
 using CardReader.Interfaces.Net.Communication_Classes;
 using System.Text.RegularExpressions;
 using System.Reflection;
@@ -11,7 +10,6 @@ using System.Globalization;
 using CardReader.CardContent;
 using CardReader.Extenstions;
 using CardReader.Control;
-using CardReader.Data;
 
 namespace CardReader.Interfaces.Wrapper
 {

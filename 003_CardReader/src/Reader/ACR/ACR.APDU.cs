@@ -86,6 +86,14 @@ namespace CardReader.Reader.ACR
             _VolatileKeyIndex = _Readerspezifics.VolatileKey;
         }
 
+        /// <summary>
+        /// ACS readers handle Mifare cards only; there is no Legic frame, so nothing is sent.
+        /// </summary>
+        protected override byte[] GetNewLegicCardCommands(LegicCardCommands command)
+        {
+            return null;
+        }
+
         protected override byte[] GetNewMifareCardCommands(MifareCardCommands command)
         {
 

@@ -2,7 +2,6 @@ using System;
 using CardReader.Communication;
 using CardReader.Device;
 using CardReader.Logging;
-using CardReader.Reader.PCSC;
 
 using CardReader.CardContent;
 using CardReader.Extenstions;
@@ -12,7 +11,6 @@ using CardReader.Transaction;
 using CardReader.CardHandler;
 
 using System.Diagnostics;
-using CardReader.Drivers;
 
 namespace CardReader.Reader.ACR
 
@@ -101,12 +99,12 @@ namespace CardReader.Reader.ACR
             Logger_Reader.WriteEntry("SearchandSelectCard", " uchange=" + string.Format("{0:x2}", uchange).ToUpper(), DebugLevel.Service, "");
             // Only an exact PRESENT or EMPTY state acts here; any other combined state value
             // leaves the selection unchanged.
-            if (uchange == (uint)winscscope.WinSCard.SCARD_STATE_PRESENT)
+            if (uchange == (uint)rc.SCARD_STATE_PRESENT)
             {
                 _Txp_Selected = true;
                 _CollisionUID = getUID();
             }
-            else if (uchange == (uint)winscscope.WinSCard.SCARD_STATE_EMPTY)
+            else if (uchange == (uint)rc.SCARD_STATE_EMPTY)
             {
                 // A null key only forgets the cached key, so the next card's key is sent to the
                 // reader again.

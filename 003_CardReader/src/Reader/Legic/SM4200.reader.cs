@@ -12,7 +12,6 @@ using CardReader.Helper;
 using CardReader.Base;
 using CardReader.Transaction;
 
-using CardReader.Drivers;
 
 using CardReader.CardHandler.Model;
 
@@ -204,7 +203,7 @@ namespace CardReader.Reader.Legic
                 return 1;
             }
 
-            CardReaderLegicConnectionReturnCodes retVal = (CardReaderLegicConnectionReturnCodes)((int)WriteLEgicData(cml));
+            CardReaderLegicConnectionReturnCodes retVal = (CardReaderLegicConnectionReturnCodes)WriteLEgicData(cml);
 
             return (int)retVal;
         }

@@ -3,11 +3,6 @@ using CardReader.Device;
 namespace CardReader.Interfaces.Net.Communication_Classes
 {
     /// <summary>
-    /// None is the default until a caller sets CC or PP.
-    /// </summary>
-    public enum CardTypes { CC, PP, None };
-
-    /// <summary>
     /// Request and result object passed between callers and DravotorCardCodingSiemens.
     /// </summary>
     public class ReaderCom

@@ -1,0 +1,116 @@
+using System.Collections.Generic;
+using System.Linq;
+using CardReader.CardContent;
+using CardReader.Device;
+using CardReader.Reader.Legic;
+using Xunit;
+
+namespace CardReader.Tests
+{
+    public class LayoutTests
+    {
+        private static readonly byte[] TransportKey = { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+
+        [Fact]
+        public void MifareOpenPaymentDefinitionLoadsKeepsValuesAndComputesCrcs()
+        {
+            WorkDir.Enter("mifareopenpayment");
+            OpenPayment_MifareClassic card = new OpenPayment_MifareClassic(TransportKey, TransportKey);
+
+            Assert.Equal(new int[] { 4, 5, 6, 8, 9, 10, 12 }, card._CardBlocks.Keys.OrderBy(k => k));
+            Assert.Equal(new int[] { 1, 2, 3 }, card._accessBlocks.Keys.OrderBy(k => k));
+            Assert.Equal(1, card._CardBlocks[9].ReadKeyArt);
+
+            card.SetDefaultValuesToWrite();
+            card.RepairCRCs();
+            card.ForceCRCS();
+            Assert.True(card.CheckCrcs(), card.CRC_ErrorString);
+            while (card.GetBlockToWrite() != null) { }
+
+            card.SetValue("Group_0", "12");
+            card.SetBalance(1234);
+
+            Assert.Equal(12, card.GetMainGroup());
+            Assert.Equal(1234m, card.GetBalance());
+            Assert.Equal(1, card.GetProgressCounter());
+            List<int> blocks = new List<int>();
+            Mifare_ClassicSectorBlocks block;
+            while ((block = card.GetBlockToWrite()) != null)
+            {
+                blocks.Add(block.BlockNumber);
+            }
+            Assert.Equal(new int[] { 4, 6, 9 }, blocks.OrderBy(b => b));
+            card.ForceCRCS();
+            Assert.True(card.CheckCrcs(), card.CRC_ErrorString);
+
+            // a balance changed behind the checksum's back is caught
+            card.SetValue(99, "Credit_2", false);
+            card.ForceCRCS();
+            Assert.False(card.CheckCrcs());
+            Assert.Contains("CHECKSUM_6_2", card.CRC_ErrorString);
+        }
+
+        [Fact]
+        public void LegicCommonCashDefinitionLoadsReadsAndQueuesWrites()
+        {
+            WorkDir.Enter("legiccommoncash");
+            byte[] userStamp = { 0x11, 0x22, 0x33 };
+            byte[] cashStamp = { 0x11, 0x22, 0x44 };
+            LegicStdCommonAndCash card = new LegicStdCommonAndCash(new List<byte[]> { userStamp, cashStamp });
+
+            Assert.Equal(2, card._origCardSegments.Count);
+            LegiCardSegment cash = card._origCardSegments[1];
+            Assert.Equal(31, cash.SegmentEntire_Start);
+            Assert.Equal(22, cash.Info.DataLength);
+            Assert.Equal("112244", cash.Info.StampString);
+            Assert.Same(cashStamp, cash.Stamps.Single());
+
+            // read both segments the way the reader does; the reader reports one bad checksum
+            byte[][] segmentData = { new byte[31], new byte[22] };
+            segmentData[1][8] = 0x01;
+            segmentData[1][9] = 0xF4;
+            segmentData[1][19] = 7;
+            List<string> checkedCrcs = new List<string>();
+            bool first = true;
+            int index = 0;
+            while (card.ReadingSegments(first) != null)
+            {
+                first = false;
+                card.FillActualReadingData(segmentData[index++]);
+                CardMemoryCrcBase crc;
+                while ((crc = card.GetActualLegicLocicCrc()) != null)
+                {
+                    checkedCrcs.Add(crc.ValueName);
+                    crc.CRC_Ok = crc.ValueName != "CRC_Cash_3";
+                    card.SetCrcs(crc);
+                }
+            }
+            Assert.Equal(new[] { "CRC_Common_1", "CRC_Common_2", "CRC_Cash_1", "CRC_Cash_2", "CRC_Cash_3" }, checkedCrcs);
+            Assert.Equal(500m, card.GetBalance());
+            Assert.Equal(7, card.GetProgressCounter());
+            Assert.False(card.IsValidCard());
+            Assert.Contains("CRC_Cash_3", card.CRC_ErrorString);
+
+            card.SetBalance(1000);
+
+            Assert.Equal(1000m, card.GetBalance());
+            Assert.Equal(1000m, card.GetShadowBalance());
+            Assert.Equal(8, card.GetProgressCounter());
+            Assert.Same(cash, card.GetWritingSegment());
+            List<CardMemoryValueBase> toWrite = new List<CardMemoryValueBase>();
+            CardMemoryValueBase value;
+            while ((value = card.getActualWritingValue()) != null)
+            {
+                toWrite.Add(value);
+            }
+            Assert.Equal(new[] { "Value", "CRC_Cash_2", "Shadow", "S_TNI", "CRC_Cash_3" }, toWrite.Select(v => v.ValueName));
+            Assert.Null(card.GetWritingSegment());
+            Assert.True(card.IsWritingOK());
+
+            // the reader creates the crc16 checksum over the range the definition gives it
+            SM4200_AppduHelper helper = new SM4200_AppduHelper(new CardReaderInformation { CartType = CardReaderCardTypes.LegicAdvant });
+            byte[] frame = helper.GetCommand(LegicCardCommands.CREATE_CRC, new object[] { cash, toWrite[1] });
+            Assert.Equal(new byte[] { 9, 6, 1, 0, 12, 0, 7, 5 }, frame.Take(8));
+        }
+    }
+}
