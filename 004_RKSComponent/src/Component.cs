@@ -383,8 +383,8 @@ namespace RKSComponent
                     });
                 }
 
-                string filenameexport = string.Format("{0}\\dep-export.json", requestdata.GetString("exportpath"));
-                string filenamereceiptexport = string.Format("{0}\\receiptexport.json", requestdata.GetString("exportpath"));
+                string filenameexport = Path.Combine(requestdata.GetString("exportpath"), "dep-export.json");
+                string filenamereceiptexport = Path.Combine(requestdata.GetString("exportpath"), "receiptexport.json");
                 if (!dcp.ExportToFile(filenameexport, filenamereceiptexport))
                 {
                     Log.Error(dcp.ExceptionMessage, MethodBase.GetCurrentMethod().Name);
@@ -396,7 +396,7 @@ namespace RKSComponent
 
                 responsedata.Add("depexportname", filenameexport);
 
-                filenameexport = string.Format("{0}\\cryptcontainer.json", requestdata.GetString("exportpath"));                
+                filenameexport = Path.Combine(requestdata.GetString("exportpath"), "cryptcontainer.json");                
                 // Waiting on Result inside an async method blocks the thread. Under the
                 // synchronous wrappers the export runs without a synchronization context.
                 if (!this.ExportCryptContainer(filenameexport).Result)
@@ -1233,7 +1233,7 @@ namespace RKSComponent
             newreceipt.MachineCode = signaturedata.GetMachineCode();
             newreceipt.OCRCode = signaturedata.GetOCRCode();
             BsonDocument content = new BsonDocument();
-            content.Add("turnover", controldocument.TurnoverCount);
+            content.Add("turnover", (double)controldocument.TurnoverCount);
             newreceipt.Content = content;
 
             newreceipt.SignatureDeviceFailed = controldocument.SignatureDeviceFailed;
@@ -1304,7 +1304,7 @@ namespace RKSComponent
 
                     BsonDocument content = new BsonDocument
                     {    
-                        { "turnover", controldocument.TurnoverCount },
+                        { "turnover", (double)controldocument.TurnoverCount },
                         { "ocrcode", startreceipt.OCRCode },
                         { "aeskey", chipcard.AESKey }
                     };

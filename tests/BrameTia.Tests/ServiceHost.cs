@@ -55,11 +55,40 @@ namespace BrameTia.Tests
             }
         }
 
-        private static string CopyService()
+        /// <summary>
+        /// The output folder of a project in the checkout, built in the tests' configuration.
+        /// </summary>
+        public static string OutputOf(string project)
         {
             string testbin = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             string configuration = Path.GetFileName(Path.GetDirectoryName(testbin));
-            string source = Path.GetFullPath(Path.Combine(testbin, "..", "..", "..", "..", "..", "Service", "bin", configuration, "net10.0"));
+            return Path.GetFullPath(Path.Combine(testbin, "..", "..", "..", "..", "..", project, "bin", configuration, "net10.0"));
+        }
+
+        /// <summary>
+        /// Starts a stand-in program of stubs/ and waits until it takes connections on its port.
+        /// </summary>
+        public static Process StartStandIn(string folder, string name, int port, string arguments = "")
+        {
+            Process standin = Process.Start(new ProcessStartInfo("dotnet", $"{name}.dll {port} {arguments}") { WorkingDirectory = OutputOf(Path.Combine("stubs", folder)), RedirectStandardOutput = true });
+            standin.BeginOutputReadLine();
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port)) { return standin; }
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new InvalidOperationException($"{name} did not start.");
+        }
+
+        private static string CopyService()
+        {
+            string source = OutputOf("Service");
             string target = Path.Combine(Path.GetTempPath(), "brametia-" + Guid.NewGuid().ToString("N"));
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
+using System.IO;
 
 namespace BrameTia.Communication
 {
@@ -16,7 +17,8 @@ namespace BrameTia.Communication
 
         public MPECRequest(string line)
         {
-            Document = JObject.Parse(line);
+            // Dates stay the text that the terminal sent.
+            Document = JObject.Load(new JsonTextReader(new StringReader(line)) { DateParseHandling = DateParseHandling.None });
             JObject parameters = Document["parameters"] as JObject;
             if (parameters != null)
             {

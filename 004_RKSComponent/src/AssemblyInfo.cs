@@ -1,0 +1,3 @@
+using BrameTia.Plugin;
+
+[assembly: MPECAssembly(Info = "RKS", State = 1)]

@@ -1,0 +1,316 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Xml.Linq;
+using Xunit;
+
+namespace BrameTia.Tests
+{
+    /// <summary>
+    /// The rks component loaded by the service, with the MongoDB stand-in (stubs/mongodb, after
+    /// npm install there) and the virtual reader with its signature card.
+    /// </summary>
+    public class RKSComponentTests : IClassFixture<RKSComponentTests.MongoDBAndService>, IDisposable
+    {
+        public sealed class MongoDBAndService : IDisposable
+        {
+            public int MongoPort = ServiceHost.FreePort();
+            public Process MongoDB;
+            public ServiceHost Service;
+
+            public MongoDBAndService()
+            {
+                string folder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "mongodb"));
+                MongoDB = Process.Start(new ProcessStartInfo("node", $"start.mjs {MongoPort}") { WorkingDirectory = folder, RedirectStandardOutput = true });
+                if (!(MongoDB.StandardOutput.ReadLine() ?? "").Contains("listening"))
+                {
+                    throw new InvalidOperationException("The MongoDB stand-in did not start.");
+                }
+                Service = StartService(MongoPort);
+            }
+
+            public void Dispose()
+            {
+                Service.Dispose();
+                MongoDB.Kill();
+            }
+        }
+
+        private MongoDBAndService Stand;
+        private Terminal Terminal;
+        private string Collection = "K" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        public RKSComponentTests(MongoDBAndService stand)
+        {
+            Stand = stand;
+            Terminal = stand.Service.Connect();
+            Terminal.Send("logondevice", "mpeccorecomponent", Collection, new { devicetype = "CashRegister" });
+        }
+
+        public void Dispose()
+        {
+            Terminal.Dispose();
+        }
+
+        private static ServiceHost StartService(int mongoport, Action<XDocument> configure = null)
+        {
+            return new ServiceHost(config =>
+            {
+                config.Descendants("mongodb").Single().SetAttributeValue("port", mongoport);
+                configure?.Invoke(config);
+            });
+        }
+
+        private string Config(string attribute)
+        {
+            return (string)XDocument.Load(Path.Combine(Stand.Service.Folder, "BrameTiaService.dll.config")).Descendants("rks").Single().Attribute(attribute);
+        }
+
+        private JObject Send(string request, Dictionary<string, object> extra = null)
+        {
+            Dictionary<string, object> parameters = new Dictionary<string, object> { ["collectionname"] = Collection, ["cashregister"] = Collection };
+            foreach (KeyValuePair<string, object> kv in extra ?? new Dictionary<string, object>())
+            {
+                parameters[kv.Key] = kv.Value;
+            }
+            return Terminal.Send(request, "rks", Collection, parameters);
+        }
+
+        private JObject Pay(long amount, string request = "PayTable", string flag = null)
+        {
+            Dictionary<string, object> p = new Dictionary<string, object>
+            {
+                ["taxrateamounts"] = new[] { new { rkstaxid = 1, amount = amount } },
+                ["orders"] = new[] { new { article = "Tea", price = amount } },
+            };
+            if (flag != null)
+            {
+                p[flag] = "1";
+            }
+            return Send(request, p);
+        }
+
+        /// <summary>
+        /// Fields of the machine code: [2] register, [3] number, [5..9] rates, [10] turnover, [11] serial, [12] chain value, [13] signature.
+        /// </summary>
+        private static string[] Fields(JObject response)
+        {
+            Assert.Equal(0, (int)response["state"]);
+            return ((string)response["data"]["rksmachinecode"]).Split('_');
+        }
+
+        internal static string B64Url(byte[] data)
+        {
+            return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
+
+        internal static string Jws(string machinecode)
+        {
+            int cut = machinecode.LastIndexOf('_');
+            return $"{B64Url(Encoding.UTF8.GetBytes("{\"alg\":\"ES256\"}"))}.{B64Url(Encoding.UTF8.GetBytes(machinecode.Substring(0, cut)))}.{B64Url(Convert.FromBase64String(machinecode.Substring(cut + 1)))}";
+        }
+
+        internal static string ChainValue(string text)
+        {
+            return Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(text)), 0, 8);
+        }
+
+        private static byte[] FromB64Url(string text)
+        {
+            text = text.Replace('-', '+').Replace('_', '/');
+            return Convert.FromBase64String(text.PadRight((text.Length + 3) / 4 * 4, '='));
+        }
+
+        internal static bool Verifies(string jws, X509Certificate2 certificate)
+        {
+            string[] parts = jws.Split('.');
+            using (ECDsa key = certificate.GetECDsaPublicKey())
+            {
+                return key.VerifyData(Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]), FromB64Url(parts[2]), HashAlgorithmName.SHA256);
+            }
+        }
+
+        /// <summary>
+        /// Decrypts the turnover field: AES-CFB over one block is the block XOR AES(IV).
+        /// </summary>
+        internal static ulong Turnover(string[] fields, string aeskey)
+        {
+            using (Aes aes = Aes.Create())
+            {
+                aes.Key = Convert.FromBase64String(aeskey);
+                byte[] stream = aes.EncryptEcb(SHA256.HashData(Encoding.UTF8.GetBytes(fields[2] + fields[3])).Take(16).ToArray(), PaddingMode.None);
+                byte[] cipher = Convert.FromBase64String(fields[10]);
+                ulong value = 0;
+                for (int i = 0; i < 16; i++)
+                {
+                    value = (value << 8) | (byte)(cipher[i] ^ stream[i]);
+                }
+                return value;
+            }
+        }
+
+        private X509Certificate2 Card()
+        {
+            return X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(Stand.Service.Folder, "signaturecard.pem")));
+        }
+
+        [Theory]
+        [InlineData("mongodb")]
+        [InlineData("aeskey")]
+        public void ConfigureStaysOfflineWithoutMongoDBOrWithABadAESKey(string fault)
+        {
+            int port = fault == "mongodb" ? ServiceHost.FreePort() : Stand.MongoPort;
+            using (ServiceHost service = StartService(port, config => { if (fault == "aeskey") { config.Descendants("rks").Single().SetAttributeValue("aeskey", Convert.ToBase64String(new byte[16])); } }))
+            using (Terminal t = service.Connect())
+            {
+                t.Send("logondevice", "mpeccorecomponent", "T1", new { devicetype = "CashRegister" });
+                Assert.Equal(1, (int)t.Send("componentavailable", "mpeccorecomponent", "T1", new { component = "rks" })["state"]);
+            }
+        }
+
+        [Fact]
+        public void PayTableChainsSignedReceiptsOnTheStartReceipt()
+        {
+            Assert.Equal(0, (int)Terminal.Send("componentavailable", "mpeccorecomponent", Collection, new { component = "rks" })["state"]);
+            JObject first = Pay(1000);
+            JObject start = JObject.Parse((string)first["data"]["embeddedreceipt"]);
+            Assert.Equal("Startbeleg", (string)start["receiptname"]);
+            Assert.Equal(ChainValue(Collection), ((string)start["rksmachinecode"]).Split('_')[12]);
+            Assert.All(new[] { "rksreceiptno", "rksdocumentid", "rksmachinecode", "rksocrcode", "timestamp" }, key => Assert.NotNull(first["data"][key]));
+
+            List<string> codes = new List<string> { (string)start["rksmachinecode"], (string)first["data"]["rksmachinecode"] };
+            codes.Add((string)Pay(250)["data"]["rksmachinecode"]);
+            codes.Add((string)Pay(5000, flag: "traineereceipt")["data"]["rksmachinecode"]);
+            codes.Add((string)Pay(7000, flag: "summaryneutral")["data"]["rksmachinecode"]);
+            string[][] fields = codes.Select(c => c.Split('_')).ToArray();
+
+            Assert.Equal(new[] { "1", "2", "3", "4", "5" }, fields.Select(f => f[3]));
+            Assert.Equal(new ulong[] { 0, 1000, 1250 }, fields.Take(3).Select(f => Turnover(f, Config("aeskey"))));
+            Assert.Equal(Convert.ToBase64String(Encoding.UTF8.GetBytes("TRA")), fields[3][10]);
+            Assert.Equal(1250ul, Turnover(fields[4], Config("aeskey")));
+            Assert.Equal("70,00", fields[4][5]);
+            for (int i = 1; i < codes.Count; i++)
+            {
+                Assert.Equal(ChainValue(Jws(codes[i - 1])), fields[i][12]);
+                Assert.True(Verifies(Jws(codes[i]), Card()));
+            }
+        }
+
+        [Fact]
+        public void RestoreTableSignsAVoidReceiptAndAddsItsTaxes()
+        {
+            Pay(1000);
+            string[] f = Fields(Pay(-400, "RestoreTable"));
+            Assert.Equal("3", f[3]);
+            Assert.Equal("-4,00", f[5]);
+            Assert.Equal(600ul, Turnover(f, Config("aeskey")));
+        }
+
+        [Fact]
+        public void GetStartReceiptAnswersReceiptOneOfTheCollection()
+        {
+            JObject response = Terminal.Send("GetStartReceipt", "rks", Collection, new { collectionname = Collection });
+            string[] f = Fields(response);
+            Assert.Equal("Startbeleg|1|" + Config("aeskey"), $"{response["data"]["receiptname"]}|{response["data"]["rksreceiptno"]}|{response["data"]["aeskey"]}");
+            Assert.Equal(ChainValue(Collection), f[12]);
+            Assert.True(Verifies(Jws((string)response["data"]["rksmachinecode"]), Card()));
+        }
+
+        [Theory]
+        [InlineData("CreateMonthReceipt", "Monatsbeleg")]
+        [InlineData("CreateYearReceipt", "Jahresbeleg")]
+        [InlineData("CreateControlReceipt", "Kontrollbeleg")]
+        public void SpecialReceiptsAreZeroReceiptsInTheChain(string request, string name)
+        {
+            string pay = (string)Pay(1234)["data"]["rksmachinecode"];
+            JObject response = Send(request);
+            string[] f = Fields(response);
+            Assert.Equal($"{name}|3|1234", $"{response["data"]["receiptname"]}|{response["data"]["rksreceiptno"]}|{response["data"]["turnover"]}");
+            Assert.Equal("0,00|0,00|0,00|0,00|0,00", string.Join("|", f.Skip(5).Take(5)));
+            Assert.Equal(1234ul, Turnover(f, Config("aeskey")));
+            Assert.Equal(ChainValue(Jws(pay)), f[12]);
+        }
+
+        [Fact]
+        public void CreateEndReceiptSealsTheCollection()
+        {
+            Pay(100);
+            Assert.Equal("Schlussbeleg", (string)Send("CreateEndReceipt")["data"]["receiptname"]);
+            Assert.Equal(1001, (int)Pay(100)["state"]);
+            Assert.Equal(1001, (int)Send("CreateMonthReceipt")["state"]);
+        }
+
+        [Fact]
+        public void WithoutTheCardReceiptsAreMarkedAndTheCollectiveReceiptFollows()
+        {
+            Pay(100);
+            string card = Path.Combine(Stand.Service.Folder, "signaturecard.pem");
+            File.Move(card, card + ".out");
+            try
+            {
+                for (int no = 3; no <= 4; no++)
+                {
+                    JObject failed = Pay(100);
+                    string[] f = Fields(failed);
+                    Assert.Equal("1", (string)failed["data"]["signaturedevicefailed"]);
+                    Assert.Equal($"{no}|0|{Convert.ToBase64String(Encoding.UTF8.GetBytes("Sicherheitseinrichtung ausgefallen"))}", $"{f[3]}|{f[11]}|{f[13]}");
+                }
+            }
+            finally
+            {
+                File.Move(card + ".out", card);
+            }
+            JObject back = Pay(100);
+            JObject collective = JObject.Parse((string)back["data"]["embeddedreceipt"]);
+            Assert.Equal("Sammelbeleg|5", $"{collective["receiptname"]}|{collective["rksreceiptno"]}");
+            Assert.Equal(new[] { "3", "4" }, collective["receipts"].Select(r => (string)r["receiptno"]));
+            Assert.Equal("6", Fields(back)[3]);
+            Assert.Null(back["data"]["signaturedevicefailed"]);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ExportDEPWritesVerifiableFilesIntoTheExportPath(bool dates)
+        {
+            Pay(100);
+            Pay(200);
+            string folder = Path.Combine(Stand.Service.Folder, "export-" + Collection);
+            Directory.CreateDirectory(folder);
+            Dictionary<string, object> p = new Dictionary<string, object> { ["exportpath"] = folder };
+            if (dates)
+            {
+                p["fromdate"] = "2000-01-01 00:00:00";
+                p["todate"] = "2100-01-01 00:00:00";
+            }
+            Assert.Equal(0, (int)Send("ExportDEP", p)["state"]);
+
+            JArray groups = (JArray)JObject.Parse(File.ReadAllText(Path.Combine(folder, "dep-export.json")))["Belege-Gruppe"];
+            Assert.Empty(groups[0]["Belege-kompakt"]);
+            X509Certificate2 certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String((string)groups[1]["Signaturzertifikat"]));
+            JArray receipts = (JArray)groups[1]["Belege-kompakt"];
+            Assert.Equal(new[] { "1", "2", "3" }, receipts.Select(r => Encoding.UTF8.GetString(FromB64Url(((string)r).Split('.')[1])).Split('_')[3]));
+            Assert.All(receipts, r => Assert.True(Verifies((string)r, certificate)));
+            using (X509Chain chain = new X509Chain())
+            {
+                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                chain.ChainPolicy.CustomTrustStore.Add(X509CertificateLoader.LoadCertificateFromFile(Path.Combine(Stand.Service.Folder, "A-Trust-Registrierkasse-CA.cer")));
+                Assert.True(chain.Build(certificate));
+            }
+
+            JObject crypt = JObject.Parse(File.ReadAllText(Path.Combine(folder, "cryptcontainer.json")));
+            Assert.Equal(Config("aeskey"), (string)crypt["base64AESKey"]);
+            Assert.Equal((string)groups[1]["Signaturzertifikat"], (string)crypt["certificateOrPublicKeyMap"][certificate.SerialNumber]["signatureCertificateOrPublicKey"]);
+            string receiptexport = File.ReadAllText(Path.Combine(folder, "receiptexport.json"));
+            Assert.Contains("\"receiptno\" : 3.0", receiptexport);
+            Assert.DoesNotContain("\"receiptno\" : 1.0", receiptexport);
+        }
+    }
+}
