@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using CardReader.CardContent;
+using CardReader.Control;
 using CardReader.Device;
+using CardReader.Reader;
 using CardReader.Reader.Legic;
 using Xunit;
 
@@ -111,6 +113,81 @@ namespace CardReader.Tests
             SM4200_AppduHelper helper = new SM4200_AppduHelper(new CardReaderInformation { CartType = CardReaderCardTypes.LegicAdvant });
             byte[] frame = helper.GetCommand(LegicCardCommands.CREATE_CRC, new object[] { cash, toWrite[1] });
             Assert.Equal(new byte[] { 9, 6, 1, 0, 12, 0, 7, 5 }, frame.Take(8));
+        }
+
+        /// <summary>
+        /// Picks the layout class for a memory type the way the program does, without a key file.
+        /// </summary>
+        private class LayoutChipControl : ChipControll_Base
+        {
+            public LayoutChipControl() : base(null)
+            {
+            }
+
+            protected override void FillControllValues()
+            {
+                newversion = true;
+            }
+        }
+
+        [Theory]
+        [InlineData("Torrelor", CardReaderAvailableMemorys.Torrelor, "123456789012345", false)]
+        [InlineData("openpaymentGID", CardReaderAvailableMemorys.MifareClassicOpenPaymentGID, "01234567", true)]
+        [InlineData("cyretix_prime", CardReaderAvailableMemorys.LegigPrime_CYRETIX, "48-12594-33343536", true)]
+        [InlineData("kaba_user", CardReaderAvailableMemorys.KabaUser_256K, "30313233", false)]
+        [InlineData("gantner", CardReaderAvailableMemorys.Gantner, "30313233", false)]
+        [InlineData("interflex", CardReaderAvailableMemorys.Interflex, "30313233", false)]
+        [InlineData("kaba_oenb", CardReaderAvailableMemorys.None, "3031323334", false)]
+        public void ShippedDefinitionLoadsIntoItsLayoutReadsTheIdAndComputesCrcs(string definition, CardReaderAvailableMemorys type, string cardId, bool hasCrcs)
+        {
+            WorkDir.Enter(definition);
+            CardMemoryBase card = type == CardReaderAvailableMemorys.None
+                ? new Kaba_User_5Byte(new byte[] { 0x11, 0x22, 0x77 })
+                : new LayoutChipControl().SetMemory(type);
+
+            // every block or segment reads as the ASCII digits 0123456789012345...
+            bool first = true;
+            if (card is CardMemoryLegic legic)
+            {
+                LegiCardSegment segment;
+                while ((segment = legic.ReadingSegments(first)) != null)
+                {
+                    first = false;
+                    legic.FillActualReadingData(Enumerable.Range(0, segment.Info.DataLength).Select(i => (byte)('0' + i % 10)).ToArray());
+                }
+            }
+            else
+            {
+                CardMemoryBaseMifare_Classic mifare = (CardMemoryBaseMifare_Classic)card;
+                while (mifare.GetSetorToRead(first) != null)
+                {
+                    first = false;
+                    mifare.FillActualReadedSector(Enumerable.Range(0, 16).Select(i => (byte)('0' + i % 10)).ToArray());
+                }
+            }
+            Assert.False(first);
+
+            string id = card is OpenPaymentGIDMifareClassic gid ? gid.GetGID()
+                : card is Kaba_User_5Byte kaba ? kaba.GetCardID() : ((IUserSegment)card).GetCardID();
+            Assert.Equal(cardId, id);
+
+            // the digits fail the layout's checksums until they are computed
+            card.ForceCRCS();
+            Assert.Equal(hasCrcs, !card.CheckCrcs());
+            if (card is OpenPaymentGIDMifareClassic coded)
+            {
+                coded.SetCodierDatum(new System.DateTime(2026, 12, 13));
+                Assert.Equal(cardId, coded.GetGID());
+                Assert.Equal(new System.DateTime(2026, 12, 13), coded.GetCodierDatum());
+            }
+            card.RepairCRCs();
+            if (card is ICashSegment cash)
+            {
+                cash.SetBalance(1234);
+                Assert.Equal(1234m, cash.GetBalance());
+            }
+            card.ForceCRCS();
+            Assert.True(card.CheckCrcs(), card.CRC_ErrorString);
         }
     }
 }

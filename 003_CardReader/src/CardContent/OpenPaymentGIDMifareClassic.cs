@@ -155,14 +155,14 @@ namespace CardReader.CardContent
                      var _m = GetMemoryValue("Codierdatum");
                      _m.Values = barr;
                      _m.ValueLength = (byte)barr.Length;
-                     SetMemoryValue("GID", _m);
+                     SetMemoryValue("Codierdatum", _m);
                      AddWritingValue(_m, GetValueIndex(name));
                     
 
                     break;
                 case FieldNames.Reserve:
                     var m3 = GetMemoryValue ("reserved");
-                    SetMemoryValue ("GID", m3);
+                    SetMemoryValue ("reserved", m3);
                     AddWritingValue (m3, GetValueIndex (name));
                     break;
             }
