@@ -38,9 +38,9 @@ namespace BrameTia.Tests
         {
             using (Terminal t = Service.Connect())
             {
-                Assert.Equal(5, (int)t.Send("componentavailable", Core, "logon" + devicetype, new { component = "efsta" })["state"]);
+                Assert.Equal(5, (int)t.Send("componentavailable", Core, "logon" + devicetype, new { component = "timetrack" })["state"]);
                 Assert.Equal(0, Logon(t, "logon" + devicetype, devicetype));
-                Assert.Equal(1, (int)t.Send("componentavailable", Core, "logon" + devicetype, new { component = "efsta" })["state"]);
+                Assert.Equal(1, (int)t.Send("componentavailable", Core, "logon" + devicetype, new { component = "timetrack" })["state"]);
             }
         }
 
