@@ -4,7 +4,7 @@ using System.Configuration;
 namespace BrameTia.Configure
 {
     /// <summary>
-    /// Where a component finds its MongoDB server: &lt;mongodb host="..." port="..." user="..." password="..." /&gt;.
+    /// Where a component (rks) finds its MongoDB server: &lt;mongodb host="..." port="..." user="..." password="..." /&gt;.
     /// Without user and password no credentials are sent.
     /// </summary>
     public class MongoDBElement : ConfigurationElement
