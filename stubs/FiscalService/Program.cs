@@ -76,6 +76,7 @@ namespace FiscalService
                 total = Amount(header.GetAttribute("T"));
                 paid = header.SelectNodes("PayA/Pay").Cast<XmlElement>().Sum(p => Amount(p.GetAttribute("Amt")));
                 tax = header.SelectNodes("TaxA/Tax").Cast<XmlElement>().Sum(t => Amount(t.GetAttribute("TAmt")));
+                // Positions are read for their amounts only: one that is not a number is refused.
                 header.SelectNodes("PosA/Pos").Cast<XmlElement>().Sum(p => Amount(p.GetAttribute("Amt")));
             }
             catch (FormatException)
