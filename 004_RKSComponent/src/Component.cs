@@ -586,7 +586,7 @@ namespace RKSComponent
 
                     zeroreceipt.Content = new BsonDocument().Add("receipts", receipts);
                     zeroreceipt.ReceiptNo = controldocument.NextReceiptNo;
-                    zeroreceipt.CertificateSerialNo = chipcard.CertificateSerialnumber;
+                    zeroreceipt.CertificateSerialNo = sd.CertificateSerial;
                     zeroreceipt.ReceiptData = sd.ToString();
                     zeroreceipt.JWSHeader = sd.JWSHeader;
                     zeroreceipt.Signature = sd.Signature;
@@ -724,7 +724,7 @@ namespace RKSComponent
 
                 ////SUMM: 3.4
                 newreceipt.ReceiptNo = receiptno;
-                newreceipt.CertificateSerialNo = chipcard.CertificateSerialnumber;
+                newreceipt.CertificateSerialNo = signaturedata.CertificateSerial;
                 newreceipt.ReceiptData = signaturedata.ToString();                
                 newreceipt.JWSHeader = signaturedata.JWSHeader;
                 newreceipt.Signature = signaturedata.Signature;
@@ -862,7 +862,7 @@ namespace RKSComponent
 
                 ////SUMM: 3.4
                 newreceipt.ReceiptNo = receiptno;
-                newreceipt.CertificateSerialNo = chipcard.CertificateSerialnumber;
+                newreceipt.CertificateSerialNo = signaturedata.CertificateSerial;
                 newreceipt.ReceiptData = signaturedata.ToString();                
                 newreceipt.JWSHeader = signaturedata.JWSHeader;
                 newreceipt.Signature = signaturedata.Signature;
@@ -1225,7 +1225,7 @@ namespace RKSComponent
                         cashregistername, string.Format("{0}", controldocument.NextReceiptNo), controldocument.LastChainValue);
                         
             newreceipt.ReceiptNo = controldocument.NextReceiptNo;
-            newreceipt.CertificateSerialNo = chipcard.CertificateSerialnumber; 
+            newreceipt.CertificateSerialNo = signaturedata.CertificateSerial; 
             newreceipt.ReceiptData = signaturedata.ToString();
             newreceipt.JWSHeader = signaturedata.JWSHeader;
             newreceipt.Signature = signaturedata.Signature;
@@ -1297,7 +1297,7 @@ namespace RKSComponent
                     startreceipt.Signature = signaturedata.Signature;
                     startreceipt.JWSHeader = signaturedata.JWSHeader;
                     startreceipt.JWSPayload = signaturedata.JWSPayload;
-                    startreceipt.CertificateSerialNo = chipcard.CertificateSerialnumber;                    
+                    startreceipt.CertificateSerialNo = signaturedata.CertificateSerial;                    
                     startreceipt.MachineCode = signaturedata.GetMachineCode();
                     startreceipt.OCRCode = signaturedata.GetOCRCode();
                     startreceipt.SignatureDeviceFailed = controldocument.SignatureDeviceFailed;

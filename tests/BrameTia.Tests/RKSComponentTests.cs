@@ -272,6 +272,18 @@ namespace BrameTia.Tests
             Assert.Equal(new[] { "3", "4" }, collective["receipts"].Select(r => (string)r["receiptno"]));
             Assert.Equal("6", Fields(back)[3]);
             Assert.Null(back["data"]["signaturedevicefailed"]);
+
+            // The failed receipts keep their payload, are exported as bad receipts, and each
+            // receipt chains on the one before it.
+            string folder = Path.Combine(Stand.Service.Folder, "export-" + Collection);
+            Directory.CreateDirectory(folder);
+            Assert.Equal(0, (int)Send("ExportDEP", new Dictionary<string, object> { ["exportpath"] = folder })["state"]);
+            JArray groups = (JArray)JObject.Parse(File.ReadAllText(Path.Combine(folder, "dep-export.json")))["Belege-Gruppe"];
+            string[] jws = groups[0]["Belege-kompakt"].Concat(groups[1]["Belege-kompakt"]).Select(r => (string)r).ToArray();
+            string[][] payloads = jws.Select(r => Encoding.UTF8.GetString(FromB64Url(r.Split('.')[1])).Split('_')).ToArray();
+            Assert.Equal(new[] { "3|0", "4|0", "1", "2", "5", "6" }, payloads.Select((f, i) => i < 2 ? $"{f[3]}|{f[11]}" : f[3]));
+            Assert.Equal(ChainValue(jws[0]), payloads[1][12]);
+            Assert.Equal(ChainValue(jws[1]), payloads[4][12]);
         }
 
         [Theory]

@@ -187,8 +187,10 @@ namespace RKSComponent.Signature
                 {
                     Log.Error("signaturedevice not available");
                     signaturedata.Signature = signaturedata.NoSignatureDeviceText();
-                    // Serial "0" marks a receipt signed without the device.
+                    // Serial "0" marks a receipt signed without the device; the payload still
+                    // carries the receipt.
                     signaturedata.CertificateSerial = "0";
+                    signaturedata.GetSignatureHash();
                 }
                 else
                 {
@@ -205,6 +207,7 @@ namespace RKSComponent.Signature
                 Log.Error($"sign {ex.Message}");
                 signaturedata.Signature = signaturedata.NoSignatureDeviceText();
                 signaturedata.CertificateSerial = "0";
+                signaturedata.GetSignatureHash();
             }
         }
 
