@@ -26,6 +26,8 @@ namespace CardReader.Tests
             Assert.Equal(70m, settings.CardSettings.MaxLoadingAmount);
             Assert.Equal(Settings_Output.Beeplocation.None, settings.DisplaySettings.BeepLocation);
             Assert.Equal("Neue Gueltigkeit:", settings.ReceiptSettings.ReceiptTextNewValidTo);
+            Assert.Equal("Aktion:", settings.ReceiptSettings.ReceiptTextStart);
+            Assert.Equal("Alter Saldo von:", settings.ReceiptSettings.ReceiptTextOldBalance);
             Assert.Equal(DebugLevel.Min, settings.LoggerSettings.DebugLevel);
             Assert.Equal("LegicSM4200", settings.ReaderSettings.Type);
             Assert.False(settings.MemoryHandling.DeleteMemory);

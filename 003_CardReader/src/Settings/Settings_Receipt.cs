@@ -123,7 +123,7 @@ namespace CardReader.Settings
             }
         }
 
-        [IniEntry(Caption = "POS", Entry = "reciepttextstart")]
+        [IniEntry(Caption = "POS", Entry = "reciepttextbalanceold")]
         public string ReceiptTextOldBalance
         {
             get
