@@ -50,6 +50,20 @@ namespace CardReader.Tests
             card.ForceCRCS();
             Assert.False(card.CheckCrcs());
             Assert.Contains("CHECKSUM_6_2", card.CRC_ErrorString);
+
+            // a date with a zero byte inside (0x01343D00) reads back whole, so the card has
+            // expired (its checksums are right); only an all-zero date is not set
+            card.SetValue("ValidThrough_0", "20200704");
+            card.RepairCRCs();
+            card.ForceCRCS();
+            Assert.Equal(new System.DateTime(2020, 7, 4), card.getValidTo());
+            Assert.Equal("20200704", card.GetValue("ValidThrough_0", card.GetValueIndex("ValidThrough_0")));
+            Assert.False(card.IsValidCard());
+            Assert.Equal(string.Empty, card.CRC_ErrorString);
+            card.SetValue(0, "ValidThrough_0", true);
+            card.RepairCRCs();
+            card.ForceCRCS();
+            Assert.True(card.IsValidCard(), card.CRC_ErrorString);
         }
 
         [Fact]

@@ -1105,10 +1105,8 @@ namespace CardReader.CardContent
                         return MemoryValueConverter.GetHexString(values);
 
 
-                    // Zero bytes are dropped before the date is rebuilt, so a zero byte inside a
-                    // date shortens the string and it then fails the eight-digit check. An empty
-                    // or unparsable date reports 1200 combined with DateTime's default month and
-                    // day, that is "12000101".
+                    // An all-zero or unparsable date reports 1200 combined with DateTime's default
+                    // month and day, that is "12000101".
                     case CardMemoryBase.ValueTypes.Date_Bin:
 
                         DateTime datetime = new DateTime();
@@ -1117,17 +1115,13 @@ namespace CardReader.CardContent
 
                         foreach (byte b in values)
                         {
-                            if (b > 0)
+                            isDateInit |= b > 0;
+                            String astring = b.ToString("X");
+                            if (astring.Length == 1)
                             {
-                                isDateInit = true;
-                                String astring = b.ToString("X");
-                                if (astring.Length == 1)
-                                {
-                                    astring = "0" + astring;
-                                }
-                                hexinit += astring;
+                                astring = "0" + astring;
                             }
-
+                            hexinit += astring;
                         }
 
                         if (isDateInit)

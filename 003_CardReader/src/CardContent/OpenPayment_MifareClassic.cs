@@ -113,9 +113,8 @@ namespace CardReader.CardContent
         }
 
         /// <summary>
-        /// Zero bytes are skipped, and each remaining byte is read as two hex digits, so bytes hold
-        /// the date as BCD. Only an 8-character result forms a date; anything else gives 1 Jan
-        /// 0001.
+        /// The bytes, read as one hex number, hold the date as the decimal number yyyymmdd. Only
+        /// an 8-digit result forms a date; anything else, and all zero bytes, give 1 Jan 0001.
         /// </summary>
         private DateTime GetDateValue(byte[] datear)
         {
@@ -126,17 +125,13 @@ namespace CardReader.CardContent
             {
                 foreach (var b in datear)
                 {
-                    if (b > 0)
+                    isda |= b > 0;
+                    var str = b.ToString("X");
+                    if (str.Length == 1)
                     {
-                        isda = true;
-                        var str = b.ToString("X");
-                        if (str.Length == 1)
-                        {
-                            str = "0" + str;
-                        }
-                        daystring += str;
-
+                        str = "0" + str;
                     }
+                    daystring += str;
                 }
             }
 
