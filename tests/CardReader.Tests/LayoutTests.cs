@@ -194,6 +194,11 @@ namespace CardReader.Tests
                 Assert.Equal(cardId, coded.GetGID());
                 Assert.Equal(new System.DateTime(2026, 12, 13), coded.GetCodierDatum());
             }
+            if (card is LegicCYRETIX_Prime cyretix)
+            {
+                cyretix.SetValue("DM_zusDate1", "2026-12-24");
+                Assert.Equal(new System.DateTime(2026, 12, 24), cyretix.getSubvent1());
+            }
             card.RepairCRCs();
             if (card is ICashSegment cash)
             {

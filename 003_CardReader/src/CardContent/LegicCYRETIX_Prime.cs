@@ -532,7 +532,7 @@ namespace CardReader.CardContent
 
         public  DateTime getSubvent1()
         {
-            return ByteArrayExtension.ByteArray_To_DateTime_CYRETIXFormat(GetMemoryValueArray(FieldNames.DM_zusDate1));
+            return ByteArrayExtension.ByteArray_To_DateTime_DosFormat(GetMemoryValueArray(FieldNames.DM_zusDate1));
         }
 
         public int GetAGZ1()
@@ -545,10 +545,6 @@ namespace CardReader.CardContent
             return MemoryValueConverter.GetInt(GetMemoryValueArray(FieldNames.AGZ2));
         }
 
-        /// <summary>
-        /// DM_zusDate2 is read in DOS format, while getSubvent1 reads DM_zusDate1 in CYRETIX format.
-        /// GetMatrixString reads both in DOS format.
-        /// </summary>
         public  DateTime getSubvent2()
         {
             return ByteArrayExtension.ByteArray_To_DateTime_DosFormat(GetMemoryValueArray(FieldNames.DM_zusDate2));
