@@ -6,7 +6,7 @@ namespace CardReader.Action
     public abstract class ActionDaoBase
     {
 
-        protected ILogger _logger;
+        protected ILogger _logger => Logger_Reader.Logger;
 
         /// <summary>
         /// Records an action as done; returns false when that fails.

@@ -68,7 +68,6 @@ namespace CardReader.Action
             }
             catch (Exception ex)
             {
-                // _logger is not set in this class, so this handler can itself throw.
                 _logger.WriteError(ex, DebugLevel.None);
             }
         }

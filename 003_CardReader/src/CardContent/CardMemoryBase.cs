@@ -59,7 +59,7 @@ namespace CardReader.CardContent
         protected Dictionary<int, Dictionary<string, CardMemoryValueBase>> _OrigElements;
         public Dictionary<int, Dictionary<string, CardMemoryCrcBase>> ContainingElementCrCs;
         protected int _actualIndex;
-        protected ILogger _logger;
+        protected ILogger _logger => Logger_Reader.Logger;
         protected CRC_Calculator _CrcCalculator;
         public bool SearchForRead;
         protected SegmentCreator _definitionFileHandler;

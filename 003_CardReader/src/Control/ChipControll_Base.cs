@@ -91,7 +91,7 @@ namespace CardReader.Control
         /// <summary>
         /// Protectedattribute for Logger
         /// </summary>
-        protected ILogger _Logger;
+        protected ILogger _Logger => Logger_Reader.Logger;
         /// <summary>
         /// cardkind
         /// </summary>

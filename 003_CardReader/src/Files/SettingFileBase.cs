@@ -576,7 +576,7 @@ namespace CardReader.Files
     /// </summary>
     public class LockingHelper
     {
-        protected CardReader.Logging.ILogger _logger;
+        protected CardReader.Logging.ILogger _logger => Logger_Reader.Logger;
         protected FileMonitoring _PathMonitor;
         protected String _directory;
         protected int ActionIndex;
