@@ -5,6 +5,7 @@ using System.Text;
 using System.Data.SQLite;
 using System.Data;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace CardReader.DataBase
 {
@@ -21,6 +22,16 @@ namespace CardReader.DataBase
 
 
     #endregion
+
+    /// <summary>
+    /// System.Data.SQLite binds the native "e_sqlite3"; it is given sqlite3mc (SQLite3 Multiple
+    /// Ciphers) in its place, whose codec the Password and ChangePassword of these files need.
+    /// </summary>
+    static DatabaseConnectionSQLLite()
+    {
+      NativeLibrary.SetDllImportResolver(typeof(SQLiteConnection).Assembly, (name, assembly, path) =>
+        name == "e_sqlite3" ? NativeLibrary.Load("sqlite3mc", typeof(DatabaseConnectionSQLLite).Assembly, path) : IntPtr.Zero);
+    }
 
     public DatabaseConnectionSQLLite(DataBaseSettings settings)
       : base(settings)
