@@ -1,10 +1,12 @@
 // Stand-in for Microsoft SQL Server: the program that listens for TDS clients on a loopback port
-// and keeps each database as a SQLite file in a data folder.
-// Usage: SqlServerStandIn <port> <datafolder>
+// and keeps each database as a SQLite file in a data folder; given a database and a script, it
+// first makes that database and runs the script on it, as sqlcmd would.
+// Usage: SqlServerStandIn <port> <datafolder> [<database> <script.sql>]
 using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace SqlServerStandIn
@@ -30,6 +32,31 @@ namespace SqlServerStandIn
                 File.WriteAllBytes(master, new byte[0]);
             }
             Listener = new TcpListener(IPAddress.Loopback, port);
+        }
+
+        /// <summary>
+        /// Makes the database if it does not exist and runs the script's batches on it (a line GO
+        /// ends a batch); the first error stops it with an exception.
+        /// </summary>
+        public void RunScript(string database, string script)
+        {
+            string file = SqlEngine.FileOf(Folder, database);
+            if (!File.Exists(file))
+            {
+                File.WriteAllBytes(file, new byte[0]);
+            }
+            using (SqlEngine engine = new SqlEngine(Folder))
+            {
+                engine.Open(database);
+                foreach (string batch in Regex.Split(File.ReadAllText(script), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+                {
+                    TokenWriter w = new TokenWriter();
+                    if (batch.Trim().Length > 0 && engine.Execute(batch, new System.Collections.Generic.List<Microsoft.Data.Sqlite.SqliteParameter>(), w, TokenWriter.DoneToken) != 0)
+                    {
+                        throw new InvalidOperationException(w.LastError + " in: " + batch.Trim());
+                    }
+                }
+            }
         }
 
         public void Start()
@@ -87,12 +114,17 @@ namespace SqlServerStandIn
         public static int Main(string[] args)
         {
             int port;
-            if (args.Length != 2 || !int.TryParse(args[0], out port))
+            if ((args.Length != 2 && args.Length != 4) || !int.TryParse(args[0], out port))
             {
-                Console.Error.WriteLine("Usage: SqlServerStandIn <port> <datafolder>");
+                Console.Error.WriteLine("Usage: SqlServerStandIn <port> <datafolder> [<database> <script.sql>]");
                 return 1;
             }
             TdsServer server = new TdsServer(args[1], port);
+            if (args.Length == 4)
+            {
+                server.RunScript(args[2], args[3]);
+                Console.WriteLine($"Ran {args[3]} on database {args[2]}");
+            }
             server.Start();
             Console.WriteLine($"SQL Server stand-in listening on loopback port {server.Port}, databases in {Path.GetFullPath(args[1])}");
             Thread.Sleep(Timeout.Infinite);

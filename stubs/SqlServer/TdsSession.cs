@@ -1,10 +1,12 @@
 // Stand-in for Microsoft SQL Server: one client connection speaking TDS 7.4 - PRELOGIN (encryption
-// not supported), LOGIN7, pooled connection reset, SQL batches and sp_executesql RPCs; the
-// statements go to SqlEngine, whose results come back as COLMETADATA, ROW, DONE and ERROR tokens.
+// not supported), LOGIN7, pooled connection reset, SQL batches, sp_executesql RPCs and RPCs of the
+// stored procedures kept in the database; the statements go to SqlEngine, whose results come back
+// as COLMETADATA, ROW, DONE and ERROR tokens.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Numerics;
 using System.Text;
 using Microsoft.Data.Sqlite;
 
@@ -169,7 +171,7 @@ namespace SqlServerStandIn
                 }
                 else
                 {
-                    w.Error(2812, $"Could not find stored procedure '{proc}'.");
+                    status = Engine.Call(proc, args, w);
                 }
             }
             catch (NotSupportedException ex)
@@ -188,14 +190,16 @@ namespace SqlServerStandIn
 
     /// <summary>
     /// One result column as sent in COLMETADATA: Type is the TDS type (INTN 0x26, BITN 0x68,
-    /// DATETIME2N 0x2A, NVARCHAR 0xE7), Size its length byte or, for NVARCHAR, the maximum byte
-    /// length (0xFFFF for MAX).
+    /// DATETIME2N 0x2A, NVARCHAR 0xE7, DECIMALN 0x6A, FLTN 0x6D, BIGVARBINARY 0xA5), Size its
+    /// length byte or, for NVARCHAR and VARBINARY, the maximum byte length (0xFFFF for MAX).
     /// </summary>
     public class Column
     {
         public string Name;
         public byte Type;
         public int Size;
+        public byte Precision;
+        public byte Scale;
         public bool Nullable;
         public bool Identity;
         public bool Key;
@@ -278,8 +282,12 @@ namespace SqlServerStandIn
             Sized(0xE3, b => { b.Byte(type); b.BVarchar(value); b.BVarchar(old); });
         }
 
+        /// <summary>The message of the last error written.</summary>
+        public string LastError;
+
         public void Error(int number, string message, int severity = 16)
         {
+            LastError = message;
             Sized(0xAA, b => { b.Int(number); b.Byte(1); b.Byte(severity); b.USVarchar(message); b.BVarchar("SqlServerStandIn"); b.BVarchar(""); b.Int(1); });
         }
 
@@ -317,6 +325,18 @@ namespace SqlServerStandIn
                     Byte(c.Type);
                     UShort(c.Size);
                     Bytes(Collation);
+                }
+                else if (c.Type == 0xA5)
+                {
+                    Byte(c.Type);
+                    UShort(c.Size);
+                }
+                else if (c.Type == 0x6A)
+                {
+                    Byte(c.Type);
+                    Byte(17);
+                    Byte(c.Precision);
+                    Byte(c.Scale);
                 }
                 else
                 {
@@ -389,9 +409,34 @@ namespace SqlServerStandIn
                     Int(0);
                 }
             }
+            else if (c.Type == 0xA5)
+            {
+                byte[] data = v as byte[];
+                UShort(data == null ? 0xFFFF : data.Length);
+                if (data != null)
+                {
+                    Bytes(data);
+                }
+            }
             else if (v == null)
             {
                 Byte(0);
+            }
+            else if (c.Type == 0x6A)
+            {
+                // sign byte, then the value times 10^scale as a 128-bit integer
+                decimal d = Math.Round(Convert.ToDecimal(v, CultureInfo.InvariantCulture), c.Scale, MidpointRounding.AwayFromZero);
+                BigInteger scaled = new BigInteger(Math.Abs(d) * (decimal)Math.Pow(10, c.Scale));
+                byte[] magnitude = new byte[16];
+                scaled.ToByteArray(true).CopyTo(magnitude, 0);
+                Byte(17);
+                Byte(d < 0 ? 0 : 1);
+                Bytes(magnitude);
+            }
+            else if (c.Type == 0x6D)
+            {
+                Byte(8);
+                Bytes(BitConverter.GetBytes(Convert.ToDouble(v, CultureInfo.InvariantCulture)));
             }
             else if (c.Type == 0x2A)
             {
@@ -414,7 +459,10 @@ namespace SqlServerStandIn
         }
     }
 
-    /// <summary>Reads RPC parameters: INTN, BITN, DATETIME2N and NVARCHAR (PLP for MAX).</summary>
+    /// <summary>
+    /// Reads RPC parameters: INTN, BITN, DATETIME2N, DATETIMN, DECIMALN/NUMERICN, FLTN, GUID and
+    /// NVARCHAR (PLP for MAX).
+    /// </summary>
     public class TdsReader
     {
         private readonly byte[] Data;
@@ -490,6 +538,67 @@ namespace SqlServerStandIn
                         time *= 10;
                     }
                     return SqlEngine.DateText(new DateTime(days * TimeSpan.TicksPerDay + time));
+                }
+                case 0x6F:
+                {
+                    Byte();
+                    int length = Byte();
+                    if (length == 0)
+                    {
+                        return DBNull.Value;
+                    }
+                    // datetime: days since 1900 and 1/300 seconds; smalldatetime: days and minutes
+                    DateTime start = new DateTime(1900, 1, 1);
+                    if (length == 4)
+                    {
+                        long days = Number(2);
+                        return SqlEngine.DateText(start.AddDays(days).AddMinutes(Number(2)));
+                    }
+                    int day = (int)Number(4);
+                    long ticks = Number(4) * TimeSpan.TicksPerSecond / 300;
+                    return SqlEngine.DateText(start.AddDays(day).AddTicks(ticks));
+                }
+                case 0x6A:
+                case 0x6C:
+                {
+                    Byte();
+                    Byte();
+                    int scale = Byte();
+                    int length = Byte();
+                    if (length == 0)
+                    {
+                        return DBNull.Value;
+                    }
+                    bool positive = Byte() == 1;
+                    byte[] magnitude = new byte[length - 1];
+                    Buffer.BlockCopy(Data, Pos, magnitude, 0, magnitude.Length);
+                    Pos += magnitude.Length;
+                    decimal d = (decimal)new BigInteger(magnitude, true) / (decimal)Math.Pow(10, scale);
+                    return (double)(positive ? d : -d);
+                }
+                case 0x6D:
+                {
+                    Byte();
+                    int length = Byte();
+                    if (length == 0)
+                    {
+                        return DBNull.Value;
+                    }
+                    long bits = Number(length);
+                    return length == 4 ? BitConverter.Int32BitsToSingle((int)bits) : BitConverter.Int64BitsToDouble(bits);
+                }
+                case 0x24:
+                {
+                    Byte();
+                    int length = Byte();
+                    if (length == 0)
+                    {
+                        return DBNull.Value;
+                    }
+                    byte[] guid = new byte[16];
+                    Buffer.BlockCopy(Data, Pos, guid, 0, 16);
+                    Pos += 16;
+                    return new Guid(guid).ToString();
                 }
                 case 0xE7:
                 {

@@ -18,7 +18,7 @@ namespace SqlServerStandIn.Tests
     public class StandIn : IDisposable
     {
         private readonly string Folder = Path.Combine(Path.GetTempPath(), "sqlstandin-" + Guid.NewGuid().ToString("N"));
-        private readonly TdsServer Server;
+        public readonly TdsServer Server;
         private readonly string Template;
 
         public StandIn()
@@ -29,6 +29,11 @@ namespace SqlServerStandIn.Tests
             {
                 Template = settings.RootElement.GetProperty("ConnectionString").GetString();
             }
+        }
+
+        public string ConnectionString(string database)
+        {
+            return string.Format(Template, Server.Port, database);
         }
 
         /// <summary>SQLDatabase on the given database, created if needed, with its connection open.</summary>
