@@ -4,7 +4,8 @@
 // SET FMTONLY and SET NO_BROWSETABLE (the key-info query of SqlCommandBuilder), stored procedures
 // (CREATE PROCEDURE keeps the text in the database; a call binds the parameters and runs the body's
 // statements), sysobjects with object_id and OBJECTPROPERTY, getdate, isnull, TOP, ^=, N'' and 0x
-// literals, CONVERT(datetime, ..., 120) and SCOPE_IDENTITY.
+// literals, CONVERT(datetime, ..., 120) and SCOPE_IDENTITY. Result columns are named as the select
+// list writes them; COUNT gives INT and SUM of a DECIMAL column DECIMAL, as in SQL Server.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -36,6 +37,8 @@ namespace SqlServerStandIn
         private static readonly Regex IsNull = new Regex(@"\bisnull\s*\(", Options);
         private static readonly Regex XorAssign = new Regex(@"(\w+)\s*\^=\s*(\d+)", Options);
         private static readonly Regex Hex = new Regex(@"\b0x([0-9A-F]+)\b", Options);
+        // COUNT(...) AS name and SUM(column) AS name, typed in the result as SQL Server types them
+        private static readonly Regex Aggregate = new Regex(@"\b(count|sum)\s*\(\s*(?:\w+\.)?\[?(\w+|\*)\]?\s*\)\s+(?:as\s+)?\[?(\w+)\]?", Options);
         // T-SQL ends a number at the first letter ("1and"), SQLite refuses it
         private static readonly Regex NumberWord = new Regex(@"(?<![\w.])(?!0x)(\d+)(?=[A-Za-z_])", Options);
 
@@ -389,11 +392,11 @@ namespace SqlServerStandIn
             using (SqliteCommand cmd = Command(sql, args))
             using (SqliteDataReader r = cmd.ExecuteReader())
             {
-                ResultSet(r, w, done);
+                ResultSet(r, w, done, sql);
             }
         }
 
-        private void ResultSet(SqliteDataReader r, TokenWriter w, byte done)
+        private void ResultSet(SqliteDataReader r, TokenWriter w, byte done, string sql)
         {
             DataTable schema = r.GetSchemaTable();
             List<object[]> rows = new List<object[]>();
@@ -413,8 +416,8 @@ namespace SqlServerStandIn
                 {
                     tables.Add(table);
                 }
-                columns[i] = Describe(Declared(table, s["BaseColumnName"] as string) ?? (string)s["DataTypeName"]);
-                columns[i].Name = r.GetName(i);
+                columns[i] = Describe(Declared(table, s["BaseColumnName"] as string) ?? AggregateType(sql, r.GetName(i)) ?? (string)s["DataTypeName"]);
+                columns[i].Name = Written(sql, r.GetName(i));
                 // an outer join gives NULL in a NOT NULL column too
                 columns[i].Nullable = !(s["AllowDBNull"] is false) || rows.Exists(v => v[i] is DBNull);
                 columns[i].Identity = s["IsAutoIncrement"] is true;
@@ -445,6 +448,42 @@ namespace SqlServerStandIn
             {
                 return cmd.ExecuteScalar() as string;
             }
+        }
+
+        /// <summary>
+        /// A column's name as the select list writes it (SQLite answers a column's declared name,
+        /// SQL Server the name as written: "select status" gives "status").
+        /// </summary>
+        private static string Written(string sql, string name)
+        {
+            Match list = Regex.Match(sql, @"^\s*SELECT\b(.*?)\bFROM\b", Options | RegexOptions.Singleline);
+            Match written = Regex.Match(list.Success ? list.Groups[1].Value : "", @"(?<![\w@])" + Regex.Escape(name) + @"(?!\w)", Options);
+            return written.Success ? written.Value : name;
+        }
+
+        /// <summary>
+        /// COUNT gives INT; SUM of a DECIMAL(p,s) column gives DECIMAL(38,s); null for any other
+        /// column.
+        /// </summary>
+        private string AggregateType(string sql, string name)
+        {
+            foreach (Match m in Aggregate.Matches(sql))
+            {
+                if (!m.Groups[3].Value.Equals(name, StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+                if (m.Groups[1].Value.Equals("count", StringComparison.OrdinalIgnoreCase))
+                {
+                    return "INT";
+                }
+                using (SqliteCommand cmd = Command("SELECT p.type FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.name = @column COLLATE NOCASE", new[] { new SqliteParameter("@column", m.Groups[2].Value) }))
+                {
+                    Match scale = Regex.Match(cmd.ExecuteScalar() as string ?? "", @"^(?:DECIMAL|NUMERIC)\s*\(\s*\d+\s*,\s*(\d+)\s*\)", Options);
+                    return scale.Success ? "DECIMAL(38," + scale.Groups[1].Value + ")" : null;
+                }
+            }
+            return null;
         }
 
         /// <summary>The TDS type of a column from its declared type (SQLite's INTEGER, TEXT for expressions).</summary>
