@@ -29,7 +29,7 @@ namespace SqlServerStandIn
         private static readonly Regex Databases = new Regex(@"\bsys\.databases\b", Options);
         private static readonly Regex Tables = new Regex(@"\bINFORMATION_SCHEMA\.TABLES\b", Options);
         private static readonly Regex CreateProcedure = new Regex(@"^\s*CREATE\s+PROC(?:EDURE)?\s+(?:(?:\[dbo\]|dbo)\.)?\[?(\w+)\]?(.*?)\bAS\b(.*)$", Options | RegexOptions.Singleline);
-        private static readonly Regex ProcedureParameter = new Regex(@"(@\w+)\s+\w+(?:\s*\([^)]*\))?(?:\s*=\s*(N?'(?:[^']|'')*'|[-\w.]+))?", Options);
+        private static readonly Regex ProcedureParameter = new Regex(@"(@\w+)\s+(\w+)(?:\s*\([^)]*\))?(?:\s*=\s*(N?'(?:[^']|'')*'|[-\w.]+))?", Options);
         private static readonly Regex SysObjects = new Regex(@"\bsysobjects\b", Options);
         private static readonly Regex Top = new Regex(@"^(\s*SELECT\s+)TOP\s+(\d+)\s+(.*)$", Options | RegexOptions.Singleline);
         private static readonly Regex ConvertDate = new Regex(@"\bCONVERT\s*\(\s*datetime\s*,\s*('(?:[^']|'')*')\s*,\s*120\s*\)", Options);
@@ -160,12 +160,15 @@ namespace SqlServerStandIn
             {
                 string parameter = p.Groups[1].Value;
                 SqliteParameter arg = args.Find(a => ("@" + a.ParameterName.TrimStart('@')).Equals(parameter, StringComparison.OrdinalIgnoreCase));
-                if (arg == null && !p.Groups[2].Success)
+                if (arg == null && !p.Groups[3].Success)
                 {
                     w.Error(201, $"Procedure or function '{procedure.Groups[1].Value}' expects parameter '{parameter}', which was not supplied.");
                     return TokenWriter.DoneError;
                 }
-                bound.Add(new SqliteParameter(parameter, arg != null ? arg.Value : Literal(p.Groups[2].Value)));
+                // a text given for an integer parameter is converted to it, as SQL Server does
+                long number;
+                object value = arg == null ? Literal(p.Groups[3].Value) : arg.Value is string given && Regex.IsMatch(p.Groups[2].Value, "^(BIG|SMALL|TINY)?INT$|^BIT$", Options) && long.TryParse(given, NumberStyles.Integer, CultureInfo.InvariantCulture, out number) ? number : arg.Value;
+                bound.Add(new SqliteParameter(parameter, value));
             }
             foreach (SqliteParameter arg in args)
             {
