@@ -84,6 +84,24 @@ namespace CardReader.Card
             List<CardTransactions> ct_lst = new List<CardTransactions>();
             List<DB_Parameter> param = new List<DB_Parameter>();
             param.Add(new DB_Parameter() { Name = "@KartenUID", ParameterWert = CardID });
+            if (!_DataBaseConnection.SendSelectStatement(sp, param, null))
+            {
+                return ct_lst;
+            }
+            foreach (KeyValuePair<int, DBRecordSet> row in _DataBaseConnection.ResultSet)
+            {
+                ct_lst.Add(new CardTransactions()
+                {
+                    DeviceName = row.Value.GetValue("InventarNr"),
+                    TransAmount = row.Value.GetDecimalFromRecord("Betrag"),
+                    TransDatum = row.Value.GetDateTimeFromRecord("TransDatum"),
+                    TransType = row.Value.GetValue("Typ"),
+                    TransActionID = row.Value.GetLongFromRecord("KT_ID"),
+                    CardID = row.Value.GetValue("Nummer2"),
+                    ProgressCounter = row.Value.GetLongFromRecord("Zaehler"),
+                    TransEndsaldo = row.Value.GetDecimalFromRecord("neuerSaldo")
+                });
+            }
             return ct_lst;
         }
 

@@ -13,7 +13,7 @@ namespace CardReader.Card
     /// </summary>
     public static class OTRAHelperSQLite
     {
-        internal const string Path = @"data\otras_noDB.db";
+        internal static readonly string Path = System.IO.Path.Combine("data", "otras_noDB.db");
         private static DatabaseConnectionSQLLite _connection;
         private const string Pwd = "OTRA_DB_PASSWORD";
         private const string CreateStatement = "CREATE TABLE [OTRA_Parameter] (\t[ID] integer NOT NULL PRIMARY KEY AUTOINCREMENT,[Name] nvarchar(50),[Wert] nvarchar(50),[DataType] nvarchar(50),[Head_ID] nvarchar(50) )";

@@ -721,10 +721,9 @@ namespace CardReader.Files
             if (!_WriteInProgress)
             {
                 _AllActions = new Dictionary<string, LockingInformation>();
-                // FullFileAndPathName is combined with _directory in AddFileToLists. Path.Combine
-                // returns the second part unchanged when it is rooted, and it is not checked for
-                // the ka_sperr prefix here.
-                AddFileToLists(_PathMonitor.Info.FullFileAndPathName);
+                // AddFileToLists combines the name with _directory. It is not checked for the
+                // ka_sperr prefix here.
+                AddFileToLists(_PathMonitor.Info.ChangedFileName);
             }
             else
             {
