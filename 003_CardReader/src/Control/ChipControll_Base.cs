@@ -121,6 +121,8 @@ namespace CardReader.Control
             // which has no effect there.
             bool CASINO = memorytype != CardReaderAvailableMemorys.MifareClassicOpenPaymentGID;
             _SegmentType = (int)memorytype;
+            // _SegmentType now holds a CardReaderAvailableMemorys, which the new-version branch reads.
+            newversion = true;
             CardMemoryBase Memory = GetMemoryDefinition(CASINO);
             return Memory;
         }
