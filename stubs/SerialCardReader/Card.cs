@@ -63,11 +63,7 @@ namespace SerialCardReader
                 {
                     card.Blocks[i] = i % 4 == 3 ? (byte[])TransportTrailer.Clone() : new byte[16];
                 }
-                // manufacturer block: UID, its XOR check byte, SAK 08 and ATQA 0004
-                Array.Copy(card.Uid, card.Blocks[0], Math.Min(card.Uid.Length, 10));
-                card.Blocks[0][4] = (byte)card.Uid.Take(4).Aggregate(0, (x, b) => x ^ b);
-                card.Blocks[0][5] = 0x08;
-                card.Blocks[0][6] = 0x04;
+                card.SetUid(card.Uid);
                 if (!options.Blank)
                 {
                     FormatMifare(card, layout, options, fields);
@@ -96,6 +92,23 @@ namespace SerialCardReader
                 card.Blocks[int.Parse(parts[0])] = Program.Hex(parts[1]);
             }
             return card;
+        }
+
+        /// <summary>
+        /// Gives the card its UID; a Mifare card also gets its manufacturer block: the UID, its XOR
+        /// check byte, SAK 08 and ATQA 0004.
+        /// </summary>
+        public void SetUid(byte[] uid)
+        {
+            Uid = uid;
+            if (!Legic)
+            {
+                Blocks[0] = new byte[16];
+                Array.Copy(uid, Blocks[0], Math.Min(uid.Length, 10));
+                Blocks[0][4] = (byte)uid.Take(4).Aggregate(0, (x, b) => x ^ b);
+                Blocks[0][5] = 0x08;
+                Blocks[0][6] = 0x04;
+            }
         }
 
         /// <summary>

@@ -105,8 +105,8 @@ namespace SerialCardReader
 
             File.Delete(link);
             File.CreateSymbolicLink(link, slave);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => File.Delete(link);
-            Console.CancelKeyPress += (s, e) => File.Delete(link);
+            PosixSignalRegistration term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => File.Delete(link));
+            PosixSignalRegistration interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => File.Delete(link));
             Console.WriteLine($"{(card.Legic ? "Legic" : "Mifare Classic")} card {Card.ToHex(card.Uid)} on the reader at {link} ({slave})");
 
             Thread commands = new Thread(() => ReadCommands(reader, card)) { IsBackground = true };
@@ -126,6 +126,8 @@ namespace SerialCardReader
                 }
                 write(master, reply, reply.Length);
             }
+            GC.KeepAlive(term);
+            GC.KeepAlive(interrupt);
             return 0;
         }
 
@@ -145,7 +147,7 @@ namespace SerialCardReader
                     {
                         case "out": reader.InField = false; break;
                         case "in": reader.InField = true; break;
-                        case "uid": card.Uid = Hex(words[1]); reader.InField = true; break;
+                        case "uid": card.SetUid(Hex(words[1])); reader.InField = true; break;
                         case "dump": Console.Write(card.Dump()); break;
                         default: Console.WriteLine("commands: out, in, uid HEX, dump"); continue;
                     }
