@@ -84,9 +84,10 @@ namespace CardReader.Reader.Legic
                 str = str + string.Format("{0:x2}", this._Response[i]).ToUpper();
             }
             // The stored UID and card status are updated only when this UID differs from
-            // _CollisionUID.
+            // _CollisionUID; WriteDataToCard and Search_XAM read the UID from the card information.
             if (str != this._CollisionUID)
             {
+                this._CristrCardReaderInformation.UID = str;
                 this._CristrCardReaderInformation.CardReaderCardStatus = CardReaderCardStatus.OK;
                 this._ProtectingData = buffer;
             }
