@@ -102,6 +102,12 @@ namespace CardReader.Tests
                 Assert.Equal(readerStatus, card.CardReaderCardStatus);
                 // the stand-in's card carries no checksums of the layout
                 Assert.Equal(readerStatus == CardReaderCardStatus.OK ? CardInvalidStatus.USERSEGMENTCRC : CardInvalidStatus.USERSEGMENTFAILED, card.CardInvalidStatus);
+
+                // the card taken away: the search finds an empty field
+                standIn.Send("out");
+                Step(reader, "SearchandSelectCard");
+                Assert.Equal(CardReaderCardStatus.READEREMPTY, reader._CristrCardReaderInformation.CardReaderCardStatus);
+                Assert.Equal(string.Empty, reader._CristrCardReaderInformation.UID);
             }
             finally
             {
