@@ -7,9 +7,11 @@
 //   dotnet SerialCardReader.dll <port link> [--type legic|mifare] [--uid HEX] [--blank]
 //     [--layout NAME] [--field NAME=HEX]... [--block N=HEX]... [--keya HEX] [--keyb HEX]
 //     [--definitions DIR] [--without-stamp HEX]... [--presence FILE] [--verbose]
+//     [--xam STAMP]...
 // Standard input takes one command a line: "out" takes the card away, "in" puts it back,
 // "uid HEX" puts another card of the same make-up with that UID on the reader, "dump" prints the
-// card's memory. With --presence the card is in the field only while that file exists.
+// card's memory. With --presence the card is in the field only while that file exists. A Legic
+// card given --xam carries a master token for that stamp (SM4500 master-token frames, ReaderCoding.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -78,6 +80,7 @@ namespace SerialCardReader
                     case "--definitions": options.Definitions = value; i++; break;
                     case "--without-stamp": options.WithoutStamps.Add(value.ToUpperInvariant()); i++; break;
                     case "--presence": options.PresenceFile = Path.GetFullPath(value); i++; break;
+                    case "--xam": options.Xams.Add(Hex(value)); i++; break;
                     case "--verbose": options.Verbose = true; break;
                     default:
                         Console.Error.WriteLine("unknown option " + args[i]);
@@ -87,6 +90,7 @@ namespace SerialCardReader
 
             Card card = Card.Create(options);
             Reader reader = new Reader(card, Card.SamStamps(options), options.PresenceFile);
+            reader.Xams = options.Xams;
 
             int master = posix_openpt(O_RDWR | O_NOCTTY);
             if (master < 0 || grantpt(master) != 0 || unlockpt(master) != 0)
@@ -202,5 +206,6 @@ namespace SerialCardReader
         public List<string> WithoutStamps = new List<string>();
         public string PresenceFile;
         public bool Verbose;
+        public List<byte[]> Xams = new List<byte[]>();
     }
 }

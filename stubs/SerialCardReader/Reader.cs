@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace SerialCardReader
 {
-    internal class Reader
+    internal partial class Reader
     {
         private const byte OK = 0;
         private const byte GeneralError = 1;
@@ -52,6 +52,11 @@ namespace SerialCardReader
             }
             byte command = frame[1];
             byte[] p = frame.Skip(2).Take(frame.Length - 4).ToArray();
+            byte[] coding = CodingCommand(command, p);
+            if (coding != null)
+            {
+                return coding;
+            }
             switch (command)
             {
                 case 0x00:

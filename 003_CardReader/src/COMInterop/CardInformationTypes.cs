@@ -8,10 +8,10 @@ namespace CardReader.COMInterop
 	[StructLayout(LayoutKind.Sequential, Pack=1)]
 	public struct CardDataFieldInfo 
 	{
-		int nID;
-		string szName;
-		int nFieldType;
-		int nLength;
+		public int nID;
+		public string szName;
+		public int nFieldType;
+		public int nLength;
 	};
 
 	/// <summary>

@@ -250,11 +250,9 @@ namespace CardReader.COMInterop
             }
             else
             {
-                // The whole ID, prefix included, is ASCII-encoded before conversion to hex;
-                // "GID:1" gives five bytes.
-                byte[] ret = new ASCIIEncoding().GetBytes(cardID);
-                string cardHex = MemoryValueConverter.GetHexString(ret);
-                cardValues.Add("GID", cardHex);
+                // The whole ID, prefix included, is the GID text; the GID layout stores its ASCII
+                // bytes.
+                cardValues.Add("GID", cardID);
                 // The coding date is the current local date as yyyyMMdd.
                 cardValues.Add("Codierdatum", DateTime.Now.ToString("yyyyMMdd"));
                 this._cardReader.ResetMemory();
@@ -262,6 +260,8 @@ namespace CardReader.COMInterop
                 Dictionary<int, Dictionary<string, string>> tempInput = new Dictionary<int, Dictionary<string, string>>();
                 tempInput.Add(999, cardValues);
                 this._cardReader.SetInputetValues(tempInput);
+                // The checksum over GID and coding date is written with them.
+                this._cardReader.RepairCRCs();
                 this._cardReader.WriteAction();
             }
         }

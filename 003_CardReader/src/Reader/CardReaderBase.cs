@@ -2066,7 +2066,7 @@ namespace CardReader.Reader
             bool ret = true;
             try
             {
-                if (FilledMemory.GetType() == typeof(OpenPayment_MifareClassic))
+                if (FilledMemory.GetType() == typeof(OpenPayment_MifareClassic) || FilledMemory.GetType() == typeof(OpenPaymentGIDMifareClassic))
                 {
                     FilledMemory.FillStruct(ref _CristrCardReaderInformation);
                 }

@@ -78,6 +78,9 @@ namespace CardReader.Interfaces.Net
                     memny = CardReaderAvailableMemorys.MifareClassicOpenPaymentGID;
                 }
                 MemorySetted = true;
+                // ResetMemory builds the layout chosen here again: for the GID type only outside
+                // the CASINO mode (NewCommands).
+                _cardReader.NewCommands = memny != CardReaderAvailableMemorys.MifareClassicOpenPaymentGID;
                 _cardReader.CardMemoryClss = _cardReader.ChipControl.SetMemory(memny); 
             }
         }

@@ -125,6 +125,8 @@ namespace CardReader.Reader.Legic
             while ((_CristrCardReaderInformation.UID == null || _CristrCardReaderInformation.UID == String.Empty) && !this._StopProgress)
             {
                 SearchandSelectCard();
+                // The search keeps the UID it found in _CollisionUID, as GetCardID takes it.
+                _CristrCardReaderInformation.UID = _CollisionUID;
             }
 
             _ResponseData= WriteCommand(Legic4500SegmentCommands.Search_XAM, key, TransmitionState_Command.OnlySend);
@@ -196,6 +198,7 @@ namespace CardReader.Reader.Legic
             {
                 return -1;
             }
+            cmi.MasterTokenZone = info.KeyArt;
             _ResponseData = WriteCommand(Legic4500SegmentCommands.Segment_ADD, new Object[] { cmi },TransmitionState_Command.OnlySend);
 
             if (_ResponseData.CommandState != ResponseStates.OK)

@@ -171,6 +171,12 @@ namespace CardReader.Reader.Legic
                     // Builds no frame, so the result is null.
                     break;
 
+                case Legic4500SegmentCommands.Segment_ADD:
+                    // The add-segment frame (Commands.AddSegment) from the segment information;
+                    // its reply carries a status byte like the other segment frames.
+                    GetIDCommand = false;
+                    return GetNewLegicCardCommands(LegicCardCommands.ADDSegment);
+
                 case Legic4500SegmentCommands.Search_XAM:
                     GetIDCommand = false;
                     d = new byte[0x00ff];
