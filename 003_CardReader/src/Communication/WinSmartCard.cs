@@ -367,6 +367,9 @@ namespace CardReader.Communication
                 // direct to the reader with no protocol, as reader control commands require.
                 Int32 lMode = _CardSelected ? rc.SCARD_SHARE_SHARED : rc.SCARD_SHARE_DIRECT;
                 Int32 nPreferredProtocols = _CardSelected ? rc.SCARD_PROTOCOL_T0 | rc.SCARD_PROTOCOL_T1 : 0;
+                // Every send connects anew, so the handle of the previous send is released first
+                // (pcsc-lite refuses new handles once a reader holds 200).
+                PCSC_Wrapper.SCardDisconnect(_hCard, rc.SCARD_LEAVE_CARD);
                 lReturn = PCSC_Wrapper.SCardConnect(_point_DrvContext, _ReaderName, lMode, nPreferredProtocols, ref _hCard, ref Protocol);
                 if (lReturn != PCSC_Wrapper.SCARD_S_SUCCESS)
                 {
@@ -375,10 +378,10 @@ namespace CardReader.Communication
 
                 }
             }
-            if ((_transmittstate & TransmitionState_Command.OnlySend) != 0)
+            if (Data != null && (_transmittstate & TransmitionState_Command.OnlySend) != 0)
             {
                 // Protocol is only set by a connect in the same call; without WithConnect it stays
-                // T0.
+                // T0. A model without a command (ACR1222 has no PICC setting) sends nothing.
                 retCode = PCSC_Wrapper.Transmit(_hCard, ProtPointers[(uint)Protocol], Data, (uint)Data.Length, IntPtr.Zero, ResponseCode, ref resCodeLen);
                 if (retCode != rc.SCARD_S_SUCCESS)
                 {
