@@ -1,0 +1,293 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using CardReader.Action;
+using CardReader.CardContent;
+using CardReader.Communication;
+using CardReader.Device;
+using CardReader.Interfaces.Net;
+using CardReader.Reader;
+using VirtualMifareCard;
+using Xunit;
+
+namespace CardReader.Tests
+{
+    /// <summary>
+    /// ACS readers through pcsc-lite: each test starts pcscd with the vpcd reader configuration of
+    /// stubs/VirtualMifareCard on free ports, puts the virtual card (its shipped card.txt) into the
+    /// reader and stops both at the end. Without a licence file the reader stays in its error
+    /// state, so the tests call the steps that its gated methods call, in their order.
+    /// </summary>
+    public class AcsReaderTests
+    {
+        private static readonly byte[] KeyA = Convert.FromHexString("A0A1A2A3A4A5");
+        private static readonly byte[] KeyB = Convert.FromHexString("B0B1B2B3B4B5");
+
+        [DllImport("libc")]
+        private static extern int kill(int pid, int signal);
+
+        /// <summary>
+        /// pcscd with one vpcd reader, the virtual card and the reader that InitReader made.
+        /// </summary>
+        private sealed class Bench : IDisposable
+        {
+            public readonly MifareCard Card;
+            public readonly VpcdCard Slot;
+            public readonly ElroRo_Net Net = new ElroRo_Net();
+            public readonly CardReaderBase Reader;
+            public readonly WinSmartCard Communication;
+            private readonly Process Pcscd;
+
+            public Bench(string readerConf, string model)
+            {
+                string dir = WorkDir.Enter("secure/application.ini", "mifareopenpayment", readerConf, "card.txt");
+                int port = FreePortPair();
+                string conf = Path.Combine(dir, readerConf);
+                File.WriteAllText(conf, File.ReadAllText(conf).Replace("0x8C7B", "0x" + port.ToString("X")));
+                Card = new MifareCard(Path.Combine(dir, "card.txt"));
+                Slot = new VpcdCard(Card, port + 1);
+                Pcscd = Process.Start(new ProcessStartInfo("pcscd", "-f -c " + conf) { RedirectStandardOutput = true, RedirectStandardError = true });
+                try
+                {
+                    for (int tries = 0; !Slot.Inserted; tries++)
+                    {
+                        Assert.False(Pcscd.HasExited, "pcscd did not start (is another one running?)");
+                        try
+                        {
+                            Slot.Insert();
+                        }
+                        catch (SocketException) when (tries < 50)
+                        {
+                            Thread.Sleep(100);
+                        }
+                    }
+                    Net.InitReader("ACS", model, false);
+                    Reader = (CardReaderBase)Field(Net, "_cardReader");
+                    Communication = (WinSmartCard)Field(Reader, "_communication");
+                }
+                catch
+                {
+                    Dispose();
+                    throw;
+                }
+            }
+
+            /// <summary>
+            /// The card reader polls until pcscd has seen the card: SearchandSelectCard as the
+            /// card monitor loop runs it.
+            /// </summary>
+            public string SelectCard()
+            {
+                Call(Reader, "SearchandSelectCard");
+                for (int i = 0; i < 50 && string.IsNullOrEmpty((string)Field(Reader, "_CollisionUID")); i++)
+                {
+                    Thread.Sleep(50);
+                    Call(Reader, "SearchandSelectCard");
+                }
+                return (string)Field(Reader, "_CollisionUID");
+            }
+
+            /// <summary>
+            /// What GetCardID does for a new card: UID into the card information, then IdentifyCard.
+            /// </summary>
+            public string ReadCard(CardMemoryBase layout)
+            {
+                Reader.CardMemoryClss = layout;
+                string uid = SelectCard();
+                Reader._CristrCardReaderInformation.ResetCardValues();
+                Reader._CristrCardReaderInformation.UID = uid;
+                return (string)Call(Reader, "IdentifyCard");
+            }
+
+            /// <summary>
+            /// Stops pcscd whatever else fails: it is system-wide.
+            /// </summary>
+            public void Dispose()
+            {
+                try
+                {
+                    Slot.Dispose();
+                    Net.Dispose();
+                }
+                finally
+                {
+                    kill(Pcscd.Id, 15);
+                    if (!Pcscd.WaitForExit(5000))
+                    {
+                        Pcscd.Kill();
+                    }
+                }
+            }
+        }
+
+        private static int FreePortPair()
+        {
+            while (true)
+            {
+                TcpListener first = new TcpListener(IPAddress.Any, 0);
+                first.Start();
+                int port = ((IPEndPoint)first.LocalEndpoint).Port;
+                TcpListener second = new TcpListener(IPAddress.Any, port + 1);
+                try
+                {
+                    second.Start();
+                    second.Stop();
+                    return port;
+                }
+                catch (SocketException)
+                {
+                }
+                finally
+                {
+                    first.Stop();
+                }
+            }
+        }
+
+        private static object Field(object target, string name)
+        {
+            for (Type type = target.GetType(); type != null; type = type.BaseType)
+            {
+                FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                if (field != null)
+                {
+                    return field.GetValue(target);
+                }
+            }
+            throw new MissingFieldException(name);
+        }
+
+        private static object Call(object target, string name, params object[] args)
+        {
+            for (Type type = target.GetType(); type != null; type = type.BaseType)
+            {
+                MethodInfo method = type.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                if (method != null)
+                {
+                    return method.Invoke(target, args);
+                }
+            }
+            throw new MissingMethodException(name);
+        }
+
+        private static uint WaitForState(WinSmartCard communication, uint state)
+        {
+            uint seen = 0;
+            for (int i = 0; i < 50 && seen != state; i++)
+            {
+                seen = communication.StatusChange();
+                Thread.Sleep(50);
+            }
+            return seen;
+        }
+
+        [Fact]
+        public void ConnectFindsTheAcr122AndReportsTheCardComingAndGoing()
+        {
+            using (Bench bench = new Bench("reader.conf", "ACR122"))
+            {
+                Assert.Equal((uint)rc.SCARD_STATE_PRESENT, WaitForState(bench.Communication, rc.SCARD_STATE_PRESENT));
+                Assert.Equal("ACS ACR122U PICC Interface 00 01", Field(bench.Communication, "_ReaderName"));
+
+                bench.Slot.Remove();
+                Assert.Equal((uint)rc.SCARD_STATE_EMPTY, WaitForState(bench.Communication, rc.SCARD_STATE_EMPTY));
+
+                bench.Slot.Insert();
+                Assert.Equal((uint)rc.SCARD_STATE_PRESENT, WaitForState(bench.Communication, rc.SCARD_STATE_PRESENT));
+            }
+        }
+
+        [Fact]
+        public void ReadsUidAndOpenPaymentLayoutIntoTheCardInformation()
+        {
+            using (Bench bench = new Bench("reader.conf", "ACR122"))
+            {
+                OpenPayment_MifareClassic layout = new OpenPayment_MifareClassic(KeyA, KeyB);
+                Assert.Equal("4711", bench.ReadCard(layout));
+
+                CardReaderCardInformation info = bench.Reader._CristrCardReaderInformation;
+                Assert.Equal("C3B2A104", info.UID);
+                Assert.Equal(2500m, info.Balance);
+                Assert.Equal(3, info.MainGroup);
+                Assert.Equal(7, info.SubGroup);
+                Assert.Equal(CardStatus.VALIDCARD, info.CardStatus);
+                Assert.Equal(CardReaderCardStatus.OK, info.CardReaderCardStatus);
+
+                // a reader in a till reads card after card without running out of PC/SC handles
+                for (int i = 0; i < 25; i++)
+                {
+                    Assert.Equal(0, bench.Reader.ReadData(layout));
+                }
+            }
+        }
+
+        [Fact]
+        public void BookedBalanceGroupsAndLockAreWrittenAndReadBack()
+        {
+            using (Bench bench = new Bench("reader.conf", "ACR122"))
+            {
+                Assert.Equal("4711", bench.ReadCard(new OpenPayment_MifareClassic(KeyA, KeyB)));
+
+                CardAction action = new CardAction
+                {
+                    ActionType = 2,
+                    HGrp = 5,
+                    UGrp = 9,
+                    gesperrt = SperrFlags.Komplett_gesperrt,
+                    GesperrtAb = new DateTime(2026, 6, 30)
+                };
+                Assert.Equal(1, bench.Reader.SetAction(action));
+                // SetBalance's steps: select the card again, set the balance, write
+                Assert.Equal("C3B2A104", bench.SelectCard());
+                Assert.NotNull(bench.Reader.SetBalanceM(1750));
+                Assert.Equal(0, Call(bench.Reader, "WriteData", bench.Reader.CardMemoryClss));
+
+                Assert.Equal("4711", bench.ReadCard(new OpenPayment_MifareClassic(KeyA, KeyB)));
+                CardReaderCardInformation info = bench.Reader._CristrCardReaderInformation;
+                Assert.Equal(1750m, info.Balance);
+                Assert.Equal(2500m, info.ShadowBalance);
+                Assert.Equal(5, info.MainGroup);
+                Assert.Equal(9, info.SubGroup);
+                Assert.Equal(new DateTime(2026, 6, 30), info.ValidTo);
+                Assert.Equal(CardStatus.LOCKEDCARD, info.CardStatus);
+            }
+        }
+
+        [Fact]
+        public void AWrongKeyInTheLayoutFailsTheReadAsAnInvalidCard()
+        {
+            using (Bench bench = new Bench("reader.conf", "ACR122"))
+            {
+                byte[] wrongKeyB = Convert.FromHexString("B0B1B2B3B4B6");
+                Assert.Equal(string.Empty, bench.ReadCard(new OpenPayment_MifareClassic(KeyA, wrongKeyB)));
+
+                CardReaderCardInformation info = bench.Reader._CristrCardReaderInformation;
+                Assert.Equal(CardReaderMifareConnectionReturnCodes.AUTHENTICATE_ERROR, bench.Reader._MifareErrorCode);
+                Assert.Equal(CardReaderCardStatus.CARDINVALID, info.CardReaderCardStatus);
+                Assert.Equal(CardInvalidStatus.USERSEGMENTFAILED, info.CardInvalidStatus);
+            }
+        }
+
+        [Fact]
+        public void Acr1222DisplayCommandsAreRefusedByVpcdAndTheReaderGoesOn()
+        {
+            using (Bench bench = new Bench("reader-acr1222.conf", "ACR1222"))
+            {
+                Assert.Equal("C3B2A104", bench.SelectCard());
+
+                Assert.True(bench.Reader.ClearDisplay());
+                Assert.True(bench.Reader.WriteToDisplay("Guthaben:  25.00EUR"));
+                Assert.Equal(ResponseStates.ERROR, ((ResponseData)Field(bench.Reader, "_ResponseData")).CommandState);
+
+                // the ACR1222 has no PICC setting command; the UID answer is kept for the layout
+                Assert.Equal("4711", bench.ReadCard(new OpenPayment_MifareClassic(KeyA, KeyB)));
+                Assert.Equal(new byte[] { 0x04, 0xA1, 0xB2, 0xC3 }, (byte[])Field(bench.Reader, "_ProtectingData"));
+            }
+        }
+    }
+}
