@@ -93,6 +93,20 @@ namespace CardReader.Tests
             }
 
             /// <summary>
+            /// Takes the card away until the reader has seen the field empty, and puts it back.
+            /// </summary>
+            public void PresentAgain()
+            {
+                Slot.Remove();
+                for (int i = 0; i < 50 && !string.IsNullOrEmpty((string)Field(Reader, "_CollisionUID")); i++)
+                {
+                    Thread.Sleep(50);
+                    Call(Reader, "SearchandSelectCard");
+                }
+                Slot.Insert();
+            }
+
+            /// <summary>
             /// What GetCardID does for a new card: UID into the card information, then IdentifyCard.
             /// </summary>
             public string ReadCard(CardMemoryBase layout)
@@ -226,26 +240,26 @@ namespace CardReader.Tests
             }
         }
 
+        /// <summary>
+        /// An action as SetAction applies it, then SetBalance's steps: select the card again, set
+        /// the balance, write.
+        /// </summary>
+        private static void Book(Bench bench, CardAction action, int balance)
+        {
+            Assert.Equal(1, bench.Reader.SetAction(action));
+            Assert.Equal("C3B2A104", bench.SelectCard());
+            Assert.NotNull(bench.Reader.SetBalanceM(balance));
+            Assert.Equal(0, Call(bench.Reader, "WriteData", bench.Reader.CardMemoryClss));
+            bench.PresentAgain();
+        }
+
         [Fact]
-        public void BookedBalanceGroupsAndLockAreWrittenAndReadBack()
+        public void BookedBalanceGroupsLockAndValidityAreWrittenAndReadBack()
         {
             using (Bench bench = new Bench("reader.conf", "ACR122"))
             {
                 Assert.Equal("4711", bench.ReadCard(new OpenPayment_MifareClassic(KeyA, KeyB)));
-
-                CardAction action = new CardAction
-                {
-                    ActionType = 2,
-                    HGrp = 5,
-                    UGrp = 9,
-                    gesperrt = SperrFlags.Komplett_gesperrt,
-                    GesperrtAb = new DateTime(2026, 6, 30)
-                };
-                Assert.Equal(1, bench.Reader.SetAction(action));
-                // SetBalance's steps: select the card again, set the balance, write
-                Assert.Equal("C3B2A104", bench.SelectCard());
-                Assert.NotNull(bench.Reader.SetBalanceM(1750));
-                Assert.Equal(0, Call(bench.Reader, "WriteData", bench.Reader.CardMemoryClss));
+                Book(bench, new CardAction { ActionType = 2, HGrp = 5, UGrp = 9, gesperrt = SperrFlags.Komplett_gesperrt, GesperrtAb = new DateTime(2026, 6, 30) }, 1750);
 
                 Assert.Equal("4711", bench.ReadCard(new OpenPayment_MifareClassic(KeyA, KeyB)));
                 CardReaderCardInformation info = bench.Reader._CristrCardReaderInformation;
@@ -255,6 +269,17 @@ namespace CardReader.Tests
                 Assert.Equal(9, info.SubGroup);
                 Assert.Equal(new DateTime(2026, 6, 30), info.ValidTo);
                 Assert.Equal(CardStatus.LOCKEDCARD, info.CardStatus);
+
+                // unlocking writes the validity, and its checksum with it
+                Book(bench, new CardAction { ActionType = 0, gesperrt = SperrFlags.Nicht_gesperrt, GueltigAb = new DateTime(2026, 1, 1), GesperrtAb = new DateTime(2029, 6, 30) }, 1900);
+
+                Assert.Equal("4711", bench.ReadCard(new OpenPayment_MifareClassic(KeyA, KeyB)));
+                info = bench.Reader._CristrCardReaderInformation;
+                Assert.Equal(1900m, info.Balance);
+                Assert.Equal(new DateTime(2026, 1, 1), info.ValidFrom);
+                Assert.Equal(new DateTime(2029, 6, 30), info.ValidTo);
+                Assert.Equal(CardStatus.VALIDCARD, info.CardStatus);
+                Assert.Equal(CardInvalidStatus.OK, info.CardInvalidStatus);
             }
         }
 

@@ -403,6 +403,7 @@ namespace CardReader.CardContent
             // The date is stored as a yyyymmdd number, so 31 Dec 2034 becomes 20341231.
             int val = getDate(validto);
             SetValue(val, FieldNames.ValidThrough_0, true);
+            SetCRC_InData(FieldNames.CRC_7_1, true);
         }
 
         public void LockCard(CardAction Action)
@@ -426,6 +427,7 @@ namespace CardReader.CardContent
             var val2 = getDate(validto);
             SetValue(val, FieldNames.ValidFrom_0, true);
             SetValue(val2, FieldNames.ValidThrough_0, true);
+            SetCRC_InData(FieldNames.CRC_7_1, true);
         }
 
         public void CardTransliterate(CardAction Action)
