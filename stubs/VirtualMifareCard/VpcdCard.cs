@@ -45,7 +45,9 @@ namespace VirtualMifareCard
                 client.NoDelay = true;
                 client.Connect("127.0.0.1", Port);
                 Client = client;
-                Worker = new Thread(() => Serve(client));
+                Socket socket = client.Client;
+                NetworkStream stream = client.GetStream();
+                Worker = new Thread(() => Serve(client, socket, stream));
                 Worker.IsBackground = true;
                 Worker.Start();
             }
@@ -68,13 +70,12 @@ namespace VirtualMifareCard
             Card.Reset();
         }
 
-        private void Serve(TcpClient client)
+        private void Serve(TcpClient client, Socket socket, NetworkStream stream)
         {
             try
             {
-                NetworkStream stream = client.GetStream();
                 byte[] message;
-                while ((message = Receive(client, stream)) != null)
+                while ((message = Receive(socket, stream)) != null)
                 {
                     byte[] answer = null;
                     lock (Card)
@@ -108,6 +109,9 @@ namespace VirtualMifareCard
             catch (IOException)
             {
             }
+            catch (SocketException)
+            {
+            }
             catch (ObjectDisposedException)
             {
             }
@@ -127,9 +131,9 @@ namespace VirtualMifareCard
         /// TCP_QUICKACK, which the kernel clears again) keeps its second write from waiting for a
         /// delayed acknowledgement, some 40 ms a command.
         /// </summary>
-        private static byte[] Receive(TcpClient client, NetworkStream stream)
+        private static byte[] Receive(Socket socket, NetworkStream stream)
         {
-            client.Client.SetRawSocketOption(6, 12, BitConverter.GetBytes(1));
+            socket.SetRawSocketOption(6, 12, BitConverter.GetBytes(1));
             byte[] length = ReadExactly(stream, 2);
             return length == null ? null : ReadExactly(stream, (length[0] << 8) | length[1]);
         }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 using CardReader.Action;
 using CardReader.CardContent;
@@ -28,9 +27,6 @@ namespace CardReader.Tests
         private static readonly byte[] KeyA = Convert.FromHexString("A0A1A2A3A4A5");
         private static readonly byte[] KeyB = Convert.FromHexString("B0B1B2B3B4B5");
 
-        [DllImport("libc")]
-        private static extern int kill(int pid, int signal);
-
         /// <summary>
         /// pcscd with one vpcd reader, the virtual card and the reader that InitReader made.
         /// </summary>
@@ -51,7 +47,14 @@ namespace CardReader.Tests
                 File.WriteAllText(conf, File.ReadAllText(conf).Replace("0x8C7B", "0x" + port.ToString("X")));
                 Card = new MifareCard(Path.Combine(dir, "card.txt"));
                 Slot = new VpcdCard(Card, port + 1);
-                Pcscd = Process.Start(new ProcessStartInfo("pcscd", "-f -c " + conf) { RedirectStandardOutput = true, RedirectStandardError = true });
+                // pcscd serves the whole machine: it is stopped when this side of its shell's
+                // input closes, in Dispose or when the test host ends
+                Pcscd = Process.Start(new ProcessStartInfo("sh", "-c \"exec 3<&0; pcscd -f -c '" + conf + "' & p=$!; (read x <&3; kill $p) & wait $p\"")
+                {
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
+                });
                 try
                 {
                     for (int tries = 0; !Slot.Inserted; tries++)
@@ -130,11 +133,8 @@ namespace CardReader.Tests
                 }
                 finally
                 {
-                    kill(Pcscd.Id, 15);
-                    if (!Pcscd.WaitForExit(5000))
-                    {
-                        Pcscd.Kill();
-                    }
+                    Pcscd.StandardInput.Close();
+                    Assert.True(Pcscd.WaitForExit(5000), "pcscd did not stop");
                 }
             }
         }
