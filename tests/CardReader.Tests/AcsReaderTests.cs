@@ -32,7 +32,6 @@ namespace CardReader.Tests
         /// </summary>
         private sealed class Bench : IDisposable
         {
-            public readonly MifareCard Card;
             public readonly VpcdCard Slot;
             public readonly ElroRo_Net Net = new ElroRo_Net();
             public readonly CardReaderBase Reader;
@@ -45,8 +44,7 @@ namespace CardReader.Tests
                 int port = FreePortPair();
                 string conf = Path.Combine(dir, readerConf);
                 File.WriteAllText(conf, File.ReadAllText(conf).Replace("0x8C7B", "0x" + port.ToString("X")));
-                Card = new MifareCard(Path.Combine(dir, "card.txt"));
-                Slot = new VpcdCard(Card, port + 1);
+                Slot = new VpcdCard(new MifareCard(Path.Combine(dir, "card.txt")), port + 1);
                 // pcscd serves the whole machine: it is stopped when this side of its shell's
                 // input closes, in Dispose or when the test host ends
                 Pcscd = Process.Start(new ProcessStartInfo("sh", "-c \"exec 3<&0; pcscd -f -c '" + conf + "' & p=$!; (read x <&3; kill $p) & wait $p\"")
@@ -111,6 +109,8 @@ namespace CardReader.Tests
 
             /// <summary>
             /// What GetCardID does for a new card: UID into the card information, then IdentifyCard.
+            /// The layout is handed to the reader as DravotorCardCodingSiemens.SetType does, built as
+            /// the chip controller builds it for the open-payment project from the key file's keys.
             /// </summary>
             public string ReadCard(CardMemoryBase layout)
             {
@@ -205,6 +205,8 @@ namespace CardReader.Tests
         {
             using (Bench bench = new Bench("reader.conf", "ACR122"))
             {
+                // no licence file: the reader stays in its error state
+                Assert.Equal(DeviceStatus.ERROR, bench.Net.DeviceStatus);
                 Assert.Equal((uint)rc.SCARD_STATE_PRESENT, WaitForState(bench.Communication, rc.SCARD_STATE_PRESENT));
                 Assert.Equal("ACS ACR122U PICC Interface 00 01", Field(bench.Communication, "_ReaderName"));
 
