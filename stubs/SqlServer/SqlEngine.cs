@@ -29,6 +29,7 @@ namespace SqlServerStandIn
         private static readonly Regex Tables = new Regex(@"\bINFORMATION_SCHEMA\.TABLES\b", Options);
         private static readonly Regex CreateProcedure = new Regex(@"^\s*CREATE\s+PROC(?:EDURE)?\s+(?:(?:\[dbo\]|dbo)\.)?\[?(\w+)\]?(.*?)\bAS\b(.*)$", Options | RegexOptions.Singleline);
         private static readonly Regex ProcedureParameter = new Regex(@"(@\w+)\s+\w+(?:\s*\([^)]*\))?(?:\s*=\s*(N?'(?:[^']|'')*'|[-\w.]+))?", Options);
+        private static readonly Regex ColumnName = new Regex(@"^(?:\[?\w+\]?\.)?\[?(\w+)\]?$", Options);
         private static readonly Regex SysObjects = new Regex(@"\bsysobjects\b", Options);
         private static readonly Regex Top = new Regex(@"^(\s*SELECT\s+)TOP\s+(\d+)\s+(.*)$", Options | RegexOptions.Singleline);
         private static readonly Regex ConvertDate = new Regex(@"\bCONVERT\s*\(\s*datetime\s*,\s*('(?:[^']|'')*')\s*,\s*120\s*\)", Options);
@@ -76,6 +77,8 @@ namespace SqlServerStandIn
             Db.CreateFunction("datetext", (string text) => DateText(DateTime.Parse(text, CultureInfo.InvariantCulture)));
             Db.CreateFunction("object_id", (string name) => Objects.TryGetValue(ObjectName(name), out long id) ? id : (long?)null);
             Db.CreateFunction("objectproperty", (long? id, string property) => property.Equals("IsProcedure", StringComparison.OrdinalIgnoreCase) && id.HasValue && Procedures.ContainsValue(id.Value) ? 1 : 0);
+            // a column is named as the query writes it, as SQL Server does: "h.betrag" gives betrag
+            Run("PRAGMA short_column_names = OFF");
             Run("CREATE TABLE IF NOT EXISTS __procedures (id INTEGER PRIMARY KEY AUTOINCREMENT, name NVARCHAR(128) NOT NULL UNIQUE COLLATE NOCASE, text NVARCHAR(-1) NOT NULL)");
             Database = database;
             return true;
@@ -414,7 +417,7 @@ namespace SqlServerStandIn
                     tables.Add(table);
                 }
                 columns[i] = Describe(Declared(table, s["BaseColumnName"] as string) ?? (string)s["DataTypeName"]);
-                columns[i].Name = r.GetName(i);
+                columns[i].Name = ColumnName.Replace(r.GetName(i), "$1");
                 // an outer join gives NULL in a NOT NULL column too
                 columns[i].Nullable = !(s["AllowDBNull"] is false) || rows.Exists(v => v[i] is DBNull);
                 columns[i].Identity = s["IsAutoIncrement"] is true;

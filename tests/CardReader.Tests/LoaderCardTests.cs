@@ -1,0 +1,266 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using CardReader.Card;
+using CardReader.Device;
+using CardReader.Interfaces.Net;
+using CardReader.Reader;
+using CardReader.Reader.Legic;
+using Xunit;
+
+namespace CardReader.Tests
+{
+    /// <summary>
+    /// An SM4200 reader whose SetBalance runs the steps that CardReaderBase.SetBalance runs once
+    /// its licence check has passed; it adds no logic.
+    /// </summary>
+    internal class SM4200BehindTheCheck : SM4200_SerielPort
+    {
+        public SM4200BehindTheCheck(DeviceSettings settings) : base(settings)
+        {
+        }
+
+        public override int SetBalance(double amount)
+        {
+            _amounttoWrite = amount;
+            _EmRetCode = WriteDataToCard(CardReaderWriteAction.SetBalance);
+            return (int)(CardReaderWriteErrorCodes)_EmRetCode;
+        }
+    }
+
+    /// <summary>
+    /// The card station (CardHelperCardsAdministration) on the serial reader stand-in and the
+    /// loader database. Without a licence file the reader refuses to poll, so the tests run the
+    /// steps of the poll for a new card: the reader's search, select and read, then the loader's
+    /// callback.
+    /// </summary>
+    public class LoaderCardTests
+    {
+        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+        internal static object Step(object target, string name, params object[] arguments)
+        {
+            MethodInfo step = target.GetType().GetMethod(name, Any, null, Array.ConvertAll(arguments, a => a.GetType()), null);
+            return step.Invoke(target, arguments);
+        }
+
+        internal static object Field(object target, string name)
+        {
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo field = t.GetField(name, Any | BindingFlags.DeclaredOnly);
+                if (field != null)
+                {
+                    return field.GetValue(target);
+                }
+            }
+            throw new MissingFieldException(name);
+        }
+
+        /// <summary>The reader's type and port and the customer in secure/application.ini.</summary>
+        internal static void Settings(string port, string customer)
+        {
+            string ini = File.ReadAllText(Path.Combine("secure", "application.ini"));
+            ini = Regex.Replace(ini, "(?m)^port=.*$", "port=" + port);
+            ini = Regex.Replace(ini, "(?m)^customer=.*$", "customer=" + customer);
+            File.WriteAllText(Path.Combine("secure", "application.ini"), ini);
+        }
+
+        /// <summary>
+        /// The steps of the poll thread for a new card (CardReaderBase.GetCardID): search and
+        /// select, then IdentifyCard; then the callback the loader gave to StartCardAccepting.
+        /// </summary>
+        internal static DravotorLoaderCard PollCard(CardHelperCardsAdministration helper, CardReaderBase reader)
+        {
+            DravotorLoaderCard polled = null;
+            helper.StartCardAccepting(new NewDravotorCard(card => polled = card));
+            reader.CardMemoryClss = reader.ChipControl.SetMemory(CardReaderAvailableMemorys.MifareClassicOpenPayment);
+            Step(reader, "SearchandSelectCard");
+            Step(reader, "IdentifyCard");
+            Step(helper, "GetPolledCard", reader._CristrCardReaderInformation);
+            return polled;
+        }
+
+        /// <summary>The reader that InitHelper made, or in its place one behind the licence check.</summary>
+        internal static CardReaderBase Reader(CardHelperCardsAdministration helper, string port, bool behindTheCheck)
+        {
+            ElroRo_Net facade = (ElroRo_Net)Field(helper, "_CardReader");
+            CardReaderBase reader = (CardReaderBase)Field(facade, "_cardReader");
+            if (!behindTheCheck)
+            {
+                return reader;
+            }
+            reader.DisposeDevice();
+            SM4200BehindTheCheck unlocked = new SM4200BehindTheCheck(new DeviceSettings { Port = port });
+            unlocked.InitializeDevice();
+            typeof(ElroRo_Net).GetField("_cardReader", Any).SetValue(facade, unlocked);
+            return unlocked;
+        }
+
+        [Fact]
+        public void CardLookUpGivesTheCardWithItsDatabaseValuesGroupAndHistory()
+        {
+            WorkDir.Enter("secure/application.ini", "mifareopenpayment");
+            using SerialCardStandIn standIn = SerialCardStandIn.Start("--type", "mifare", "--uid", "A1B2C3D4", "--keyb", "000000000000", "--field", "KeyCard_0=00003039", "--field", "Credit_1=000003E8", "--field", "Group_0=0001", "--field", "SubGroup_0=0002");
+            Settings(standIn.Port, "Gruppenberechtigung");
+            using LoaderDatabase db = new LoaderDatabase();
+            db.Execute("INSERT INTO vmgHGUG (HG_Nr, UG_Nr, Bezeichnung, keycardeinzug, CashAllowed) VALUES (1, 2, 'Mitarbeiter', 0, -1)");
+            db.Execute("INSERT INTO vmgKarte (Nummer2, Saldo, DebitBetrag, KartenKaution, Berechtigungsebene, PIN) VALUES ('12345', 10, 50, 5, 2, '4711')");
+            db.Execute("INSERT INTO vmgKarteTransaktionen2 (Nummer2, Datum, Typ, Betrag, alterSaldo, neuerSaldo, InventarNr, TransDatum, Zaehler, Status) VALUES ('12345', getdate(), 'AUFCH', 10, 0, 10, 'LOADER01', @p0, 0, 1)", new DateTime(2026, 3, 1, 9, 0, 0));
+
+            CardHelperCardsAdministration helper = new CardHelperCardsAdministration();
+            helper.InitHelper();
+            CardReaderBase reader = Reader(helper, standIn.Port, false);
+            try
+            {
+                Assert.IsType<SM4200_SerielPort>(reader);
+                DravotorLoaderCard card = PollCard(helper, reader);
+
+                Assert.Equal(("12345", "A1B2C3D4", 10.00m, 50m, 5m, CardCategory.EMPLOYEECARD, true), (card.CardID, card.CardUID, card.Saldo, card.MaxSaldo, card.CardCaution, card.CardCategory, card.Valid));
+                Assert.Equal((CardUserGroup.ADMIN, "4711"), (card.User.usergroup, card.User.PinCode));
+                CardTransactions history = Assert.Single(card.CardHistory);
+                Assert.Equal(("AUFCH", 10m, 10m, new DateTime(2026, 3, 1, 9, 0, 0)), (history.TransType, history.TransAmount, history.TransEndsaldo, history.TransDatum));
+                Assert.Null(card.OpenTransactionAmount);
+
+                // a card that the database does not know is taken into vmgKarte as it is read
+                db.Execute("UPDATE vmgHGUG SET CashAllowed = 0");
+                Assert.False(PollCard(helper, reader).Valid);
+                standIn.Send("uid 0A0B0C0E");
+                db.Execute("UPDATE vmgHGUG SET CashAllowed = -1");
+                db.Execute("DELETE FROM vmgKarte");
+                card = PollCard(helper, reader);
+                Assert.True(card.Valid);
+                Assert.Equal(new[] { "12345|10.00|1" }, db.Rows("SELECT Nummer2, Saldo, Status FROM vmgKarte"));
+            }
+            finally
+            {
+                reader.DisposeDevice();
+            }
+        }
+
+        private static bool Book(CardHelperCardsAdministration helper, DravotorLoaderCard card, DravotorLoaderTransactionTypes type, decimal amount)
+        {
+            return helper.MakeTransaktion(new DravotorLoaderTransaction { Card = card, Type = type, Amount = amount });
+        }
+
+        [Fact]
+        public void TransactionsWriteTheNewBalanceToTheCardAndTheProcedureStoresThem()
+        {
+            WorkDir.Enter("secure/application.ini", "mifareopenpayment");
+            using SerialCardStandIn standIn = SerialCardStandIn.Start("--type", "mifare", "--uid", "A1B2C3D4", "--keyb", "000000000000", "--field", "KeyCard_0=00003039", "--field", "Credit_1=000003E8", "--field", "Group_0=0001", "--field", "SubGroup_0=0002");
+            Settings(standIn.Port, "Gruppenberechtigung");
+            using LoaderDatabase db = new LoaderDatabase();
+            db.Execute("INSERT INTO vmgHGUG (HG_Nr, UG_Nr, keycardeinzug, CashAllowed) VALUES (1, 2, 0, -1)");
+            db.Execute("INSERT INTO vmgKarte (Nummer2, Saldo, DebitBetrag) VALUES ('12345', 10, 50)");
+            CardHelperCardsAdministration helper = new CardHelperCardsAdministration();
+            helper.InitHelper();
+            CardReaderBase reader = Reader(helper, standIn.Port, true);
+            try
+            {
+                Assert.True(Book(helper, PollCard(helper, reader), DravotorLoaderTransactionTypes.AUFCH, 5m));
+                Assert.True(Book(helper, PollCard(helper, reader), DravotorLoaderTransactionTypes.RUECH, 3m));
+                Assert.True(Book(helper, PollCard(helper, reader), DravotorLoaderTransactionTypes.PARTPAYMENT, 2m));
+                DravotorLoaderCard card = PollCard(helper, reader);
+                Assert.Equal((10.00m, 3L), (card.Saldo, card.ProgressCounter));
+                Assert.Equal(new[] { "AUFCH|5.00|10.00|15.00|1|0|LOADER01|1|2", "RUECH|-3.00|15.00|12.00|2|0|LOADER01|1|2", "PARTPAYMENT|-2.00|12.00|10.00|3|0|LOADER01|1|2" },
+                    db.Rows("SELECT Typ, Betrag, alterSaldo, neuerSaldo, Zaehler, Status, InventarNr, KartenDaten1, KartenDaten2 FROM vmgKarteTransaktionen2 ORDER BY KT_ID"));
+                Assert.Equal(new[] { "10.00|3" }, db.Rows("SELECT Saldo, Vorgangszaehler FROM vmgKarte"));
+
+                // a stock count, then notes put in since it
+                DravotorLoaderTransaction count = new DravotorLoaderTransaction { Card = card, Type = DravotorLoaderTransactionTypes.NONE, Amount = 0m };
+                count.AddDetail("OtherType", "INVN");
+                Assert.True(helper.BookInventory(count));
+                Assert.True(Book(helper, PollCard(helper, reader), DravotorLoaderTransactionTypes.AUFCH, 10m));
+                Assert.True(Book(helper, PollCard(helper, reader), DravotorLoaderTransactionTypes.AUFCH, 10m));
+                Assert.Equal(new[] { "0", "2", "0", "0", "0" }, helper.GetTransactionNotes());
+                Assert.Equal(30.00m, PollCard(helper, reader).Saldo);
+            }
+            finally
+            {
+                reader.DisposeDevice();
+            }
+        }
+
+        /// <summary>The card station as its program starts it.</summary>
+        private static CardHelperCardsAdministration Station()
+        {
+            CardHelperCardsAdministration helper = new CardHelperCardsAdministration();
+            helper.InitHelper();
+            return helper;
+        }
+
+        /// <summary>Mifare card 12345 with the credit (cents) and main group given, subgroup 2.</summary>
+        private static SerialCardStandIn MifareCard(string credit, string group)
+        {
+            return SerialCardStandIn.Start("--type", "mifare", "--uid", "A1B2C3D4", "--keyb", "000000000000", "--field", "KeyCard_0=00003039", "--field", "Credit_1=" + credit, "--field", "Group_0=" + group, "--field", "SubGroup_0=0002");
+        }
+
+        [Fact]
+        public void AGuestCardIsSoldWithItsDepositAndTakenBack()
+        {
+            WorkDir.Enter("secure/application.ini", "mifareopenpayment");
+            using SerialCardStandIn standIn = MifareCard("00000000", "0003");
+            Settings(standIn.Port, "Gruppenberechtigung");
+            using LoaderDatabase db = new LoaderDatabase();
+            CardHelperCardsAdministration helper = Station();
+            db.Execute("INSERT INTO vmgHGUG (HG_Nr, UG_Nr, keycardeinzug, CashAllowed) VALUES (3, 2, -1, -1)");
+            db.Execute("INSERT INTO vmgKarte (Nummer2, Saldo, GastKarte) VALUES ('12345', 0, 1)");
+            CardReaderBase reader = Reader(helper, standIn.Port, true);
+            try
+            {
+                DravotorLoaderCard card = PollCard(helper, reader);
+                Assert.Equal((CardCategory.GUESTCARD, 5m), (card.CardCategory, card.CardCaution));
+                // sold for 10.00, of which 5.00 deposit
+                Assert.True(Book(helper, card, DravotorLoaderTransactionTypes.GCAUFCH, 10m));
+                card = PollCard(helper, reader);
+                Assert.Equal(5.00m, card.Saldo);
+                // taken back: balance and deposit paid out
+                Assert.True(Book(helper, card, DravotorLoaderTransactionTypes.GCRUECH, 10m));
+                Assert.Equal(0m, PollCard(helper, reader).Saldo);
+                Assert.Equal(new[] { "AUFCH|10.00|0.00|10.00", "PFAND|-5.00|10.00|5.00", "PFAND|5.00|5.00|10.00", "RUECH|-10.00|10.00|0.00" },
+                    db.Rows("SELECT Typ, Betrag, alterSaldo, neuerSaldo FROM vmgKarteTransaktionen2 ORDER BY KT_ID"));
+                Assert.Equal(new[] { "0.00" }, db.Rows("SELECT Saldo FROM vmgKarte"));
+            }
+            finally
+            {
+                reader.DisposeDevice();
+            }
+        }
+
+        [Fact]
+        public void AnUnwrittenBookingStaysOpenUntilItIsSettledOnTheCard()
+        {
+            WorkDir.Enter("secure/application.ini", "mifareopenpayment");
+            using SerialCardStandIn standIn = MifareCard("000003E8", "0001");
+            Settings(standIn.Port, "Gruppenberechtigung");
+            using LoaderDatabase db = new LoaderDatabase();
+            CardHelperCardsAdministration helper = Station();
+            db.Execute("INSERT INTO vmgHGUG (HG_Nr, UG_Nr, keycardeinzug, CashAllowed) VALUES (1, 2, 0, -1)");
+            db.Execute("INSERT INTO vmgKarte (Nummer2, Saldo) VALUES ('12345', 10)");
+            CardReaderBase reader = Reader(helper, standIn.Port, true);
+            try
+            {
+                // the card leaves the reader before the top-up is written: booked as open (status 2)
+                DravotorLoaderCard card = PollCard(helper, reader);
+                standIn.Send("out");
+                Assert.False(Book(helper, card, DravotorLoaderTransactionTypes.AUFCH, 5m));
+                Assert.Equal(new[] { "AUFCH|5.00|10.00|15.00|2" }, db.Rows("SELECT Typ, Betrag, alterSaldo, neuerSaldo, Status FROM vmgKarteTransaktionen2"));
+
+                standIn.Send("in");
+                card = PollCard(helper, reader);
+                Assert.Equal((5m, 10.00m), (card.OpenTransactionAmount.TransAmount, card.Saldo));
+                Assert.Equal("AUFCH", Assert.Single(helper.GetOtras()).TransType);
+                Assert.Equal(0, helper.BookOpenTransaction(card));
+                Assert.Equal(15.00m, PollCard(helper, reader).Saldo);
+                Assert.Equal(new[] { "AUFCH|5.00|10.00|15.00|0|1" }, db.Rows("SELECT Typ, Betrag, alterSaldo, neuerSaldo, Status, Zaehler FROM vmgKarteTransaktionen2"));
+                Assert.Null(helper.GetOtras("12345"));
+
+            }
+            finally
+            {
+                reader.DisposeDevice();
+            }
+        }
+    }
+}
