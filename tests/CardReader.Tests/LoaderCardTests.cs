@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using CardReader.Action;
 using CardReader.Card;
+using CardReader.CardContent;
 using CardReader.Device;
+using CardReader.Files;
 using CardReader.Interfaces.Net;
 using CardReader.Reader;
 using CardReader.Reader.Legic;
@@ -59,9 +62,10 @@ namespace CardReader.Tests
         }
 
         /// <summary>The reader's type and port and the customer in secure/application.ini.</summary>
-        internal static void Settings(string port, string customer)
+        internal static void Settings(string port, string customer, bool printReceipt = false)
         {
             string ini = File.ReadAllText(Path.Combine("secure", "application.ini"));
+            ini = Regex.Replace(ini, "(?m)^printreciept=.*$", "printreciept=" + (printReceipt ? "1" : "0"));
             ini = Regex.Replace(ini, "(?m)^port=.*$", "port=" + port);
             ini = Regex.Replace(ini, "(?m)^customer=.*$", "customer=" + customer);
             File.WriteAllText(Path.Combine("secure", "application.ini"), ini);
@@ -256,6 +260,183 @@ namespace CardReader.Tests
                 Assert.Equal(new[] { "AUFCH|5.00|10.00|15.00|0|1" }, db.Rows("SELECT Typ, Betrag, alterSaldo, neuerSaldo, Status, Zaehler FROM vmgKarteTransaktionen2"));
                 Assert.Null(helper.GetOtras("12345"));
 
+            }
+            finally
+            {
+                reader.DisposeDevice();
+            }
+        }
+
+        /// <summary>The steps of CardReaderBase.BlockUndBlockCard behind its licence check.</summary>
+        private static void BlockSteps(CardReaderBase reader, SperrFlags flag, CardReaderCardInformation info)
+        {
+            CardAction action = new CardAction { gesperrt = flag };
+            if (flag == SperrFlags.Nicht_gesperrt)
+            {
+                if (info.ValidTo.Year < DateTime.Now.Year)
+                {
+                    info.ValidTo = new DateTime(2034, 12, 31);
+                }
+                action.GesperrtAb = info.ValidTo;
+                action.GueltigAb = info.ValidFrom;
+            }
+            else
+            {
+                action.GesperrtAb = DateTime.Now.AddDays(-1);
+            }
+            reader.SetAction(action);
+            // the step of WriteAction
+            Step(reader, "WriteDataToCard", CardReaderWriteAction.WriteAction);
+        }
+
+        [Fact]
+        public void PayoutSecurityBlocksAndMarksTheCardUntilThePayoutEnds()
+        {
+            WorkDir.Enter("secure/application.ini", "mifareopenpayment");
+            using SerialCardStandIn standIn = MifareCard("000003E8", "0001");
+            Settings(standIn.Port, "Gruppenberechtigung");
+            using LoaderDatabase db = new LoaderDatabase();
+            db.Execute("INSERT INTO vmgHGUG (HG_Nr, UG_Nr, keycardeinzug, CashAllowed) VALUES (1, 2, 0, -1)");
+            db.Execute("INSERT INTO vmgKarte (Nummer2, Saldo) VALUES ('12345', 10)");
+            CardHelperCardsAdministration helper = Station();
+            CardReaderBase reader = Reader(helper, standIn.Port, false);
+            try
+            {
+                Assert.True(PollCard(helper, reader).Valid);
+                helper.StartPayoutSecurity();
+                // its card block was refused by the licence check: the steps behind it
+                BlockSteps(reader, SperrFlags.Komplett_gesperrt, new CardReaderCardInformation());
+                Assert.Equal(new[] { "3|0|2034-12-31 00:00:00" }, db.Rows("SELECT Status, gesperrt, gueltigBis FROM vmgKarte"));
+                DravotorLoaderCard card = PollCard(helper, reader);
+                Assert.Equal((false, CardStatus.LOCKEDCARD), (card.Valid, reader._CristrCardReaderInformation.CardStatus));
+
+                helper.StopPayoutSecurity(true);
+                BlockSteps(reader, SperrFlags.Nicht_gesperrt, (CardReaderCardInformation)typeof(CardHandlingLoader_Base).GetProperty("PayoutCardInfo", Any).GetValue(helper));
+                Assert.Equal(new[] { "1|0|" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") }, db.Rows("SELECT Status, gesperrt, substr(gesperrtAb, 1, 10) FROM vmgKarte"));
+                Assert.True(PollCard(helper, reader).Valid);
+
+                // a payout that failed leaves the card locked in the database
+                helper.StartPayoutSecurity();
+                helper.StopPayoutSecurity(false);
+                Assert.Equal(new[] { "5|1" }, db.Rows("SELECT Status, gesperrt FROM vmgKarte"));
+            }
+            finally
+            {
+                reader.DisposeDevice();
+            }
+        }
+
+        /// <summary>
+        /// The reader's steps for a new card with an action DAO in place: search, select,
+        /// IdentifyCard, then DoAction (CardReaderBase.GetCardID).
+        /// </summary>
+        private static void PollWithActions(SM4200_SerielPort reader, ActionDaoBase dao)
+        {
+            // as InitCardHandling takes it from ChipControll_Base.GetActionDao
+            typeof(CardReaderBase).GetField("_ActionDao", Any).SetValue(reader, dao);
+            reader.CardMemoryClss = reader.ChipControl.SetMemory(CardReaderAvailableMemorys.MifareClassicOpenPayment);
+            Step(reader, "SearchandSelectCard");
+            Step(reader, "IdentifyCard");
+            Step(reader, "DoAction", reader._CristrCardReaderInformation.CardId);
+        }
+
+        private static CardReaderCardInformation Read(SM4200_SerielPort reader)
+        {
+            reader.CardMemoryClss = reader.ChipControl.SetMemory(CardReaderAvailableMemorys.MifareClassicOpenPayment);
+            Step(reader, "SearchandSelectCard");
+            Step(reader, "IdentifyCard");
+            return reader._CristrCardReaderInformation;
+        }
+
+        [Fact]
+        public void ADatabaseActionIsWrittenToTheCardBookedAndPrintedFromItsTemplate()
+        {
+            WorkDir.Enter("secure/application.ini", "mifareopenpayment");
+            using SerialCardStandIn standIn = MifareCard("000003E8", "0001");
+            Settings(standIn.Port, "", true);
+            Directory.CreateDirectory("print");
+            Directory.CreateDirectory("actionreport");
+            File.WriteAllText(Path.Combine("actionreport", "Firmenwechsel.txt"), "Karte [CARD] Betrag [AMOUNT]");
+            using LoaderDatabase db = new LoaderDatabase();
+            db.Execute("INSERT INTO vmgKarte (Nummer2, Saldo) VALUES ('12345', 10)");
+            db.Execute("INSERT INTO vmgkarteAktionen (Keycard, AktionsArt, Aktionszaehler, Typ, Status, gesperrt, Sperrgrund, Daten1, Daten2, Betrag1) VALUES ('12345', 1, 1, 'sql', 0, 0, 'Firmenwechsel', 5, 6, 0)");
+            SM4200_SerielPort reader = new SM4200_SerielPort(new DeviceSettings { Port = standIn.Port });
+            try
+            {
+                DravotorActionDao dao = new DravotorActionDao();
+                dao.InitActionDao();
+                PollWithActions(reader, dao);
+
+                Assert.Equal(2u, reader._CristrCardReaderInformation.ActionBooked);
+                Assert.Equal((5, 6), (Read(reader).MainGroup, reader._CristrCardReaderInformation.SubGroup));
+                Assert.Equal(new[] { "1|LOADER01" }, db.Rows("SELECT Status, durchgefuehrtVon FROM vmgkarteAktionen"));
+                Assert.Equal(new[] { "AKTUM|0.00|10.00|10.00|1" }, db.Rows("SELECT Typ, Betrag, alterSaldo, neuerSaldo, Info1 FROM vmgKarteTransaktionen2"));
+                Assert.Equal("Karte 12345 Betrag 0.00", File.ReadAllText(Assert.Single(Directory.GetFiles("print", "*.job"))));
+            }
+            finally
+            {
+                reader.DisposeDevice();
+            }
+        }
+
+        [Fact]
+        public void AFileActionIsWrittenToTheCardBookedAndPrintedFromTheReceiptTexts()
+        {
+            WorkDir.Enter("secure/application.ini", "mifareopenpayment");
+            using SerialCardStandIn standIn = MifareCard("000003E8", "0001");
+            Settings(standIn.Port, "", true);
+            Application.Application_Values_CardReader.Initialize(true);
+            Directory.CreateDirectory("print");
+            Directory.CreateDirectory("DravotorIAction");
+            File.WriteAllText(Path.Combine("DravotorIAction", "aktionen.txt"), "12345;01.02.2026;0;Gruppe;;1;7;8\n");
+            SM4200_SerielPort reader = new SM4200_SerielPort(new DeviceSettings { Port = standIn.Port });
+            try
+            {
+                IActionDao dao = new IActionDao("DravotorIAction");
+                dao.InitActionDao();
+                PollWithActions(reader, dao);
+
+                CardReaderCardInformation card = Read(reader);
+                Assert.Equal((7, 8), (card.MainGroup, card.SubGroup));
+                Assert.Equal("12345;" + DateTime.Now.ToString("dd.MM.yyyy") + ";0;Gruppe;\"\";1;7;8;" + card.PriceList + ";\n",
+                    File.ReadAllText(Path.Combine("DravotorIAction", "oaction_" + DateTime.Now.ToString("yyyyMMdd") + "_loader.txt")));
+                Assert.Equal("Aktion:\nFirmenwechsel\n", File.ReadAllText(Assert.Single(Directory.GetFiles("print", "*.job"))));
+            }
+            finally
+            {
+                reader.DisposeDevice();
+            }
+        }
+
+        [Fact]
+        public void TheReaderRefusesABlacklistedCard()
+        {
+            WorkDir.Enter("cyretix_prime");
+            Directory.CreateDirectory("ka_sperr");
+            File.WriteAllText(Path.Combine("ka_sperr", "ka_sperr.txt"), "3004,3039,0,7,258\n");
+            using SerialCardStandIn standIn = SerialCardStandIn.Start("--layout", "cyretix_prime", "--field", "User_ID=00003039", "--field", "SSC=07", "--field", "SC=0102", "--field", "Sal=0003E8", "--field", "Sal_sh=0003E8");
+            SM4200_SerielPort reader = new SM4200_SerielPort(new DeviceSettings { Port = standIn.Port });
+            try
+            {
+                // its card ID is SSC-SC-card number: 7-258-3039, listed as 3004,<card>,<locked>,<SSC>,<SC>
+            // as InitCardHandling takes it from ChipControll_Base.GetLockingHelper
+                typeof(CardReaderBase).GetField("_LockingHelper", Any).SetValue(reader, new LockingHelper("ka_sperr"));
+                Func<CardStatus> read = () =>
+                {
+                    CardMemoryBase layout = reader.ChipControl.SetMemory(CardReaderAvailableMemorys.LegigPrime_CYRETIX);
+                    reader.CardMemoryClss = layout;
+                    Step(reader, "SearchandSelectCard");
+                    Step(reader, "ReadLEgicData", layout);
+                    reader.FillActualSegmentToCardStruct(layout);
+                    return reader._CristrCardReaderInformation.CardStatus;
+                };
+                Assert.Equal(CardStatus.VALIDCARD, read());
+                System.Threading.Thread.Sleep(300);
+                File.AppendAllText(Path.Combine("ka_sperr", "ka_sperr.txt"), "3004,3039,1,7,258\n");
+                System.Threading.Thread.Sleep(1000);
+                Assert.False(reader.IsValidCard());
+                Assert.Equal(CardStatus.LOCKEDCARD, read());
+                Assert.Equal(CardReaderCardStatus.CARDINVALID, reader._CristrCardReaderInformation.CardReaderCardStatus);
             }
             finally
             {

@@ -49,7 +49,7 @@ namespace CardReader.Tests
             }
         }
 
-        /// <summary>The rows of a query, each as its values joined by "|".</summary>
+        /// <summary>The rows of a query, each as its values joined by "|" (dates as yyyy-MM-dd HH:mm:ss).</summary>
         public List<string> Rows(string sql, params object[] args)
         {
             List<string> rows = new List<string>();
@@ -62,7 +62,7 @@ namespace CardReader.Tests
                     {
                         object[] values = new object[r.FieldCount];
                         r.GetValues(values);
-                        rows.Add(string.Join("|", Array.ConvertAll(values, v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture))));
+                        rows.Add(string.Join("|", Array.ConvertAll(values, v => v is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture))));
                     }
                 }
             }

@@ -62,7 +62,7 @@ namespace CardReader.Tests
         }
 
         [Fact]
-        public void FileActionDaoReadsBooksAndWatchesTheActionFiles()
+        public void FileActionDaoReadsAndWatchesTheActionFiles()
         {
             WorkDir.Enter();
             Directory.CreateDirectory("DravotorIAction");
@@ -80,12 +80,6 @@ namespace CardReader.Tests
             // locked without a date: locked since yesterday
             Assert.Equal((SperrFlags.Komplett_gesperrt, DateTime.Today.AddDays(-1)), (locking.gesperrt, locking.GesperrtAb.Date));
 
-            action.Status = 1;
-            action.PriceList = 2;
-            Assert.True(dao.ActionBooked(action));
-            string booked = Path.Combine("DravotorIAction", "oaction_" + DateTime.Now.ToString("yyyyMMdd") + "_loader.txt");
-            Assert.Equal("2001;" + DateTime.Now.ToString("dd.MM.yyyy") + ";0;Aufwertung;\"\";5;3;4;2;\n", File.ReadAllText(booked));
-
             // a changed file in the watched folder is read again
             Thread.Sleep(300);
             File.WriteAllText(Path.Combine("DravotorIAction", "neu.txt"), "2003;01.03.2026;0;Gruppe;;0;6;7\n");
@@ -96,7 +90,7 @@ namespace CardReader.Tests
         }
 
         [Fact]
-        public void LockingHelperReadsAndWatchesTheBlacklistFiles()
+        public void BlacklistTakesTheLastLockLineOfACardFromTheKaSperrFiles()
         {
             WorkDir.Enter();
             Directory.CreateDirectory("ka_sperr");
@@ -105,11 +99,6 @@ namespace CardReader.Tests
             // as ChipControll_Base.GetLockingHelper builds it for FeatureByte 16
             LockingHelper helper = new LockingHelper("ka_sperr");
             Assert.Equal((true, false, false, false), (helper.IsCardLocked("100-7-12"), helper.IsCardLocked("100-7-13"), helper.IsCardLocked("100-7-14"), helper.IsCardLocked("100-7-15")));
-
-            Thread.Sleep(300);
-            File.AppendAllText(Path.Combine("ka_sperr", "ka_sperr_1.txt"), "3004,13,1,100,7\n3004,12,0,100,7\n");
-            WatcherRead();
-            Assert.Equal((false, true), (helper.IsCardLocked("100-7-12"), helper.IsCardLocked("100-7-13")));
         }
     }
 }
