@@ -160,8 +160,9 @@ SELECT k.K_ID, @KartenUID AS Nummer2, k.Saldo, k.DebitBetrag AS DebitLimit, k.Ka
 FROM (SELECT 1 AS one) AS d LEFT OUTER JOIN vmgKarte AS k ON k.Nummer2 = @KartenUID;
 GO
 
--- Stores one transaction row of a card and moves its balance to @Saldo_neu; ErrorCode 0, or -1
--- when the card is not in vmgKarte. With @CreateCard 1 a missing card is made first.
+-- Stores one transaction row of a card and moves its balance to @Saldo_neu (a stock count, type
+-- INV..., carries no balance); ErrorCode 0, or -1 when the card is not in vmgKarte. With
+-- @CreateCard 1 a missing card is made first.
 CREATE PROCEDURE [dbo].[spCardsStoreTransaction3]
     @KartenUID NVARCHAR(50), @BelegNr NVARCHAR(50), @InventarNr NVARCHAR(50), @Terminal NVARCHAR(50),
     @User NVARCHAR(50), @TransDateTime DATETIME, @Vorgangszaehler BIGINT, @Info1 NVARCHAR(255),
@@ -178,7 +179,7 @@ INSERT INTO vmgKarteTransaktionen2 (K_ID, Nummer2, Datum, Typ, [User], BelegNr, 
 SELECT K_ID, @KartenUID, getdate(), @Type, @User, @BelegNr, @Terminal, @Vorgangszaehler, @Betrag, @Saldo_alt, @Saldo_neu, @InventarNr, @TransDateTime, @Info1, @Info2, @Info3, @Info4, @Info5, @GUID, nullif(@WVNr, ''), @Status, getdate(), @KartenDaten1, @KartenDaten2, @KartenDaten3, @KartenDaten4, @KartenDaten5, 0, isnull(@CashDatum, @TransDateTime), 0
 FROM vmgKarte WHERE Nummer2 = @KartenUID;
 UPDATE vmgKarte SET Saldo = @Saldo_neu, Vorgangszaehler = @Vorgangszaehler, BearbeitetVon = @InventarNr, BearbeitetAm = getdate()
-WHERE Nummer2 = @KartenUID;
+WHERE Nummer2 = @KartenUID AND @Type NOT LIKE 'INV%';
 SELECT CASE WHEN EXISTS (SELECT 1 FROM vmgKarte WHERE Nummer2 = @KartenUID) THEN 0 ELSE -1 END AS ErrorCode;
 GO
 
@@ -194,7 +195,7 @@ INSERT INTO vmgKarteTransaktionen2 (K_ID, Nummer2, Datum, Typ, [User], BelegNr, 
 SELECT K_ID, @KartenUID, getdate(), @Type, @User, @BelegNr, @Terminal, @Vorgangszaehler, @Betrag, @Saldo_alt, @Saldo_neu, @InventarNr, @TransDateTime, @Info1, @Info2, @Info3, @Info4, @Info5, @GUID, nullif(@WVNr, ''), @Status, getdate(), 0, @TransDateTime, 0
 FROM vmgKarte WHERE Nummer2 = @KartenUID;
 UPDATE vmgKarte SET Saldo = @Saldo_neu, Vorgangszaehler = @Vorgangszaehler, BearbeitetVon = @InventarNr, BearbeitetAm = getdate()
-WHERE Nummer2 = @KartenUID;
+WHERE Nummer2 = @KartenUID AND @Type NOT LIKE 'INV%';
 SELECT CASE WHEN EXISTS (SELECT 1 FROM vmgKarte WHERE Nummer2 = @KartenUID) THEN 0 ELSE -1 END AS ErrorCode;
 GO
 

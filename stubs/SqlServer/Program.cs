@@ -1,6 +1,6 @@
 // Stand-in for Microsoft SQL Server: the program that listens for TDS clients on a loopback port
 // and keeps each database as a SQLite file in a data folder; given a database and a script, it
-// first makes that database and runs the script on it, as sqlcmd would.
+// first makes that database and runs the script on it, as sqlcmd would (unless it exists).
 // Usage: SqlServerStandIn <port> <datafolder> [<database> <script.sql>]
 using System;
 using System.IO;
@@ -35,16 +35,17 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// Makes the database if it does not exist and runs the script's batches on it (a line GO
-        /// ends a batch); the first error stops it with an exception.
+        /// Makes the database and runs the script's batches on it (a line GO ends a batch); the
+        /// first error stops it with an exception. A database that exists is left as it is.
         /// </summary>
-        public void RunScript(string database, string script)
+        public bool RunScript(string database, string script)
         {
             string file = SqlEngine.FileOf(Folder, database);
-            if (!File.Exists(file))
+            if (File.Exists(file))
             {
-                File.WriteAllBytes(file, new byte[0]);
+                return false;
             }
+            File.WriteAllBytes(file, new byte[0]);
             using (SqlEngine engine = new SqlEngine(Folder))
             {
                 engine.Open(database);
@@ -57,6 +58,7 @@ namespace SqlServerStandIn
                     }
                 }
             }
+            return true;
         }
 
         public void Start()
@@ -122,8 +124,7 @@ namespace SqlServerStandIn
             TdsServer server = new TdsServer(args[1], port);
             if (args.Length == 4)
             {
-                server.RunScript(args[2], args[3]);
-                Console.WriteLine($"Ran {args[3]} on database {args[2]}");
+                Console.WriteLine(server.RunScript(args[2], args[3]) ? $"Made database {args[2]} from {args[3]}" : $"Database {args[2]} exists");
             }
             server.Start();
             Console.WriteLine($"SQL Server stand-in listening on loopback port {server.Port}, databases in {Path.GetFullPath(args[1])}");

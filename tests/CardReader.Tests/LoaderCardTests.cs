@@ -175,6 +175,8 @@ namespace CardReader.Tests
                 DravotorLoaderTransaction count = new DravotorLoaderTransaction { Card = card, Type = DravotorLoaderTransactionTypes.NONE, Amount = 0m };
                 count.AddDetail("OtherType", "INVN");
                 Assert.True(helper.BookInventory(count));
+                Assert.Equal(new[] { "INVN|0.00|0.00|0.00" }, db.Rows("SELECT Typ, Betrag, alterSaldo, neuerSaldo FROM vmgKarteTransaktionen2 WHERE Typ = 'INVN'"));
+                Assert.Equal(new[] { "10.00" }, db.Rows("SELECT Saldo FROM vmgKarte"));
                 Assert.True(Book(helper, PollCard(helper, reader), DravotorLoaderTransactionTypes.AUFCH, 10m));
                 Assert.True(Book(helper, PollCard(helper, reader), DravotorLoaderTransactionTypes.AUFCH, 10m));
                 Assert.Equal(new[] { "0", "2", "0", "0", "0" }, helper.GetTransactionNotes());
@@ -431,10 +433,8 @@ namespace CardReader.Tests
                     return reader._CristrCardReaderInformation.CardStatus;
                 };
                 Assert.Equal(CardStatus.VALIDCARD, read());
-                System.Threading.Thread.Sleep(300);
                 File.AppendAllText(Path.Combine("ka_sperr", "ka_sperr.txt"), "3004,3039,1,7,258\n");
-                System.Threading.Thread.Sleep(1000);
-                Assert.False(reader.IsValidCard());
+                Assert.True(LoaderTests.WatcherRead(() => !reader.IsValidCard()));
                 Assert.Equal(CardStatus.LOCKEDCARD, read());
                 Assert.Equal(CardReaderCardStatus.CARDINVALID, reader._CristrCardReaderInformation.CardReaderCardStatus);
             }

@@ -54,11 +54,26 @@ namespace CardReader.Tests
         }
 
         /// <summary>
-        /// Gives a file watcher time to read a changed file; the readers do not wait for its reload.
+        /// Waits up to five seconds for a file watcher to have read a changed file. Its reload is not
+        /// locked against readers, which may meet a half-filled list meanwhile.
         /// </summary>
-        private static void WatcherRead()
+        internal static bool WatcherRead(Func<bool> done)
         {
-            Thread.Sleep(1000);
+            for (int i = 0; i < 50; i++)
+            {
+                try
+                {
+                    if (done())
+                    {
+                        return true;
+                    }
+                }
+                catch (KeyNotFoundException)
+                {
+                }
+                Thread.Sleep(100);
+            }
+            return false;
         }
 
         [Fact]
@@ -81,10 +96,8 @@ namespace CardReader.Tests
             Assert.Equal((SperrFlags.Komplett_gesperrt, DateTime.Today.AddDays(-1)), (locking.gesperrt, locking.GesperrtAb.Date));
 
             // a changed file in the watched folder is read again
-            Thread.Sleep(300);
             File.WriteAllText(Path.Combine("DravotorIAction", "neu.txt"), "2003;01.03.2026;0;Gruppe;;0;6;7\n");
-            WatcherRead();
-            Assert.True(dao.HasCardAction("2003"));
+            Assert.True(WatcherRead(() => dao.HasCardAction("2003")));
             CardAction changed = dao.GetCardActions("2003");
             Assert.Equal((0L, 6, 7), (changed.ActionType, (int)changed.HGrp, (int)changed.UGrp));
         }
