@@ -96,7 +96,7 @@ namespace CardReader.Tests
             Assert.Equal((SperrFlags.Komplett_gesperrt, DateTime.Today.AddDays(-1)), (locking.gesperrt, locking.GesperrtAb.Date));
 
             // a changed file in the watched folder is read again
-            File.WriteAllText(Path.Combine("DravotorIAction", "neu.txt"), "2003;01.03.2026;0;Gruppe;;0;6;7\n");
+            File.AppendAllText(Path.Combine("DravotorIAction", "aktionen.txt"), "2003;01.03.2026;0;Gruppe;;0;6;7\n");
             Assert.True(WatcherRead(() => dao.HasCardAction("2003")));
             CardAction changed = dao.GetCardActions("2003");
             Assert.Equal((0L, 6, 7), (changed.ActionType, (int)changed.HGrp, (int)changed.UGrp));

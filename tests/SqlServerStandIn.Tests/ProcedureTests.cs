@@ -66,8 +66,8 @@ namespace SqlServerStandIn.Tests
                 Assert.Equal(2812, Assert.Throws<SqlException>(() => Procedure(connection, "spNone").ExecuteNonQuery()).Number);
 
                 // the look-up the card loader makes to choose its booking procedure
-                string probe = "select  * from dbo.sysobjects where id = object_id(N'[dbo].[{0}]') and OBJECTPROPERTY(id, N'IsProcedure') = 1";
-                Assert.Equal("spMove", new SqlCommand(string.Format(probe, "spMove"), connection).ExecuteScalar() is long ? new SqlCommand(string.Format(probe.Replace("*", "name"), "spMove"), connection).ExecuteScalar() : null);
+                string probe = "select  name from dbo.sysobjects where id = object_id(N'[dbo].[{0}]') and OBJECTPROPERTY(id, N'IsProcedure') = 1";
+                Assert.Equal("spMove", new SqlCommand(string.Format(probe, "spMove"), connection).ExecuteScalar());
                 Assert.Null(new SqlCommand(string.Format(probe, "moves"), connection).ExecuteScalar());
                 Assert.Null(new SqlCommand(string.Format(probe, "spNone"), connection).ExecuteScalar());
             }
@@ -89,7 +89,11 @@ namespace SqlServerStandIn.Tests
                     Assert.True(r.Read());
                     Assert.Equal((30m, 4L, 0L), (r.GetDecimal(r.GetOrdinal("Saldo")), r.GetInt64(r.GetOrdinal("Vorgangszaehler")), r.GetInt64(r.GetOrdinal("ErrorCode"))));
                 }
-                Assert.Equal(-1L, Procedure(connection, "spCardsGetCardInfo", ("@KartenUID", "0815")).ExecuteReader(CommandBehavior.SingleRow) is SqlDataReader r2 && r2.Read() ? r2.GetInt64(r2.GetOrdinal("ErrorCode")) : 0L);
+                using (SqlDataReader r = Procedure(connection, "spCardsGetCardInfo", ("@KartenUID", "0815")).ExecuteReader())
+                {
+                    Assert.True(r.Read());
+                    Assert.Equal(-1L, r.GetInt64(r.GetOrdinal("ErrorCode")));
+                }
             }
         }
     }
