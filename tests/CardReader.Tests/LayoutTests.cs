@@ -140,7 +140,6 @@ namespace CardReader.Tests
 
             protected override void FillControllValues()
             {
-                newversion = true;
             }
         }
 
