@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using CardReader.Action;
 using CardReader.CardContent;
@@ -13,6 +12,7 @@ using CardReader.Interfaces.Net;
 using CardReader.Reader;
 using VirtualMifareCard;
 using Xunit;
+using static CardReader.Tests.Steps;
 
 namespace CardReader.Tests
 {
@@ -84,11 +84,11 @@ namespace CardReader.Tests
             /// </summary>
             public string SelectCard()
             {
-                Call(Reader, "SearchandSelectCard");
+                Step(Reader, "SearchandSelectCard");
                 for (int i = 0; i < 50 && string.IsNullOrEmpty((string)Field(Reader, "_CollisionUID")); i++)
                 {
                     Thread.Sleep(50);
-                    Call(Reader, "SearchandSelectCard");
+                    Step(Reader, "SearchandSelectCard");
                 }
                 return (string)Field(Reader, "_CollisionUID");
             }
@@ -102,7 +102,7 @@ namespace CardReader.Tests
                 for (int i = 0; i < 50 && !string.IsNullOrEmpty((string)Field(Reader, "_CollisionUID")); i++)
                 {
                     Thread.Sleep(50);
-                    Call(Reader, "SearchandSelectCard");
+                    Step(Reader, "SearchandSelectCard");
                 }
                 Slot.Insert();
             }
@@ -118,7 +118,7 @@ namespace CardReader.Tests
                 string uid = SelectCard();
                 Reader._CristrCardReaderInformation.ResetCardValues();
                 Reader._CristrCardReaderInformation.UID = uid;
-                return (string)Call(Reader, "IdentifyCard");
+                return (string)Step(Reader, "IdentifyCard");
             }
 
             /// <summary>
@@ -161,32 +161,6 @@ namespace CardReader.Tests
                     first.Stop();
                 }
             }
-        }
-
-        private static object Field(object target, string name)
-        {
-            for (Type type = target.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-                if (field != null)
-                {
-                    return field.GetValue(target);
-                }
-            }
-            throw new MissingFieldException(name);
-        }
-
-        private static object Call(object target, string name, params object[] args)
-        {
-            for (Type type = target.GetType(); type != null; type = type.BaseType)
-            {
-                MethodInfo method = type.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
-                if (method != null)
-                {
-                    return method.Invoke(target, args);
-                }
-            }
-            throw new MissingMethodException(name);
         }
 
         private static uint WaitForState(WinSmartCard communication, uint state)
@@ -251,7 +225,7 @@ namespace CardReader.Tests
             Assert.Equal(1, bench.Reader.SetAction(action));
             Assert.Equal("C3B2A104", bench.SelectCard());
             Assert.NotNull(bench.Reader.SetBalanceM(balance));
-            Assert.Equal(0, Call(bench.Reader, "WriteData", bench.Reader.CardMemoryClss));
+            Assert.Equal(0, Step(bench.Reader, "WriteData", bench.Reader.CardMemoryClss));
             bench.PresentAgain();
         }
 

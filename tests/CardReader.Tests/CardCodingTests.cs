@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using CardReader.CardContent;
 using CardReader.COMInterop;
 using CardReader.Device;
@@ -11,6 +10,7 @@ using CardReader.Interfaces.Wrapper;
 using CardReader.Reader;
 using CardReader.Reader.Legic;
 using Xunit;
+using static CardReader.Tests.Steps;
 
 namespace CardReader.Tests
 {
@@ -20,29 +20,9 @@ namespace CardReader.Tests
     /// </summary>
     public class CardCodingTests
     {
-        private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
-        private static object Step(object target, string name, params object[] arguments)
-        {
-            for (Type type = target.GetType(); type != null; type = type.BaseType)
-            {
-                MethodInfo method = type.GetMethod(name, Members | BindingFlags.DeclaredOnly, null, Array.ConvertAll(arguments, a => a.GetType()), null);
-                if (method != null)
-                {
-                    return method.Invoke(target, arguments);
-                }
-            }
-            throw new MissingMethodException(name);
-        }
-
-        private static T Field<T>(object target, Type declaring, string name)
-        {
-            return (T)declaring.GetField(name, Members).GetValue(target);
-        }
-
         private static CardReaderBase ReaderOf(ElroRo_Net facade)
         {
-            return Field<CardReaderBase>(facade, typeof(ElroRo_Net), "_cardReader");
+            return (CardReaderBase)Field(facade, "_cardReader");
         }
 
         /// <summary>
@@ -53,7 +33,7 @@ namespace CardReader.Tests
         {
             Step(reader, "SearchandSelectCard");
             reader._CristrCardReaderInformation.ResetCardValues();
-            reader._CristrCardReaderInformation.UID = Field<string>(reader, typeof(CardReaderBase), "_CollisionUID");
+            reader._CristrCardReaderInformation.UID = (string)Field(reader, "_CollisionUID");
             reader._CristrCardReaderInformation.CardId = (string)Step(reader, "IdentifyCard");
             return reader._CristrCardReaderInformation;
         }
@@ -69,7 +49,7 @@ namespace CardReader.Tests
 
             // no licence file: the reader is in its error state and InitReader skipped the device
             Assert.Equal((int)DeviceStatus.ERROR, coder.InitReader(0, 7));
-            DravotorCardCreator_Net creator = Field<DravotorCardCreator_Net>(coder, typeof(DravotorCodingReader), "_reader");
+            DravotorCardCreator_Net creator = (DravotorCardCreator_Net)Field(coder, "_reader");
             CardReaderBase reader = ReaderOf(creator);
             try
             {
@@ -135,7 +115,7 @@ namespace CardReader.Tests
                 : SerialCardStandIn.Start("--type", "mifare", "--blank");
             DravotorReader com = new DravotorReader();
             com.InitReader("LegicSM4200", standIn.Port, false);
-            DravotorCardCreator_Net creator = Field<DravotorCardCreator_Net>(com, typeof(DravotorReader), "_cardReader");
+            DravotorCardCreator_Net creator = (DravotorCardCreator_Net)Field(com, "_cardReader");
             CardReaderBase reader = ReaderOf(creator);
             try
             {

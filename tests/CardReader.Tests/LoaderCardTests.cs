@@ -11,6 +11,7 @@ using CardReader.Interfaces.Net;
 using CardReader.Reader;
 using CardReader.Reader.Legic;
 using Xunit;
+using static CardReader.Tests.Steps;
 
 namespace CardReader.Tests
 {
@@ -41,25 +42,6 @@ namespace CardReader.Tests
     public class LoaderCardTests
     {
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
-        internal static object Step(object target, string name, params object[] arguments)
-        {
-            MethodInfo step = target.GetType().GetMethod(name, Any, null, Array.ConvertAll(arguments, a => a.GetType()), null);
-            return step.Invoke(target, arguments);
-        }
-
-        internal static object Field(object target, string name)
-        {
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo field = t.GetField(name, Any | BindingFlags.DeclaredOnly);
-                if (field != null)
-                {
-                    return field.GetValue(target);
-                }
-            }
-            throw new MissingFieldException(name);
-        }
 
         /// <summary>The reader's type and port and the customer in secure/application.ini.</summary>
         internal static void Settings(string port, string customer, bool printReceipt = false)

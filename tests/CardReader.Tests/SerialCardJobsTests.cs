@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using CardReader.Action;
 using CardReader.CardContent;
 using CardReader.Device;
@@ -8,6 +7,7 @@ using CardReader.Interfaces.Net;
 using CardReader.Reader;
 using CardReader.Reader.Legic;
 using Xunit;
+using static CardReader.Tests.Steps;
 
 namespace CardReader.Tests
 {
@@ -23,12 +23,6 @@ namespace CardReader.Tests
     {
         private static readonly byte[] CommonStamp = { 0x11, 0x22, 0x33 };
         private static readonly byte[] CashStamp = { 0x11, 0x22, 0x44 };
-
-        private static object Step(CardReaderBase reader, string name, params object[] arguments)
-        {
-            MethodInfo step = reader.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Array.ConvertAll(arguments, a => a.GetType()), null);
-            return step.Invoke(reader, arguments);
-        }
 
         /// <summary>
         /// The steps of GetCardID for a new card: search and select (with getUID), then IdentifyCard
