@@ -90,17 +90,7 @@ namespace CardReader.Card
             }
             foreach (KeyValuePair<int, DBRecordSet> row in _DataBaseConnection.ResultSet)
             {
-                ct_lst.Add(new CardTransactions()
-                {
-                    DeviceName = row.Value.GetValue("InventarNr"),
-                    TransAmount = row.Value.GetDecimalFromRecord("Betrag"),
-                    TransDatum = row.Value.GetDateTimeFromRecord("TransDatum"),
-                    TransType = row.Value.GetValue("Typ"),
-                    TransActionID = row.Value.GetLongFromRecord("KT_ID"),
-                    CardID = row.Value.GetValue("Nummer2"),
-                    ProgressCounter = row.Value.GetLongFromRecord("Zaehler"),
-                    TransEndsaldo = row.Value.GetDecimalFromRecord("neuerSaldo")
-                });
+                ct_lst.Add(ReadTransaction(row.Value));
             }
             return ct_lst;
         }
@@ -710,23 +700,30 @@ namespace CardReader.Card
 			List<CardTransactions> localList = new List<CardTransactions>();
 			foreach(KeyValuePair<int,DBRecordSet> pairNr in _DataBaseConnection.ResultSet)
 			{
-				CardTransactions singlEntry = new CardTransactions();
-				singlEntry.DeviceName = pairNr.Value.GetValue("InventarNr");
-				// These direct casts need the columns to come back as decimal, datetime and
-				// bigint, or they throw.
-				singlEntry.TransAmount = (decimal)pairNr.Value.GetObjectValue("Betrag");
-				singlEntry.TransDatum = (DateTime)pairNr.Value.GetObjectValue("TransDatum");
-				singlEntry.TransType = pairNr.Value.GetValue("Typ");
-				singlEntry.TransActionID = (long)pairNr.Value.GetObjectValue("KT_ID");
-				singlEntry.CardID = pairNr.Value.GetValue("Nummer2");
-				singlEntry.ProgressCounter = pairNr.Value.GetLongFromRecord("Zaehler");
-				singlEntry.TransEndsaldo = pairNr.Value.GetDecimalFromRecord("neuerSaldo");
-				
-				localList.Add(singlEntry);
+				localList.Add(ReadTransaction(pairNr.Value));
 			}
 			_CardID = null;
 			return localList;
 			
+		}
+
+		/// <summary>
+		/// One row of vmgKarteTransaktionen2, as GetOtras and GetTransactionHistory list them.
+		/// </summary>
+		private static CardTransactions ReadTransaction(DBRecordSet record)
+		{
+			CardTransactions singlEntry = new CardTransactions();
+			singlEntry.DeviceName = record.GetValue("InventarNr");
+			// These direct casts need the columns to come back as decimal, datetime and
+			// bigint, or they throw.
+			singlEntry.TransAmount = (decimal)record.GetObjectValue("Betrag");
+			singlEntry.TransDatum = (DateTime)record.GetObjectValue("TransDatum");
+			singlEntry.TransType = record.GetValue("Typ");
+			singlEntry.TransActionID = (long)record.GetObjectValue("KT_ID");
+			singlEntry.CardID = record.GetValue("Nummer2");
+			singlEntry.ProgressCounter = record.GetLongFromRecord("Zaehler");
+			singlEntry.TransEndsaldo = record.GetDecimalFromRecord("neuerSaldo");
+			return singlEntry;
 		}
 		
 		public override string[] GetTransactionNotes()
