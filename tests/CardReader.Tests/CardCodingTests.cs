@@ -31,7 +31,7 @@ namespace CardReader.Tests
         /// </summary>
         private static CardReaderCardInformation ReadCard(CardReaderBase reader)
         {
-            SearchCard(reader);
+            Step(reader, "SearchandSelectCard");
             reader._CristrCardReaderInformation.ResetCardValues();
             reader._CristrCardReaderInformation.UID = (string)Field(reader, "_CollisionUID");
             reader._CristrCardReaderInformation.CardId = (string)Step(reader, "IdentifyCard");

@@ -62,7 +62,7 @@ namespace CardReader.Tests
             DravotorLoaderCard polled = null;
             helper.StartCardAccepting(new NewDravotorCard(card => polled = card));
             reader.CardMemoryClss = reader.ChipControl.SetMemory(CardReaderAvailableMemorys.MifareClassicOpenPayment);
-            SearchCard(reader);
+            Step(reader, "SearchandSelectCard");
             Step(reader, "IdentifyCard");
             Step(helper, "GetPolledCard", reader._CristrCardReaderInformation);
             return polled;

@@ -31,7 +31,7 @@ namespace CardReader.Tests
         private static CardReaderCardInformation ReadMifare(SM4200_SerielPort reader)
         {
             reader.CardMemoryClss = reader.ChipControl.SetMemory(CardReaderAvailableMemorys.MifareClassicOpenPayment);
-            SearchCard(reader);
+            Step(reader, "SearchandSelectCard");
             Step(reader, "IdentifyCard");
             return reader._CristrCardReaderInformation;
         }
@@ -39,7 +39,7 @@ namespace CardReader.Tests
         private static CardReaderCardInformation ReadLegic(SM4200_SerielPort reader, CardMemoryBase layout)
         {
             reader.CardMemoryClss = layout;
-            SearchCard(reader);
+            Step(reader, "SearchandSelectCard");
             Assert.Equal(CardReaderLegicConnectionReturnCodes.SUCCESS, Step(reader, "ReadLEgicData", layout));
             reader.FillActualSegmentToCardStruct(layout);
             return reader._CristrCardReaderInformation;

@@ -36,21 +36,5 @@ namespace CardReader.Tests
             }
             throw new MissingFieldException(name);
         }
-
-        /// <summary>
-        /// The search step of the poll thread (CardReaderBase.GetCardID), which searches again on
-        /// its next pass while no card has answered: at most 20 passes here.
-        /// </summary>
-        public static void SearchCard(CardReader.Reader.CardReaderBase reader)
-        {
-            for (int pass = 0; pass < 20; pass++)
-            {
-                Step(reader, "SearchandSelectCard");
-                if (!string.IsNullOrEmpty((string)Field(reader, "_CollisionUID")))
-                {
-                    return;
-                }
-            }
-        }
     }
 }

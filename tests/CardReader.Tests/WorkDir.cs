@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using CardReader.Application;
 using Xunit;
 
 // The library keeps its settings and logger in static members and works relative to the current
@@ -9,7 +10,8 @@ using Xunit;
 namespace CardReader.Tests
 {
     /// <summary>
-    /// Gives each test a fresh working directory with the shipped files it names copied in.
+    /// Gives each test a fresh working directory with the shipped files it names copied in, and
+    /// the settings that a host started there reads (the library keeps them for the process).
     /// </summary>
     internal static class WorkDir
     {
@@ -24,6 +26,7 @@ namespace CardReader.Tests
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), target);
             }
             Environment.CurrentDirectory = dir;
+            Application_Values_CardReader.Initialize(true);
             return dir;
         }
     }
