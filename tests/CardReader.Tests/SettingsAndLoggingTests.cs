@@ -64,7 +64,6 @@ namespace CardReader.Tests
         public void LoggerReaderWritesItsCsvUnderLog()
         {
             string dir = WorkDir.Enter(IniFile);
-            Application_Values_CardReader.Initialize(true);
             Logger_Reader.Logger = null;
 
             Logger_Reader.WriteEntry("InitReader", "gestartet", DebugLevel.Min);
