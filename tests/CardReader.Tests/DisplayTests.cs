@@ -8,6 +8,8 @@ using System.Text;
 using CardReader.Application;
 using CardReader.Device;
 using CardReader.OutputDevice;
+using CardReader.Reader;
+using CardReader.Reader.ACR;
 using CardReader.Reader.Legic;
 using Xunit;
 
@@ -31,10 +33,13 @@ namespace CardReader.Tests
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         }
 
-        /// <summary>A reader shows the welcome text on its display as it starts.</summary>
-        private static void StartReaderAndShowBalance()
+        /// <summary>
+        /// A reader shows the welcome text on its display as it starts: an SM4200, or an ACS reader
+        /// without a display of its own (ACR122), as ElroRo_Net.InitReader makes it.
+        /// </summary>
+        private static void StartReaderAndShowBalance(bool acr122 = false)
         {
-            SM4200_SerielPort reader = new SM4200_SerielPort(new DeviceSettings { Port = "unused" });
+            CardReaderBase reader = acr122 ? new ACS_WinScard(new DeviceSettings { DeviceTyp = "ACS", Port = "ACR122" }) : new SM4200_SerielPort(new DeviceSettings { Port = "unused" });
             Assert.True(reader.WriteToDisplay(reader.GetSaldoStringForDisplay(1250) + reader.GetAmountStringForDisplay(1250, 1000)));
             Assert.True(reader.ClearDisplay());
         }
@@ -49,12 +54,13 @@ namespace CardReader.Tests
             {
                 EnterWithDisplay(new[] { IniFile }, 1);
                 StartReaderAndShowBalance();
+                StartReaderAndShowBalance(acr122: true);
             }
             finally
             {
                 Console.SetOut(stdout);
             }
-            Assert.Equal(new[] { "Willkommen!", Balance }, output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+            Assert.Equal(new[] { "Willkommen!", Balance, "Willkommen!", Balance }, output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
         }
 
         /// <summary>

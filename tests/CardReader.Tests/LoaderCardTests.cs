@@ -341,7 +341,7 @@ namespace CardReader.Tests
         }
 
         [Fact]
-        public void ADatabaseActionIsWrittenToTheCardBookedAndPrintedFromItsTemplate()
+        public void ADatabaseActionIsWrittenToTheCardBookedAndPrintedFromItsTemplateOrTheReceiptTexts()
         {
             WorkDir.Enter("secure/application.ini", "mifareopenpayment");
             using SerialCardStandIn standIn = MifareCard("000003E8", "0001");
@@ -364,6 +364,15 @@ namespace CardReader.Tests
                 Assert.Equal(new[] { "1|LOADER01" }, db.Rows("SELECT Status, durchgefuehrtVon FROM vmgkarteAktionen"));
                 Assert.Equal(new[] { "AKTUM|0.00|10.00|10.00|1" }, db.Rows("SELECT Typ, Betrag, alterSaldo, neuerSaldo, Info1 FROM vmgKarteTransaktionen2"));
                 Assert.Equal("Karte 12345 Betrag 0.00", File.ReadAllText(Assert.Single(Directory.GetFiles("print", "*.job"))));
+
+                // balance actions without a template print the receipt texts: a top-up, then a deduction
+                foreach ((int type, decimal amount, string receipt) in new[] { (3, 7.50m, "Neuer Saldo von:17.5\nAlter Saldo von:10\nAufwertung von:7.50"), (4, -2.50m, "Neuer Saldo von:15\nAlter Saldo von:17.5\nAbwertung von:-2.50") })
+                {
+                    File.Delete(Assert.Single(Directory.GetFiles("print", "*.job")));
+                    db.Execute("INSERT INTO vmgkarteAktionen (Keycard, AktionsArt, Aktionszaehler, Typ, Status, gesperrt, Sperrgrund, Betrag1) VALUES ('12345', @p0, 2, 'sql', 0, 0, 'Saldo', @p1)", type, amount);
+                    PollWithActions(reader, dao);
+                    Assert.Equal("Aktion:\n" + receipt + "\n", File.ReadAllText(Assert.Single(Directory.GetFiles("print", "*.job"))));
+                }
             }
             finally
             {

@@ -1324,13 +1324,13 @@ namespace CardReader.Reader
                         // OldAmount is in cents and ActualAmount in currency units. For example,
                         // 1000 cents is shown as 10 and compared against an ActualAmount of 8.50.
                         writer.WriteLine(receiptSettings.ReceiptTextOldBalance + (oldAmount / 100m));
-                        if (ActionTodo.ActualAmount < oldAmount / 100m)
+                        if (ActionTodo.ActualAmount > oldAmount / 100m)
                         {
-                            writer.WriteLine(receiptSettings.ReceiptTextApprecation + ActionTodo.ActualAmount);
+                            writer.WriteLine(receiptSettings.ReceiptTextApprecation + ActionTodo.AmountToBook);
                         }
                         else
                         {
-                            writer.WriteLine(receiptSettings.ReceiptTextDeprecation + ActionTodo.ActualAmount);
+                            writer.WriteLine(receiptSettings.ReceiptTextDeprecation + ActionTodo.AmountToBook);
                         }
                         break;
                 }

@@ -256,8 +256,7 @@ namespace CardReader.Reader.ACR
         {
             if (!DisplayAvilable)
             {
-                // Without a display this clears (delegating to the base) and writes no text.
-                return base.ClearDisplay();
+                return base.WriteToDisplay(text);
             }
             ClearDisplay();
             byte[] data = null;
