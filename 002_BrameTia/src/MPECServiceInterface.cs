@@ -105,8 +105,9 @@ namespace BrameTia
                 }
                 return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(setting);
             }
-            catch (FormatException ex)
+            catch (Exception ex) when (ex is FormatException || ex.InnerException is FormatException)
             {
+                // The type converter wraps the FormatException of a text that is not a number.
                 LogDeepException(Log, ex, $"Setting: {key} not valid.");
                 return defaultsetting;
             }
@@ -163,7 +164,7 @@ namespace BrameTia
             Log.Debug($"Get Request {command.ToUpper()} @ socket {eventargs.SocketId} from Terminal: #{tid} in thread #({Thread.CurrentThread.ManagedThreadId})");
             Log.Debug($"{eventargs.Request.ToString()}");
 
-            if ((tid != "bob") && (!DeviceManager.Exists(tid)))
+            if (!DeviceManager.Exists(tid))
             {
                 if (command != "logondevice")
                 {

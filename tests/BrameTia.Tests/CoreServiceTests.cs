@@ -1,6 +1,9 @@
 using Newtonsoft.Json.Linq;
 using System;
+using BrameTia.POS;
+using BrameTia.SQL;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -45,12 +48,63 @@ namespace BrameTia.Tests
         }
 
         [Fact]
-        public void TerminalBobIsLetThroughWithoutLogon()
+        public void NoTerminalIsLetThroughWithoutLogon()
         {
             using (Terminal t = Service.Connect())
             {
-                Assert.Equal(2, (int)t.Send("nosuchcommand", Core, "bob")["state"]);
+                Assert.Equal(5, (int)t.Send("delaytest", Core, "bob", new { delay = "1" })["state"]);
+                Assert.Equal(5, (int)t.Send("PayTable", "efsta", "bob")["state"]);
             }
+        }
+
+        [Fact]
+        public void ANonNumericSettingTakesItsDefault()
+        {
+            using (ServiceHost service = new ServiceHost(config => config.Descendants("add").First(e => (string)e.Attribute("key") == "startdelay").SetAttributeValue("value", "abc")))
+            using (Terminal t = service.Connect())
+            {
+                Assert.Equal(0, Logon(t, "setting1"));
+            }
+        }
+
+        [Fact]
+        public void EventsGoOutWhileDevicesComeAndGo()
+        {
+            POSDeviceManager devices = new POSDeviceManager();
+            bool done = false;
+            Thread changes = new Thread(() =>
+            {
+                for (int i = 0; !done; i++)
+                {
+                    POSDevice d = POSDeviceManager.CreatePOSDevice("Mobile");
+                    d.SerialNumber = "device" + i;
+                    devices.Insert(d);
+                    if (i >= 50) { devices.Remove("device" + (i - 50)); }
+                }
+            });
+            changes.Start();
+            try
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                while (watch.ElapsedMilliseconds < 1000)
+                {
+                    devices.SendComponentEvent(new byte[0], "nosuchdevice");
+                }
+            }
+            finally
+            {
+                done = true;
+                changes.Join();
+            }
+        }
+
+        [Fact]
+        public void LocalStorageTakesASecondRecord()
+        {
+            LocalStorage table = new LocalStorage("efsta");
+            table.AddRecord();
+            table.AddRecord();
+            Assert.Equal(2, table.Rows.Count);
         }
 
         [Fact]

@@ -25,12 +25,13 @@ namespace BrameTia.Tests
             SqlServer = ServiceHost.StartStandIn("SqlServer", "SqlServerStandIn", SqlPort, DataFolder);
         }
 
-        private ServiceHost StartService(string folder = null)
+        private ServiceHost StartService(string folder = null, Action<XDocument> configure = null)
         {
             return new ServiceHost(config =>
             {
                 config.Descendants("connectionStrings").Single().Element("add").SetAttributeValue("connectionString", $"Data Source=127.0.0.1,{SqlPort};Initial Catalog=efstatest;User ID=sa;Password=x");
                 config.Descendants("efsta").Single().SetAttributeValue("restapi", $"http://127.0.0.1:{FiscalPort}/api/receipt");
+                configure?.Invoke(config);
             }, folder);
         }
 
@@ -81,6 +82,27 @@ namespace BrameTia.Tests
                 Assert.Equal(3, (int)rejected["state"]);
                 Assert.Equal("E104", (string)rejected["data"]["efstaerrorcode"]);
                 Assert.Contains("do not add up", (string)rejected["data"]["usermessage"]);
+            }
+        }
+
+        [Fact]
+        public void ComponentsLoadWhateverTheCaseOfTheirNameAndASpaceInTheirType()
+        {
+            FiscalService = ServiceHost.StartStandIn("FiscalService", "FiscalService", FiscalPort);
+            using (ServiceHost service = StartService(configure: config =>
+            {
+                XElement section = config.Descendants("section").Single(e => (string)e.Attribute("name") == "efsta");
+                section.SetAttributeValue("name", "EFSTA");
+                section.AddAfterSelf(new XElement("section", new XAttribute("name", "efsta2"), new XAttribute("type", "EFSTAComponent.Configuration, EFSTAComponent")));
+                XElement efsta = config.Descendants("efsta").Single();
+                efsta.Name = "EFSTA";
+                efsta.AddAfterSelf(new XElement(efsta) { Name = "efsta2" });
+            }))
+            using (Terminal t = service.Connect())
+            {
+                t.Send("logondevice", "mpeccorecomponent", "T1", new { devicetype = "CashRegister" });
+                Assert.Equal(0, (int)t.Send("componentavailable", "mpeccorecomponent", "T1", new { component = "EFSTA" })["state"]);
+                Assert.Equal(0, (int)t.Send("componentavailable", "mpeccorecomponent", "T1", new { component = "efsta2" })["state"]);
             }
         }
 

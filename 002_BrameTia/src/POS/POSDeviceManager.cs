@@ -51,13 +51,16 @@ namespace BrameTia.POS
         public void SendComponentEvent(byte[] data, string serialno = "")
         {
 
-            // Iterates without taking the lock, so a concurrent Insert or Remove can make the
-            // enumeration throw.
-            foreach (var device in DeviceCollection.Values)
+            // Iterates under the lock, so a concurrent Insert or Remove cannot change the
+            // collection while it is enumerated.
+            lock (DeviceCollection)
             {
-                if (serialno.Length == 0 || serialno == device.SerialNumber)
+                foreach (var device in DeviceCollection.Values)
                 {
-                    device.SendEvent(data);
+                    if (serialno.Length == 0 || serialno == device.SerialNumber)
+                    {
+                        device.SendEvent(data);
+                    }
                 }
             }
 

@@ -53,7 +53,7 @@ namespace BrameTia.Plugin
                     if (!confsection.ElementInformation.IsPresent) continue;
 
 
-                    string Loadfile = $"{section.SectionInformation.Type.Split(',')[1]}.dll";
+                    string Loadfile = $"{section.SectionInformation.Type.Split(',')[1].Trim()}.dll";
                     string FullyQualifiedClassName = $"{section.SectionInformation.Type.Split('.')[0]}.Component";
 
                     Assembly cyretix = Assembly.LoadFrom(System.IO.Path.Combine(Environment.CurrentDirectory, Loadfile));
@@ -86,7 +86,7 @@ namespace BrameTia.Plugin
 
                     ComponentCatalogItem cci = new ComponentCatalogItem(section.SectionInformation.Name);
                     cci.Component = component;
-                    Catalog.Add(cci.Name, cci);
+                    Catalog.Add(cci.Name.ToLower(), cci);
 
                     Log.Info($"{FullyQualifiedClassName} {section.SectionInformation.Name} online!");
                 }

@@ -16,13 +16,13 @@ namespace BrameTia.SQL
                 $"[Timestamp] DATETIME2 NOT NULL," +
                 $"[Data] NVARCHAR(MAX) NOT NULL )";
             SetPrimaryKey("Id");
+            SetAutoIncrement("Id");
 
         }
 
         public void AddRecord()
         {
             var row = NewRow();
-            row["Id"] = 1;
             row["Timestamp"] = DateTime.Now;
             row["Data"] = DataContent;
             Rows.Add(row);
