@@ -128,8 +128,8 @@ namespace EFSTAComponent
 
         /// <summary>
         /// Returns the current counter and stores the counter plus one in the row with Id 1. On the
-        /// first call it writes 2 and returns "1", so the sequence goes 1, 2, 3, and so on. On any
-        /// error it returns an empty string.
+        /// first call it writes 2 and returns "1", so the sequence goes 1, 2, 3, and so on. Any
+        /// error is logged and passed on to PayTableAsync, which answers the request as failed.
         /// </summary>
         private String GetNextTransactionNumber()
         {
@@ -174,9 +174,8 @@ namespace EFSTAComponent
             catch (Exception ex)
             {
                 Log.Error(ex.Message);
-                // An empty number is still sent to the service, because PayTableAsync does not
-                // check it.
-                return "";
+                // No receipt goes to the service without its number.
+                throw;
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
@@ -50,8 +51,8 @@ namespace EFSTAComponent
         }
 
         /// <summary>
-        /// Header attributes are set before parsing the arrays. A bad JSON array stops filling at
-        /// that point, but the partly filled XML is still returned and sent.
+        /// Header attributes are set before parsing the arrays. A bad JSON array or item throws, so
+        /// no partly filled XML is returned and sent.
         /// </summary>
         public String Create()
         {
@@ -70,8 +71,8 @@ namespace EFSTAComponent
                 //parse positions to xml elements
                 var bson_positions = BsonSerializer.Deserialize<BsonArray>(Orders);
                 var positions = (Document.DocumentElement.SelectSingleNode("//Tra/ESR/PosA") as XmlElement);
-                // Each array item must be a document. Any other value throws an invalid cast, and
-                // the remaining arrays are skipped.
+                // Each array item must be a document. Any other value throws an invalid cast to the
+                // caller.
                 foreach (BsonDocument pos in bson_positions)
                 {
                     //create pos element
@@ -109,27 +110,28 @@ namespace EFSTAComponent
                     tax_element.SetAttribute("TaxG", tax.GetValue("id", 0).ToString());
                     tax_element.SetAttribute("Prc", tax.GetValue("percent", 0).ToString());
                     tax_element.SetAttribute("TAmt", tax.GetValue("tax", 0).ToString());
-                    var tax_amount = tax.GetValue("tax", 0).ToDouble();
+                    var tax_amount = tax.GetValue("tax", 0).ToDecimal();
                     tax_element.SetAttribute("Amt", tax.GetValue("pretaxamount", 0).ToString());
                     // Net is the gross amount minus the tax. For example, pretaxamount 11.9 and
-                    // tax 1.9 give Net 10. Double arithmetic can add rounding digits to the
-                    // result.
-                    var net_amount = tax.GetValue("pretaxamount", 0).ToDouble() - tax_amount;
-                    // Formats with the current culture, so the decimal separator depends on the
-                    // machine's locale.
-                    tax_element.SetAttribute("Net", net_amount.ToString());
+                    // tax 1.9 give Net 10. Decimal arithmetic adds no rounding digits.
+                    var net_amount = tax.GetValue("pretaxamount", 0).ToDecimal() - tax_amount;
+                    // Formats with a decimal point whatever the machine's locale; G29 drops
+                    // trailing zeros, so 10.0 is written as 10.
+                    tax_element.SetAttribute("Net", net_amount.ToString("G29", CultureInfo.InvariantCulture));
                     //attach to xml document
                     taxes.AppendChild(tax_element);
                 }
             }
             catch (BsonSerializationException esx)
             {
-                // Parse errors go only to the console, not to NLog.
+                // Parse errors go to the console and on to the caller.
                 Console.WriteLine(esx.Message);
+                throw;
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                throw;
             }
             return Document.OuterXml;
         }

@@ -35,13 +35,13 @@ namespace BrameTia.Tests
             }, folder);
         }
 
-        private static JObject PayTable(Terminal t, string total, string paid)
+        private static JObject PayTable(Terminal t, string total, string paid, object taxes = null)
         {
             return t.Send("PayTable", "efsta", "T1", new
             {
                 orders = new[] { new { id = 1, plu = 100, name = "Beer", taxid = 1, pretaxamount = 12.5 } },
                 paydata = new[] { new { name = "Cash", amount = double.Parse(paid) } },
-                taxrateamounts = new[] { new { id = 1, percent = 25, tax = 2.5, pretaxamount = 12.5 } },
+                taxrateamounts = taxes ?? new[] { new { id = 1, percent = 25, tax = 2.5, pretaxamount = 12.5 } },
                 receipttimestamp = "2026-12-13T10:00:00+01:00",
                 transactionlocation = "L1",
                 terminalid = "T1",
@@ -82,6 +82,26 @@ namespace BrameTia.Tests
                 Assert.Equal(3, (int)rejected["state"]);
                 Assert.Equal("E104", (string)rejected["data"]["efstaerrorcode"]);
                 Assert.Contains("do not add up", (string)rejected["data"]["usermessage"]);
+            }
+        }
+
+        [Fact]
+        public void PayTableSendsNoReceiptThatItCannotBuildOrNumber()
+        {
+            FiscalService = ServiceHost.StartStandIn("FiscalService", "FiscalService", FiscalPort);
+            using (ServiceHost service = StartService())
+            using (Terminal t = service.Connect())
+            {
+                t.Send("logondevice", "mpeccorecomponent", "T1", new { devicetype = "CashRegister" });
+                JObject badtaxes = PayTable(t, "12.5", "12.5", new[] { 1 });
+                Assert.Equal(3, (int)badtaxes["state"]);
+                Assert.Empty((JObject)badtaxes["data"]);
+
+                SqlServer.Kill();
+                SqlServer.WaitForExit();
+                JObject nonumber = PayTable(t, "12.5", "12.5");
+                Assert.Equal(3, (int)nonumber["state"]);
+                Assert.Empty((JObject)nonumber["data"]);
             }
         }
 

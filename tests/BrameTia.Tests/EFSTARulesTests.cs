@@ -1,4 +1,6 @@
 using EFSTAComponent;
+using System;
+using System.Globalization;
 using System.Xml;
 using Xunit;
 
@@ -38,14 +40,30 @@ namespace BrameTia.Tests
         }
 
         [Fact]
-        public void MissingKeysAreSentAsZeroAndABadArrayStopsTheFilling()
+        public void MissingKeysAreSentAsZeroAndABadArrayOrItemThrows()
         {
-            XmlDocument xml = Create("[{id:1}]", "not json", "[{id:2,percent:25,tax:2.5,pretaxamount:12.5}]");
-
+            XmlDocument xml = Create("[{id:1}]", "[{name:'Cash',amount:11.9}]", "[{id:2,percent:25,tax:2.5,pretaxamount:12.5}]");
             Assert.Equal("0", ((XmlElement)xml.SelectSingleNode("/Tra/ESR/PosA/Pos")).GetAttribute("Dsc"));
-            Assert.Null(xml.SelectSingleNode("/Tra/ESR/PayA/Pay"));
-            Assert.Null(xml.SelectSingleNode("/Tra/ESR/TaxA/Tax"));
-            Assert.Equal("7", ((XmlElement)xml.SelectSingleNode("/Tra/ESR")).GetAttribute("TN"));
+
+            Assert.ThrowsAny<Exception>(() => Create("[{id:1}]", "not json", "[{id:2,percent:25,tax:2.5,pretaxamount:12.5}]"));
+            Assert.ThrowsAny<Exception>(() => Create("[{id:1}]", "[{name:'Cash',amount:11.9}]", "[1]"));
+        }
+
+        [Fact]
+        public void NetIsWrittenWithAPointAndNoRoundingDigits()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                XmlDocument xml = Create("[]", "[]", "[{id:1,percent:12,tax:1.1,pretaxamount:10.3},{id:2,percent:25,tax:2.4,pretaxamount:12.5}]");
+                XmlNodeList taxes = xml.SelectNodes("/Tra/ESR/TaxA/Tax");
+                Assert.Equal("9.2|10.1", ((XmlElement)taxes[0]).GetAttribute("Net") + "|" + ((XmlElement)taxes[1]).GetAttribute("Net"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
