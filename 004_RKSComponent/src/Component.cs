@@ -160,7 +160,7 @@ namespace RKSComponent
 
                 this.CertificateCollection = this.MongoDB.GetCollection<CertificateDocument>(CertificatesCollectionName);
                   
-                this.CheckCertificate();
+                this.CheckCertificate().Wait();
                 
                 return true;
             }
@@ -179,11 +179,10 @@ namespace RKSComponent
         }
 
         /// <summary>
-        /// This is async void, so Configure returns before the lookup or insert finishes, and any
-        /// exception from the insert is not seen by Configure. Any failure of the lookup, not only
-        /// a missing entry, leads to an insert.
+        /// Configure waits for the lookup and the insert, so a failure of either makes Configure
+        /// fail. Only a missing entry leads to an insert.
         /// </summary>
-        private async void CheckCertificate()
+        private async Task CheckCertificate()
         {
             // Certificates are keyed by the user certificate serial number of the card, so every
             // card that has been used adds one entry for the export.
@@ -194,7 +193,7 @@ namespace RKSComponent
                 certificatedocument = await this.CertificateCollection.Find(filter).FirstAsync();    
                 Log.Info(string.Format("Certificate {0} found.", this.SignatureDevice.CertificateSerialnumber));
             }
-            catch (Exception)
+            catch (InvalidOperationException)
             {
                 certificatedocument = new CertificateDocument(this.SignatureDevice.CertificateSerialnumber, this.SignatureDevice.GetUserCertificateData(),
                         this.SignatureDevice.GetRootCertificateData());
@@ -731,9 +730,8 @@ namespace RKSComponent
                 newreceipt.JWSPayload = signaturedata.JWSPayload;
                 newreceipt.MachineCode = signaturedata.GetMachineCode();
 
-                // All backslashes are removed before the orders string is parsed as BSON. This
-                // also removes backslashes that are part of the order data itself.
-                var orderscombined = BsonSerializer.Deserialize<BsonArray>(requestdata.GetString(OrdersContentAttributeName).Replace("\\", ""));                
+                // The orders string is parsed as BSON as it was sent, with its escapes.
+                var orderscombined = BsonSerializer.Deserialize<BsonArray>(requestdata.GetString(OrdersContentAttributeName));                
                 newreceipt.Content = new BsonDocument().Add(OrdersContentAttributeName, orderscombined);
 
                 ////SUMM: 5. SaveSignedReceipt                
@@ -767,9 +765,8 @@ namespace RKSComponent
                         responsedata.Add(SignatureDeviceFailedAttributeName, "1");
                     }
 
-                    // The embedded receipt stays on the control document after it has been
-                    // written, so later responses keep returning the same start or collective
-                    // receipt.
+                    // The embedded receipt is not stored with the control document, so only the
+                    // response of the call that created the start or collective receipt returns it.
                     if (controldocument.EmbeddedReceipt != null)
                     {
                         responsedata.Add("embeddedreceipt", controldocument.EmbeddedReceipt.ToJson());
@@ -869,7 +866,7 @@ namespace RKSComponent
                 newreceipt.JWSPayload = signaturedata.JWSPayload;
                 newreceipt.MachineCode = signaturedata.GetMachineCode();
 
-                var orderscombined = BsonSerializer.Deserialize<BsonArray>(requestdata.GetString(OrdersContentAttributeName).Replace("\\", ""));                
+                var orderscombined = BsonSerializer.Deserialize<BsonArray>(requestdata.GetString(OrdersContentAttributeName));                
                 newreceipt.Content = new BsonDocument().Add(OrdersContentAttributeName, orderscombined);
 
                 ////SUMM: 5. SaveSignedReceipt                
@@ -1269,11 +1266,10 @@ namespace RKSComponent
                 Console.WriteLine(ae.Message);
                 throw new AccessViolationException(ae.Message);
             }
-            catch (Exception)
+            catch (InvalidOperationException)
             {
-                // Any exception from the lookup, not only an empty collection, leads here and
-                // creates a new control document and start receipt. A transient read error could
-                // therefore start a second chain in the same collection.
+                // Only an empty lookup (FirstAsync finds no control document) leads here and
+                // creates the control document and start receipt; a read error reaches the caller.
                 try
                 {
                     //Is throwed by .First() in case the controldocument not exist.
@@ -1282,7 +1278,7 @@ namespace RKSComponent
 
                     // This runs against the new control document before the start receipt is
                     // signed. If the card is missing, the start receipt is marked as failed and
-                    // the failed range begins at receipt 0, which is the default NextReceiptNo
+                    // the failed range begins at receipt 1, which is the default NextReceiptNo
                     // before it is set to 2.
                     await this.CheckSignatureDevice(cashregistername, controldocument);                    
                     ReceiptDocument startreceipt = new ReceiptDocument(ReceiptDocument.ReceiptTypes.Start);
@@ -1336,6 +1332,9 @@ namespace RKSComponent
                 catch (Exception e)
                 { 
                     Log.Error(e, MethodBase.GetCurrentMethod().Name);
+                    // The caller answers a failure instead of signing on a control document that
+                    // was not stored.
+                    controldocument = null;
                 }
             }
 

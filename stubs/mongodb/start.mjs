@@ -3,6 +3,7 @@
 // Usage: node start.mjs [port]   (default 27017); stops on SIGINT/SIGTERM.
 import { congodb } from '@push.rocks/smartmongo';
 import { HelloHandler } from '@push.rocks/smartmongo/dist_ts/congodb/server/handlers/HelloHandler.js';
+import { CommandRouter } from '@push.rocks/smartmongo/dist_ts/congodb/server/CommandRouter.js';
 
 const port = parseInt(process.argv[2] || '27017', 10);
 
@@ -23,6 +24,28 @@ HelloHandler.prototype.handle = async function (context)
     processId = processId ?? response.topologyVersion.processId;
     response.topologyVersion.processId = processId;
     return response;
+};
+
+// The failCommand fail point of a MongoDB server with test commands enabled, for the tests:
+// {configureFailPoint: 'failCommand', mode: 'alwaysOn' | 'off' | {times: n},
+//  data: {failCommands: [names], errorCode: n}} makes the named commands answer that error.
+let failPoint = null;
+const route = CommandRouter.prototype.route;
+CommandRouter.prototype.route = async function (parsed)
+{
+    const { commandName, command } = parsed;
+    if (commandName === 'configureFailPoint' && command.configureFailPoint === 'failCommand')
+    {
+        const mode = command.mode;
+        failPoint = mode === 'off' ? null : { times: mode === 'alwaysOn' ? Infinity : Number(mode.times), names: command.data.failCommands, code: Number(command.data.errorCode) };
+        return { ok: 1 };
+    }
+    if (failPoint && failPoint.times > 0 && failPoint.names.includes(commandName))
+    {
+        failPoint.times--;
+        return { ok: 0, errmsg: "Failing command via 'failCommand' failpoint", code: failPoint.code, codeName: 'FailPoint' };
+    }
+    return route.call(this, parsed);
 };
 
 const server = new congodb.CongoServer({ host: '127.0.0.1', port, storage: 'memory' });

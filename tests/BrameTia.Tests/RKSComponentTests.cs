@@ -1,3 +1,5 @@
+using MongoDB.Bson;
+using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -26,12 +28,7 @@ namespace BrameTia.Tests
 
             public MongoDBAndService()
             {
-                string folder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "mongodb"));
-                MongoDB = Process.Start(new ProcessStartInfo("node", $"start.mjs {MongoPort}") { WorkingDirectory = folder, RedirectStandardOutput = true });
-                if (!(MongoDB.StandardOutput.ReadLine() ?? "").Contains("listening"))
-                {
-                    throw new InvalidOperationException("The MongoDB stand-in did not start.");
-                }
+                MongoDB = StartMongoDB(MongoPort);
                 Service = StartService(MongoPort);
             }
 
@@ -56,6 +53,31 @@ namespace BrameTia.Tests
         public void Dispose()
         {
             Terminal.Dispose();
+        }
+
+        private static Process StartMongoDB(int port)
+        {
+            string folder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "mongodb"));
+            Process mongodb = Process.Start(new ProcessStartInfo("node", $"start.mjs {port}") { WorkingDirectory = folder, RedirectStandardOutput = true });
+            if (!(mongodb.StandardOutput.ReadLine() ?? "").Contains("listening"))
+            {
+                throw new InvalidOperationException("The MongoDB stand-in did not start.");
+            }
+            return mongodb;
+        }
+
+        /// <summary>
+        /// The stand-in's failCommand fail point: the named commands answer a time-out (error 50)
+        /// while the mode ("alwaysOn", or {times: n}) lasts.
+        /// </summary>
+        private static void FailCommands(int port, BsonValue mode, params string[] commands)
+        {
+            new MongoClient($"mongodb://127.0.0.1:{port}").GetDatabase("admin").RunCommand<BsonDocument>(new BsonDocument
+            {
+                { "configureFailPoint", "failCommand" },
+                { "mode", mode },
+                { "data", new BsonDocument { { "failCommands", new BsonArray(commands) }, { "errorCode", 50 } } },
+            });
         }
 
         private static ServiceHost StartService(int mongoport, Action<XDocument> configure = null)
@@ -160,17 +182,36 @@ namespace BrameTia.Tests
             return X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(Stand.Service.Folder, "signaturecard.pem")));
         }
 
+        /// <summary>
+        /// "find" and "insert": the certificate's lookup or insert on a new database fails.
+        /// </summary>
         [Theory]
         [InlineData("mongodb")]
         [InlineData("aeskey")]
-        public void ConfigureStaysOfflineWithoutMongoDBOrWithABadAESKey(string fault)
+        [InlineData("find")]
+        [InlineData("insert")]
+        public void ConfigureStaysOfflineWithoutMongoDBWithABadAESKeyOrWhenTheCertificateIsNotStored(string fault)
         {
-            int port = fault == "mongodb" ? ServiceHost.FreePort() : Stand.MongoPort;
-            using (ServiceHost service = StartService(port, config => { if (fault == "aeskey") { config.Descendants("rks").Single().SetAttributeValue("aeskey", Convert.ToBase64String(new byte[16])); } }))
-            using (Terminal t = service.Connect())
+            int port = fault == "aeskey" ? Stand.MongoPort : ServiceHost.FreePort();
+            using (Process mongodb = fault == "find" || fault == "insert" ? StartMongoDB(port) : null)
             {
-                t.Send("logondevice", "mpeccorecomponent", "T1", new { devicetype = "CashRegister" });
-                Assert.Equal(1, (int)t.Send("componentavailable", "mpeccorecomponent", "T1", new { component = "rks" })["state"]);
+                try
+                {
+                    if (mongodb != null)
+                    {
+                        FailCommands(port, "alwaysOn", fault);
+                    }
+                    using (ServiceHost service = StartService(port, config => { if (fault == "aeskey") { config.Descendants("rks").Single().SetAttributeValue("aeskey", Convert.ToBase64String(new byte[16])); } }))
+                    using (Terminal t = service.Connect())
+                    {
+                        t.Send("logondevice", "mpeccorecomponent", "T1", new { devicetype = "CashRegister" });
+                        Assert.Equal(1, (int)t.Send("componentavailable", "mpeccorecomponent", "T1", new { component = "rks" })["state"]);
+                    }
+                }
+                finally
+                {
+                    mongodb?.Kill();
+                }
             }
         }
 
@@ -200,6 +241,36 @@ namespace BrameTia.Tests
                 Assert.Equal(ChainValue(Jws(codes[i - 1])), fields[i][12]);
                 Assert.True(Verifies(Jws(codes[i]), Card()));
             }
+        }
+
+        [Fact]
+        public void ADatabaseErrorFailsTheSaleAndTheNextOneGoesOnWithTheChain()
+        {
+            // The control document of a new collection is not stored: nothing is signed on it.
+            FailCommands(Stand.MongoPort, new BsonDocument("times", 1), "insert");
+            Assert.Equal(3, (int)Pay(100)["state"]);
+            JObject first = Pay(100);
+            Assert.Equal("Startbeleg|2", $"{JObject.Parse((string)first["data"]["embeddedreceipt"])["receiptname"]}|{Fields(first)[3]}");
+
+            // A time-out while the control document is looked up starts no second chain.
+            FailCommands(Stand.MongoPort, new BsonDocument("times", 1), "find");
+            Assert.Equal(3, (int)Pay(100)["state"]);
+            JObject next = Pay(100);
+            Assert.Null(next["data"]["embeddedreceipt"]);
+            Assert.Equal($"3|{ChainValue(Jws((string)first["data"]["rksmachinecode"]))}", $"{Fields(next)[3]}|{Fields(next)[12]}");
+        }
+
+        [Fact]
+        public void OrdersAreStoredAsSent()
+        {
+            JArray orders = new JArray(new JObject { ["article"] = "Tea \"Earl Grey\" 1\\2", ["price"] = 100 });
+            foreach (string request in new[] { "PayTable", "RestoreTable" })
+            {
+                Fields(Send(request, new Dictionary<string, object> { ["taxrateamounts"] = new[] { new { rkstaxid = 1, amount = 100 } }, ["orders"] = orders }));
+            }
+            IMongoCollection<BsonDocument> receipts = new MongoClient($"mongodb://127.0.0.1:{Stand.MongoPort}").GetDatabase("MatrixDB").GetCollection<BsonDocument>(Collection);
+            Assert.Equal(new[] { "Pay|Tea \"Earl Grey\" 1\\2", "Void|Tea \"Earl Grey\" 1\\2" }, receipts.Find(new BsonDocument("receipttype", new BsonDocument("$in", new BsonArray { "Pay", "Void" }))).ToList()
+                .Select(r => $"{r["receipttype"]}|{r["content"]["orders"][0]["article"]}"));
         }
 
         [Fact]
