@@ -46,6 +46,24 @@ namespace CardReader.Tests
             Assert.Equal(original, File.ReadAllLines(Path.Combine(dir, IniFile)));
         }
 
+        /// <summary>
+        /// A key that begins a longer one ("beep", "beeplocation") is set on its own line, and a
+        /// file named without a folder is saved in the working directory.
+        /// </summary>
+        [Fact]
+        public void SetValueLeavesLongerKeysAndSaveTakesABareFileName()
+        {
+            WorkDir.Enter();
+            File.WriteAllLines("display.ini", new[] { "[LCDLogic]", "beeplocation=2", "beep=0", "[beeper]", ";beeptime=600" });
+            SettingFileBase file = new SettingFileBase("display.ini");
+
+            file.setValue("LCDLogic", "beep", "1", true);
+            file.setValue("beeper", "beep", "600", true);
+            Assert.True(file.Save());
+
+            Assert.Equal(new[] { "[LCDLogic]", "beeplocation=2", "beep=1", "", "[beeper]", "beep=600", ";beeptime=600" }, File.ReadAllLines("display.ini"));
+        }
+
         [Theory]
         [InlineData("customer=siemens", DataBaseSettingCollection.DataBaseCustomer.siemens)]
         [InlineData("customer=Unbekannt", DataBaseSettingCollection.DataBaseCustomer.Standard)]

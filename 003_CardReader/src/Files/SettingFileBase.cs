@@ -363,9 +363,10 @@ namespace CardReader.Files
                 // Commented Entry has same Value as new Value 
                 if (EntryPos < 0 && Regex.IsMatch(temp, @"^[ \t]*[" + CommentCharacters + "]"))
                 {
-                    // Drops only the first comment character. "## a=1" leaves "# a=1".
+                    // Drops only the first comment character. "## a=1" leaves "# a=1". The key must
+                    // end at '=' or the line end, so "#beeptime=1" is no comment of "beep".
                     String new_temp = temp.Substring(1).Trim();
-                    if (new_temp.StartsWith(Entry))
+                    if (Regex.IsMatch(new_temp, "^" + Regex.Escape(Entry) + @"\s*(=|$)"))
                     {
                         int VPos = new_temp.IndexOf("=");
                         if (VPos > 0)
@@ -382,8 +383,8 @@ namespace CardReader.Files
                     continue;
                 }
 
-                // Found Entry - set value
-                if (temp.StartsWith(Entry))
+                // Found Entry - set value; "beeplocation=2" is not the entry "beep"
+                if (Regex.IsMatch(temp, "^" + Regex.Escape(Entry) + @"\s*(=|$)"))
                 {
                     lines[i] = Entry + "=" + Value;
                     return true;
@@ -533,9 +534,9 @@ namespace CardReader.Files
 
             try
             {
-                // GetDirectoryName gives "" for a bare filename, and CreateDirectory("") throws.
-                // That surfaces as the IOException below.
-                String Dir = Path.GetDirectoryName(FileName);
+                // The full path, so a bare filename gets the current directory and not "", which
+                // CreateDirectory does not take.
+                String Dir = Path.GetDirectoryName(Path.GetFullPath(FileName));
                 if (!System.IO.Directory.Exists(Dir))
                 {
                     System.IO.Directory.CreateDirectory(Dir);
@@ -720,10 +721,9 @@ namespace CardReader.Files
         {
             if (!_WriteInProgress)
             {
-                _AllActions = new Dictionary<string, LockingInformation>();
-                // AddFileToLists combines the name with _directory. It is not checked for the
-                // ka_sperr prefix here.
-                AddFileToLists(_PathMonitor.Info.ChangedFileName);
+                // All ka_sperr files again, as at the start: the changed one alone would drop the
+                // locks of the others.
+                LoadFileInMemory();
             }
             else
             {
