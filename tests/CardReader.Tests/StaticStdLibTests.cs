@@ -23,6 +23,27 @@ namespace CardReader.Tests
             Assert.True(File.Exists(Path.Combine(dir, "print", "receitp", "receiptnr.dat")));
         }
 
+        /// <summary>
+        /// A file moved onto a name that is taken gets the number after the highest copy; a move
+        /// that fails leaves it where it was and says so.
+        /// </summary>
+        [Fact]
+        public void FilemoveNumbersATakenNameAndReportsAFailedMove()
+        {
+            WorkDir.Enter();
+            foreach (string name in new[] { "a.txt", "b.txt", "b(1).txt", "b(3).txt", "c.txt", "k+.txt", "k+(1).txt", "d.txt" })
+            {
+                File.WriteAllText(name, name);
+            }
+
+            Assert.Equal("b(4).txt", StaticStdLib.Filemove("a.txt", "b.txt"));
+            Assert.Equal("a.txt", File.ReadAllText("b(4).txt"));
+            Assert.Equal(Path.Combine(".", "k+(2).txt"), StaticStdLib.Filemove("c.txt", Path.Combine(".", "k+.txt")));
+            Assert.Equal("d.txt", StaticStdLib.Filemove("d.txt", Path.Combine("nofolder", "d.txt")));
+            Assert.False(StaticStdLib.IsFilemove("d.txt", Path.Combine("nofolder", "d.txt")));
+            Assert.True(File.Exists("d.txt"));
+        }
+
         /// <summary>The ports that .NET finds, shorter names first (COM2 before COM10).</summary>
         [Fact]
         public void SerialPortsAreListedShortNamesFirst()

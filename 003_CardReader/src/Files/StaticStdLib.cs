@@ -42,22 +42,24 @@ namespace CardReader.Files
 					{
 						string filename = Path.GetFileNameWithoutExtension(DestFile);
 						string fileext = Path.GetExtension(DestFile);
-						string path = DestFile.Replace(Path.GetFileName(DestFile), "");
-						string[] filenames = Directory.GetFiles(path);
+						string path = Path.GetDirectoryName(DestFile);
+						string[] filenames = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(DestFile)));
 
 						int counter = 1;
 						// der Unix Shell Pattern Target würde so aussehen
-						// [Dateiname](1)[irgendwas]
+						// [Dateiname](1)[Dateiextension]
 
-						// das gleiche in Regex
-						//\b[Dateiname]\b[(]\d[)].{1}\b[Dateiextension]\b
+						// das gleiche in Regex, Dateiname und -extension wörtlich; die nächste
+						// Nummer folgt auf die höchste vorhandene
+						//^[Dateiname][(](\d{1,9})[)][Dateiextension]$
 
-						Regex r = new Regex((@"\b" + filename + @"\b[(]" + @"\d" + @"[)].{1}" + @"\b" + fileext.Replace(".", "") + @"\b"));
+						Regex r = new Regex("^" + Regex.Escape(filename) + @"[(](\d{1,9})[)]" + Regex.Escape(fileext) + "$");
 
 						foreach (var file in filenames)
 						{
-							if (r.IsMatch(file))
-								counter++;
+							Match m = r.Match(Path.GetFileName(file));
+							if (m.Success && int.Parse(m.Groups[1].Value) >= counter)
+								counter = int.Parse(m.Groups[1].Value) + 1;
 						}
 
 						DestFile = Path.Combine(path, filename + "(" + counter + ")" + fileext);
@@ -68,6 +70,8 @@ namespace CardReader.Files
 			catch (Exception e)
 			{
 				Console.WriteLine(e.Message);
+				// nicht verschoben: die Datei liegt noch an ihrem Platz
+				DestFile = SourceFile;
 			}
 
 			return DestFile;
