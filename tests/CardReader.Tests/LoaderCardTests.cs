@@ -165,6 +165,14 @@ namespace CardReader.Tests
                 card = PollCard(helper, reader);
                 Assert.Equal(30.00m, card.Saldo);
 
+                // a manual balance correction (SALKO) of +2.50
+                DravotorLoaderTransaction salko = new DravotorLoaderTransaction { Card = card, Type = DravotorLoaderTransactionTypes.NONE, Amount = 2.5m };
+                salko.AddDetail("OtherType", "SALKO");
+                Assert.True(helper.MakeTransaktion(salko));
+                card = PollCard(helper, reader);
+                Assert.Equal(32.50m, card.Saldo);
+                Assert.Equal(new[] { "32.50" }, db.Rows("SELECT Saldo FROM vmgKarte"));
+
                 // a booking that the database refuses is queued in the OTRA file
                 long queued = OTRAHelperSQLite.GetOtraCount();
                 db.Execute("DELETE FROM vmgKarte");

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
+using System.Reflection;
 using CardReader.Application;
+using CardReader.Card;
 using SqlServerStandIn;
 
 namespace CardReader.Tests
@@ -17,16 +19,35 @@ namespace CardReader.Tests
         private readonly TdsServer Server;
         private readonly string ConnectionString;
 
-        public LoaderDatabase(string syncSection = "")
+        /// <param name="schema">Changes the text of the shipped script before it is run, for a
+        /// database whose procedures differ from it.</param>
+        public LoaderDatabase(string syncSection = "", Func<string, string> schema = null)
         {
             Server = new TdsServer(Folder, 0);
             Server.Start();
-            Server.RunScript("cardloader", Path.Combine(AppContext.BaseDirectory, "sql", "loader.sql"));
+            string script = Path.Combine(AppContext.BaseDirectory, "sql", "loader.sql");
+            if (schema != null)
+            {
+                string changed = Path.Combine(Folder, "loader.sql");
+                File.WriteAllText(changed, schema(File.ReadAllText(script)));
+                script = changed;
+            }
+            Server.RunScript("cardloader", script);
             string ini = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "secure", "db.ini")).Replace("14330", Server.Port.ToString());
             Directory.CreateDirectory("secure");
             File.WriteAllText(Path.Combine("secure", "db.ini"), ini + syncSection.Replace("14330", Server.Port.ToString()));
             Application_Values_CardReader.Initialize(true);
+            ForgetOtraQueue();
             ConnectionString = $"Data Source=127.0.0.1,{Server.Port};Initial Catalog=cardloader;User ID=sa;Password=x;Encrypt=false";
+        }
+
+        /// <summary>
+        /// OTRAHelperSQLite opens its queue of refused bookings (data/ of the working directory)
+        /// once for the process; a host started in the test's folder opens its own.
+        /// </summary>
+        internal static void ForgetOtraQueue()
+        {
+            typeof(OTRAHelperSQLite).GetField("_connection", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         private SqlCommand Command(SqlConnection connection, string sql, object[] args)

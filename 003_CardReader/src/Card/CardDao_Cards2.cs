@@ -19,7 +19,7 @@ namespace CardReader.Card
         public override DBRecordSet GetCard(string CardID)
         {
             // @CardSaldo is NULL when no balance is known. The first result row is returned, or
-            // null if the select fails.
+            // null if the select fails or gives no row.
             DB_Parameter uid = new DB_Parameter() { Name = "@KartenUID", ParameterWert = CardID };
             DB_Parameter balance = new DB_Parameter() { Name = "@CardSaldo" };
 			if (this._Balance.HasValue)
@@ -39,6 +39,10 @@ namespace CardReader.Card
                 Logger_Reader.WriteEntry("GetCardDB", "Select Error", DebugLevel.Service, "");
                 return null;
             }
+            if (_DataBaseConnection.ResultSet.Count < 1)
+            {
+                return null;
+            }
             return _DataBaseConnection.ResultSet[0];
         }
 		
@@ -53,7 +57,7 @@ namespace CardReader.Card
 			// The checks pick the booking procedure: the newest one if it exists in the database,
 			// otherwise the base spCardsStoreTransaction. SP2Available and SP3Available decide
 			// which extra parameters GetStandartParameter sends.
-			if(!_DataBaseConnection.SendSelectStatement("select  * from dbo.sysobjects where id = object_id(N'[dbo].[" + StoredProcedure + "]') and OBJECTPROPERTY(id, N'IsProcedure') = 1"))
+			if(!_DataBaseConnection.SendSelectStatement("select  * from dbo.sysobjects where id = object_id(N'[dbo].[" + StoredProcedure + "]') and OBJECTPROPERTY(id, N'IsProcedure') = 1") || _DataBaseConnection.ResultSet.Count < 1)
 			{
 				if(!_DataBaseConnection.SendSelectStatement("select  * from dbo.sysobjects where id = object_id(N'[dbo].[" + StoredProcedure + "]') and OBJECTPROPERTY(id, N'IsProcedure') = 1"))
 				{
@@ -626,11 +630,11 @@ namespace CardReader.Card
                 else
                 {
 					// The stored procedure reports its outcome in the ErrorCode column, and only
-					// "0" counts as success. A success after an earlier failure sets IsValid back
-					// to true, so the result reflects the last call in AllCalls.
+					// "0" counts as success. Only the first call sets IsValid to true; a later
+					// success leaves it as it is, so one failed call fails the whole booking.
 					if(this._DataBaseConnection.ResultSet[0].GetValue("ErrorCode") == "0")
 					{
-	                    if (!IsValid)
+	                    if (entry == AllCalls[0])
 	                    {
 	                        IsValid = true;
 	                    }
@@ -650,12 +654,12 @@ namespace CardReader.Card
                 OTRAHelperSQLite.CreateTransaction(StoredProcedure,Transaktiontobook.Card.CardID, AllCalls);
             }
 			
-            // The manual SALKO correction also writes the card balance directly as Saldo minus
-            // Amount. The value is formatted with '.' as decimal separator so SQL Server parses it
-            // under any culture.
+            // The manual SALKO correction also writes the card balance directly as Saldo plus
+            // Amount, the Saldo_neu of its booking. The value is formatted with '.' as decimal
+            // separator so SQL Server parses it under any culture.
             if(IsSalkoManual)
             {
-            	string query = "Update vmgKarte set Saldo = '"+(Transaktiontobook.Card.Saldo - Transaktiontobook.Amount).ToString().Replace(',','.')+"', Bearbeitetam=GetDate() where nummer2 = @nummer2";
+            	string query = "Update vmgKarte set Saldo = '"+(Transaktiontobook.Card.Saldo + Transaktiontobook.Amount).ToString().Replace(',','.')+"', Bearbeitetam=GetDate() where nummer2 = @nummer2";
             	List<DB_Parameter> salkoParam = new List<DB_Parameter>() { new DB_Parameter() { Name = "@nummer2", ParameterWert = Transaktiontobook.Card.CardID ?? string.Empty } };
             	if(!this._DataBaseConnection.SendUpdate(query, salkoParam, null))
             	{

@@ -274,10 +274,10 @@ namespace CardReader.Card
 
                         double _value=0;
 
-                        double.TryParse(details[1].Replace("€","").Trim(),out _value ); //den unterteil der Geldstückes "0,10" => "10"
+                        double.TryParse(details[1].Replace("€","").Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _value ); //den unterteil der Geldstückes "0,10" => "10"
                         // Turns the coin value into cents, so it can be cast to CashDispenserCoin.
-                        // "3*0,10+8*0,50+21*1,00+9*2,00" gives C10=3, C50=8, E1=21, E2=9 when the
-                        // comma is read as the decimal separator.
+                        // "3*0,10+8*0,50+21*1,00+9*2,00" gives C10=3, C50=8, E1=21, E2=9: the comma
+                        // is the decimal separator, whatever the culture.
                         centValue = (int) (_value*100);
          
 

@@ -21,7 +21,7 @@ namespace CardReader.Card
 
         /// <summary>
         /// Idempotent once connected; the tables are created only when the file did not exist
-        /// before.
+        /// before. A connection that fails its test is dropped, so the next call tries again.
         /// </summary>
         public static bool InitHelper()
         {
@@ -52,7 +52,12 @@ namespace CardReader.Card
                 _connection.SendUpdate(CreateStatement);
                 _connection.SendUpdate(SecondCreate);
             }
-            return _connection.TestConnection();
+            if (!_connection.TestConnection())
+            {
+                _connection = null;
+                return false;
+            }
+            return true;
         }
 
         /// <summary>

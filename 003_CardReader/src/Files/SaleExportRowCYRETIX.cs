@@ -114,9 +114,8 @@ namespace CardReader.Files
         {
             set
             {
-                // An enum's ToString gives the member name, such as "KeyCardLoading", not its
-                // number.
-                this._ArticleNumber = value.ToString();
+                // The article number is the member's number, such as 65001 for KeyCardLoading.
+                this._ArticleNumber = ((int)value).ToString();
                 // There is no default branch. Key_Card_Initialis, RueckPLU_Ladung and
                 // RueckPLU_Webladung leave the position type, description and payment type as they
                 // were.
