@@ -109,6 +109,11 @@ namespace CardReader.Tests
                 Assert.Equal(("AUFCH", 10m, 10m, new DateTime(2026, 3, 1, 9, 0, 0)), (history.TransType, history.TransAmount, history.TransEndsaldo, history.TransDatum));
                 Assert.Null(card.OpenTransactionAmount);
 
+                // a card that the database locks is not valid
+                db.Execute("UPDATE vmgKarte SET gesperrt = 1");
+                Assert.False(PollCard(helper, reader).Valid);
+                db.Execute("UPDATE vmgKarte SET gesperrt = 0");
+
                 // a card that the database does not know is taken into vmgKarte as it is read
                 db.Execute("UPDATE vmgHGUG SET CashAllowed = 0");
                 Assert.False(PollCard(helper, reader).Valid);
@@ -260,6 +265,20 @@ namespace CardReader.Tests
                 Assert.Equal(new[] { "AUFCH|5.00|10.00|15.00|0|1" }, db.Rows("SELECT Typ, Betrag, alterSaldo, neuerSaldo, Status, Zaehler FROM vmgKarteTransaktionen2"));
                 Assert.Null(helper.GetOtras("12345"));
 
+                // two open top-ups, +5.00 and +3.00; the first one's write did reach the card
+                card = PollCard(helper, reader);
+                standIn.Send("out");
+                Assert.False(Book(helper, card, DravotorLoaderTransactionTypes.AUFCH, 5m));
+                Assert.False(Book(helper, card, DravotorLoaderTransactionTypes.AUFCH, 3m));
+                standIn.Send("in");
+                PollCard(helper, reader);
+                Assert.Equal(0, reader.SetBalance(2000));
+                // reading the card confirms the first one; only the second is still to be written
+                card = PollCard(helper, reader);
+                Assert.Equal((3m, 20.00m), (card.OpenTransactionAmount.TransAmount, card.Saldo));
+                Assert.Equal(0, helper.BookOpenTransaction(card));
+                Assert.Equal(23.00m, PollCard(helper, reader).Saldo);
+                Assert.Equal(new[] { "AUFCH|5.00|15.00|20.00|0", "AUFCH|3.00|20.00|23.00|0" }, db.Rows("SELECT Typ, Betrag, alterSaldo, neuerSaldo, Status FROM vmgKarteTransaktionen2 WHERE KT_ID > 1"));
             }
             finally
             {

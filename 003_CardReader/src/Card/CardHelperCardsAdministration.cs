@@ -159,15 +159,15 @@ namespace CardReader.Card
         /// <summary>
         /// Loads pending transactions for the card. A pending entry the card already carries
         /// (reader progress counter one past it and reader balance equal to its end balance) is
-        /// confirmed in the DB at once. All others are summed into OpenTransactionAmount, keyed by
-        /// the first unsettled ID.
+        /// confirmed in the DB at once and left out of OpenTransactions. All others are summed into
+        /// OpenTransactionAmount, keyed by the first unsettled ID.
         /// </summary>
         protected void FillOpenTransactions(ref DravotorLoaderCard card, CardReaderCardInformation Cardinformation)
         {
             List<CardTransactions> list = this._CardDao.GetOtras(card.CardID);
             if ((list != null) && (list.Count != 0))
             {
-                card.OpenTransactions = list;
+                card.OpenTransactions = new List<CardTransactions>(list);
                 OpenTransaction openAmount = new OpenTransaction();
                 openAmount.TransAmount = 0M;
                 foreach (CardTransactions openTransaction in list)
@@ -178,6 +178,7 @@ namespace CardReader.Card
                     if ((Cardinformation.ProgressCounter == (openTransaction.ProgressCounter + 1L)) && (Cardinformation.Balance == openTransaction.TransEndSaldoCent))
                     {
                         this._CardDao.BookOtra(openTransaction.TransActionID, openTransaction.TransEndsaldo - openTransaction.TransAmount, ((int)openTransaction.ProgressCounter) + 1, openTransaction.TransAmount);
+                        card.OpenTransactions.Remove(openTransaction);
                     }
                     else
                     {
@@ -266,8 +267,7 @@ namespace CardReader.Card
                 validText = "CostCenterCard";
             }
             bool valid = true;
-            // Unknown cards are inserted into the DB. Note that errorCode is not used in the
-            // validity decision below.
+            // Unknown cards are inserted into the DB.
             if (errorCode == SPErrorCodes.NotInDB)
             {
                 validText = "ErrorCode NotInDB";
@@ -276,11 +276,16 @@ namespace CardReader.Card
                     errorCode = SPErrorCodes.ValidCard;
                 }
             }
-            // First matching reason wins: cost-centre, then reader status, then locked card
-            // status.
+            // First matching reason wins: cost-centre, then the DB error code, then reader
+            // status, then locked card status.
             if (card.CardCategory == CardCategory.COSTCENTERCARD)
             {
                 validText = "costcentercard";
+                valid = false;
+            }
+            else if (errorCode != SPErrorCodes.ValidCard)
+            {
+                validText = "ErrorCode " + errorCode;
                 valid = false;
             }
             else if ((readerinfo.CardReaderCardStatus != CardReaderCardStatus.NOERROR) && (readerinfo.CardReaderCardStatus != CardReaderCardStatus.CARDPRESENT))
