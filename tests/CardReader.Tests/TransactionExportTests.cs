@@ -41,6 +41,10 @@ namespace CardReader.Tests
                 {
                     TransactionHelperSQLite.TransactionInformation open = helper.GetActualTransactionInfo();
                     Assert.Equal((2, 6.5m), (open.TransactionCount, open.TransactionAmount));
+                    // a folder that is not there takes no export file: nothing is exported
+                    TransactionHelperSQLite.TransactionInformation refused = helper.ExportTransactions(Path.Combine(target, "missing"));
+                    Assert.Equal((0, 0m, 0L), (refused.TransactionCount, refused.TransactionAmount, refused.ExportID));
+                    Assert.Equal(2, helper.GetActualTransactionInfo().TransactionCount);
                     TransactionHelperSQLite.TransactionInformation exported = helper.ExportTransactions(target);
                     Assert.Equal((3, 6.5m, 1L), (exported.TransactionCount, exported.TransactionAmount, exported.ExportID));
                     Assert.Equal(0, helper.GetActualTransactionInfo().TransactionCount);
@@ -72,7 +76,7 @@ namespace CardReader.Tests
 
         /// <summary>
         /// A '|'-separated file: a row not there is stored, an open one (status 2) is booked, one
-        /// already there is left alone.
+        /// already there is left alone; a card ID is kept as written, leading zeros included.
         /// </summary>
         [Fact]
         public void TextFileImportStoresNewRowsBooksOpenOnesAndSkipsKnownOnes()
@@ -85,10 +89,11 @@ namespace CardReader.Tests
                 "1|4711|8|LOADER01|T1|1|AUFCH|06.05.2024 12:00:00|20.00|30.00|10.00|4||||||0|0|g1|1|0|0||",
                 "1|4711|9|LOADER01|T1|1|VERK|06.05.2024 12:05:00|30.00|28.00|-2.00|5||||||0|0|g2|1|0|0||",
                 "1|4711|10|LOADER01|T1|1|VERK|06.05.2024 12:10:00|28.00|25.50|-2.50|6||||||0|0|g3|1|0|0||",
+                "1|04712|11|LOADER01|T1|1|AUFCH|06.05.2024 12:15:00|0.00|4.00|4.00|1||||||0|0|g4|1|0|0||",
             });
             using (LoaderDatabase loader = new LoaderDatabase())
             {
-                loader.Execute("INSERT INTO vmgKarte (Nummer2, Saldo) VALUES ('4711', 20)");
+                loader.Execute("INSERT INTO vmgKarte (Nummer2, Saldo) VALUES ('4711', 20), ('04712', 0)");
                 Booked(loader, "4711", "AUFCH", 10m, "g1", 2);
                 Booked(loader, "4711", "VERK", -2m, "g2", 0);
                 TransactionHelperSQLite.TransactionImportInformation result;
@@ -96,10 +101,10 @@ namespace CardReader.Tests
                 {
                     result = helper.ImportTransactions(file);
                 }
-                Assert.Equal((3, 2, 1, 0), (result.TransactionCount_ges, result.TransactionCount_imported, result.TransactionCount_allready_imported, result.TransactionCount_errors));
+                Assert.Equal((4, 3, 1, 0), (result.TransactionCount_ges, result.TransactionCount_imported, result.TransactionCount_allready_imported, result.TransactionCount_errors));
                 Assert.True(File.Exists(file + ".imp") && !File.Exists(file) && !File.Exists(file + ".tmp"));
-                Assert.Equal(new[] { "g1|0", "g2|0", "g3|0" }, loader.Rows("SELECT GUID, Status FROM vmgKarteTransaktionen2 ORDER BY KT_ID"));
-                Assert.Equal(new[] { "25.50" }, loader.Rows("SELECT Saldo FROM vmgKarte WHERE Nummer2 = '4711'"));
+                Assert.Equal(new[] { "g1|0", "g2|0", "g3|0", "g4|0" }, loader.Rows("SELECT GUID, Status FROM vmgKarteTransaktionen2 ORDER BY KT_ID"));
+                Assert.Equal(new[] { "4711|25.50", "04712|4.00" }, loader.Rows("SELECT Nummer2, Saldo FROM vmgKarte ORDER BY K_ID"));
             }
         }
     }

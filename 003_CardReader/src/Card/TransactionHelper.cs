@@ -185,9 +185,8 @@ namespace CardReader.Card
         {
             int index;
             CardTransaction cardTransaction = new CardTransaction();
-            // The card UID column is parsed as a 32-bit integer and written back as text, which
-            // drops leading zeros and throws on non-numeric or overflowing input.
-            cardTransaction.CardNo2 = Convert.ToString(Convert.ToInt32(line[(index = 1)]));
+            // The card UID column is taken as the text it is, leading zeros included.
+            cardTransaction.CardNo2 = line[(index = 1)];
             cardTransaction.VoucherNo = line[++index];
             cardTransaction.DeviceId = line[++index];
             cardTransaction.Terminal = line[++index];

@@ -107,7 +107,8 @@ namespace CardReader.Transaction
 			if (transtoexport == null)
 				return ti;
 			ti.TransactionCount = transtoexport.Count;
-			InitDataBase(target);
+			if (!InitDataBase(target))
+				return new TransactionInformation();
 
 			decimal? ret = ExportTransactions(transtoexport);
 			if (ret != null)
