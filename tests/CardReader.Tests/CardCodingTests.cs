@@ -184,6 +184,8 @@ namespace CardReader.Tests
 
                 command = GetCard(coder, CardTypes.PP);
                 Assert.True(command.Coded);
+                // a CC request carries no PP part: nothing of it fits the prepaid layout
+                Assert.False(coder.WriteCard(new ReaderCom { cType = CardTypes.CC, Coded = true, CCCard = new CC_CardSiemens { GID = "C0FFEE42" } }));
                 PP_CardSiemens card = null;
                 CardReaderToWebBrowser.GetCard(command.CardInfo.MemoryValueString, ref card);
                 Assert.Equal("4711", card.KeyCard);
@@ -263,9 +265,11 @@ namespace CardReader.Tests
                 // the card to code is read first: it has no segment yet
                 Step(reader, "SearchandSelectCard");
                 Assert.Equal(CardReaderLegicConnectionReturnCodes.SEGMENT_NOT_FOUND, Step(reader, "ReadLEgicData", layout));
-                creator.SetInputetValues(new Dictionary<int, Dictionary<string, string>> { { 999, new Dictionary<string, string> { { "User_ID", "4711" } } } });
+                creator.SetInputetValues(new Dictionary<int, Dictionary<string, string>> { { 999, new Dictionary<string, string> { { "User_ID", "4711" }, { "Value", "1000" } } } });
                 // the SM4500 adds one segment with its own frame and writes its values
                 Assert.Equal(0, reader.AddMemoryIndexToCard(0));
+                // the cash segment's value is still to be written
+                Assert.NotEmpty(layout.WritingValues[1]);
                 // AddActualCardMemoryToCard takes this step for a Legic key file: the first segment
                 // exists already, the second is added with the master token's zone
                 List<int> parts = new List<int>();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using CardReader.Action;
 using CardReader.CardContent;
 using CardReader.Device;
@@ -57,6 +58,8 @@ namespace CardReader.Tests
             host.InitReader("LegicSM4200", standIn.Port, false);
             Assert.Equal(DeviceStatus.ERROR, host.DeviceStatus);
             Assert.Equal(0, host.DeviceInformationCollection.AvailableCards);
+            // no memory definition is loaded: the CYRETIX matrix is empty
+            Assert.Equal(string.Empty, host.GetStructTextCustomerFormatet("CYRETIX"));
             host.Dispose();
 
             SM4200_SerielPort reader = new SM4200_SerielPort(new DeviceSettings { Port = standIn.Port });
@@ -70,6 +73,23 @@ namespace CardReader.Tests
                 reader.StartCardAccepting(null);
                 Assert.Equal(DeviceStatus.NOTAVAILABLE, reader.DeviceInfo.DeviceStatus);
                 Assert.False(reader.isStartCardAccepting);
+            }
+            finally
+            {
+                reader.DisposeDevice();
+            }
+        }
+
+        [Fact]
+        public void ConnectingOnAPortThatIsNotThereLeavesTheReaderInError()
+        {
+            WorkDir.Enter("secure/application.ini");
+            SM4200_SerielPort reader = new SM4200_SerielPort(new DeviceSettings { Port = Path.Combine(Path.GetTempPath(), "cardreader-port-" + Guid.NewGuid().ToString("N")) });
+            try
+            {
+                // InitReader's step once the licence check holds: the port does not open
+                reader.InitializeDevice();
+                Assert.Equal(DeviceStatus.ERROR, reader.DeviceInfo.DeviceStatus);
             }
             finally
             {
@@ -185,6 +205,38 @@ namespace CardReader.Tests
                 Assert.Equal(2500, card.Balance);
                 Assert.Equal(2500, card.ShadowBalance);
                 Assert.Equal(1, card.ProgressCounter);
+            }
+            finally
+            {
+                reader.DisposeDevice();
+            }
+        }
+
+        private static string CashSegment(SerialCardStandIn standIn)
+        {
+            return Array.Find(standIn.Dump().Split('\n'), line => line.StartsWith("segment 11 22 44"));
+        }
+
+        [Fact]
+        public void WritingAFieldOfTheCommonSegmentWritesItThereAndNotIntoTheCashSegment()
+        {
+            WorkDir.Enter("legiccommoncash");
+            using SerialCardStandIn standIn = SerialCardStandIn.Start("--field", "User_ID=00003039", "--field", "Value=0003E8", "--field", "S_TNI=07");
+            SM4200_SerielPort reader = new SM4200_SerielPort(new DeviceSettings { Port = standIn.Port });
+            try
+            {
+                LegicStdCommonAndCash layout = new LegicStdCommonAndCash(new List<byte[]> { CommonStamp, CashStamp });
+                ReadLegic(reader, layout);
+                string cashSegment = CashSegment(standIn);
+
+                reader.SetValue("User_ID", "4711");
+                // the step that the gated WriteAction takes for a Legic card
+                Assert.Equal(CardReaderLegicConnectionReturnCodes.SUCCESS, Step(reader, "WriteLEgicData", layout));
+
+                // the cash segment is left as it was
+                Assert.Equal(cashSegment, CashSegment(standIn));
+                CardReaderCardInformation card = ReadLegic(reader, new LegicStdCommonAndCash(new List<byte[]> { CommonStamp, CashStamp }));
+                Assert.Equal(("4711", 1000m), (card.CardId, card.Balance));
             }
             finally
             {

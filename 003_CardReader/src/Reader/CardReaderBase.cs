@@ -404,7 +404,7 @@ namespace CardReader.Reader
         /// <summary>
         /// Tries each known stamp until SEARCH_SEGMENT succeeds, then reads the segment and checks
         /// every logical CRC on the card. The stamp that matched is kept in ActualReadingStamp so
-        /// that writes address the same segment. Exceptions are logged and still yield SUCCESS.
+        /// that writes address the same segment. Exceptions are logged and yield CATCHINFUNCTION.
         /// </summary>
         protected CardReaderLegicConnectionReturnCodes ReadLegicSegment(
             LegiCardSegment actualSegment)
@@ -475,6 +475,7 @@ namespace CardReader.Reader
             catch (Exception ex)
             {
                 Logger_Reader.WriteError(ex);
+                return CardReaderLegicConnectionReturnCodes.CATCHINFUNCTION;
             }
             finally
             {
@@ -548,8 +549,8 @@ namespace CardReader.Reader
                 {
                     actualSegment.SearchForRead = false;
                     // Reuses the stamp found when the card was read, so the write targets the same
-                    // segment.
-                    if (ActualReadingStamp != null)
+                    // segment: the segment's own, or the last one found for a segment not searched.
+                    if (ActualReadingStamp != null && actualSegment.ActualStamp == null)
                     {
                         actualSegment.ActualStamp = ActualReadingStamp;
                     }

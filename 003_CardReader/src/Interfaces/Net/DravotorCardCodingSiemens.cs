@@ -119,9 +119,9 @@ namespace CardReader.Interfaces.Net
                         }
                     }
                 }
-                // On an already coded card the counter is read from PPCard even for a CC request,
-                // so PPCard must be non-null whenever Coded is set.
-                if (todo.Coded)
+                // On an already coded card the counter is read from PPCard, even for a CC request;
+                // a request without a PP part carries no counter and leaves the card's as read.
+                if (todo.Coded && todo.PPCard != null)
                 {
                     if (StaticStdLib.IsInterfaceImplemented(_cardReader.CardMemoryClss, typeof(ICashSegment)))
                     {

@@ -207,10 +207,13 @@ namespace CardReader.Interfaces.Net
                                 if (keytocheck.Length > 0)
                                 {
                                     Kaba_User_5Byte usercardpart = new Kaba_User_5Byte(keytocheck);
-                                    // A failed read reports "" and then still reports the card ID
-                                    // below, so the callback may run twice.
+                                    // A failed read reports "" alone: the card ID below is read
+                                    // only from a card that was read.
                                     if (_cardReader.ReadData(usercardpart) != 0)
+                                    {
                                         _searchcardidcallback("");
+                                        return;
+                                    }
                                     FoundCardIDStatus = CardIDStatus.CardIDSettet_ExtAppl;
                                     string cardid = usercardpart.GetCardID();
                                     _searchcardidcallback(cardid);                                    

@@ -382,7 +382,7 @@ namespace CardReader.Interfaces.Net
                 return ActualInfo.ToString();
             else
             {
-                if (_cardReader.CardMemoryClss.GetType() == typeof(LegicCYRETIX_Prime))
+                if (_cardReader.CardMemoryClss != null && _cardReader.CardMemoryClss.GetType() == typeof(LegicCYRETIX_Prime))
                 {
                     LegicCYRETIX_Prime temp = (LegicCYRETIX_Prime)_cardReader.CardMemoryClss;
                     if (temp != null)

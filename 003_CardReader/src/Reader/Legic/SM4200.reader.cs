@@ -170,7 +170,8 @@ namespace CardReader.Reader.Legic
         public int AddSegmentToCard(int index)
         {
             // The value lists are copied so that the card memory can be narrowed to the one
-            // segment being written without changing the caller's lists.
+            // segment being written without changing the caller's lists; the other segments'
+            // values are put back afterwards.
             Dictionary<int, List<CardMemoryValueBase>> localWritingValues = new Dictionary<int,List<CardMemoryValueBase>>();
             CardMemoryLegic cml = (CardMemoryLegic)_CardMemoryClass;
 
@@ -196,6 +197,7 @@ namespace CardReader.Reader.Legic
             // 1 when the reader rejects the segment. Otherwise the write result is returned.
             if (!TokensInRom.TryGetValue(cmi.StampString, out info))
             {
+                cml.WritingValues = localWritingValues;
                 return -1;
             }
             cmi.MasterTokenZone = info.KeyArt;
@@ -203,10 +205,13 @@ namespace CardReader.Reader.Legic
 
             if (_ResponseData.CommandState != ResponseStates.OK)
             {
+                cml.WritingValues = localWritingValues;
                 return 1;
             }
 
             CardReaderLegicConnectionReturnCodes retVal = (CardReaderLegicConnectionReturnCodes)WriteLEgicData(cml);
+            localWritingValues.Remove(index);
+            cml.WritingValues = localWritingValues;
 
             return (int)retVal;
         }

@@ -118,7 +118,8 @@ namespace CardReader.Reader.Legic
         protected override void InitializeDeviceSpecs()
         {
             this._ResponseData = base.WriteCommand(Legic4200ChipCommands.APPL_STATE_GETSTATE, TransmitionState_Command.OnlySend);
-            if ((this._ResponseData.ResponseState & 2) != 0)
+            // No reply at all (e.g. a port that could not be opened) is an error as well.
+            if ((this._ResponseData.ResponseState & 2) != 0 || this._ResponseData.CommandState != ResponseStates.OK)
             {
                 this.DeviceInfo.DeviceStatus = DeviceStatus.ERROR;
                 Logger_Reader.WriteEntry("InitializeDeviceSpecs", "Error on APPL_STATE_IDLE", DebugLevel.Service, "");
