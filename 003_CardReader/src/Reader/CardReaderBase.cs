@@ -344,8 +344,8 @@ namespace CardReader.Reader
         /// <summary>
         /// Reads the given memory definition from the card and makes it the current one. It returns
         /// 0 when the read succeeded or for Legic CRC_FALSE. It returns 1 for other Legic failures
-        /// and for Mifare authentication errors, and -1 for a Mifare read error or an unsupported
-        /// card type. IdentifyCard maps -1 to a reading error and 1 to an invalid card.
+        /// and for Mifare authentication errors or exceptions, and -1 for a Mifare read error or an
+        /// unsupported card type. IdentifyCard maps -1 to a reading error and 1 to an invalid card.
         /// </summary>
         public int ReadData(CardMemoryBase segment)
         {
@@ -376,8 +376,8 @@ namespace CardReader.Reader
                     }
 
                     break;
-                // Any Mifare code other than those listed (for example SELECT_SECTOR_ERROR or
-                // CATCHINFUNCTION) leaves iRetVal at 0.
+                // Any Mifare code other than those listed (for example SELECT_SECTOR_ERROR) leaves
+                // iRetVal at 0.
                 case CardReaderCardTypes.MifareClassic:
                     iRetVal = 0;
                     _EmRetCode = ReadMifareData(segment);
@@ -387,6 +387,7 @@ namespace CardReader.Reader
                         case CardReaderMifareConnectionReturnCodes.SUCCESS:
                             break;
                         case CardReaderMifareConnectionReturnCodes.AUTHENTICATE_ERROR:
+                        case CardReaderMifareConnectionReturnCodes.CATCHINFUNCTION:
                             iRetVal = 1;
                             break;
                         case CardReaderMifareConnectionReturnCodes.READ_ERROR:
