@@ -43,8 +43,8 @@ namespace CardReader.Action
         }
 
         /// <summary>
-        /// Returns true when the counter condition holds. The final assignment overwrites the group
-        /// and lock checks, so only the counter decides, provided every needed key exists.
+        /// Returns true when the groups or the lock state of the card must change, or when the
+        /// counter condition holds, provided every needed key exists.
         /// </summary>
         public bool IsActionWorkable(CardAction Action, Dictionary<string, object> ActualCardValues)
         {
@@ -94,9 +94,9 @@ namespace CardReader.Action
             }
             if (!ActualCardValues.TryGetValue("counter", out temp))
                 return false;
-            // Workable when the action counter is at least the card counter, e.g. 5 >= 5 gives
-            // true.
-            result = Action.Zaehler >= Extenstions.ObjectExtension.Get_Int(temp);
+            // Also workable when the action counter is at least the card counter, e.g. 5 >= 5
+            // gives true.
+            result = result || Action.Zaehler >= Extenstions.ObjectExtension.Get_Int(temp);
             return result;
         }
 

@@ -175,11 +175,8 @@ namespace CardReader.Action
         {
             if (!_WriteInProgress)
             {
-                // Only the file that changed is reloaded; actions from other files are lost until
-                // a full load.
-                _AvailableCardsForAction = new List<string>();
-                _AllActions = new Dictionary<string, List<CardAction>>();
-                AddFileToLists(_PathMonitor.Info.FullFileAndPathName);
+                // All files are read again, so the actions of the other files are kept.
+                LoadActionFileInMemory();
             }
             else
             {
@@ -201,9 +198,9 @@ namespace CardReader.Action
 
             var result = false;
             _WriteInProgress = true;
-            var filename = Path.Combine(_directory, GetBookingFileName());
             try
             {
+                var filename = Path.Combine(_directory, GetBookingFileName());
                 // Append mode with the system ANSI code page, the same encoding the reader uses.
                 using (StreamWriter sw = new StreamWriter(filename, true, System.Text.Encoding.Default))
                 {
@@ -215,6 +212,8 @@ namespace CardReader.Action
             catch (Exception ex)
             {
                 _logger.WriteError(ex, DebugLevel.None);
+                // The flag is cleared, so the next change of the folder is read again.
+                _WriteInProgress = false;
                 result = false;
             }
 

@@ -82,9 +82,10 @@ namespace CardReader.Action
                 if (Row[(int)RowPositions.PriceList].Length > 0)
                     _Action.PriceList = Row[(int)RowPositions.PriceList].Get_Int();
 
-                // Read from the ValidTo column but stored in GueltigAb.
+                // The valid-to date goes to GesperrtAb, which the layouts write as the card's valid-to
+                // date.
                 if (Row[(int)RowPositions.ValidTo].Length > 0)
-                    _Action.GueltigAb = Row[(int)RowPositions.ValidTo].Get_DateTime("d.m.Y");
+                    _Action.GesperrtAb = Row[(int)RowPositions.ValidTo].Get_DateTime("d.m.Y");
 
                 if (Row[(int)RowPositions.CostCenter].Length > 0)
                     _Action.CostCenterNumber = Row[(int)RowPositions.CostCenter];

@@ -164,12 +164,12 @@ namespace CardReader.Action {
 
                 _CardsConnection.SendUpdate(sqlStoredProcedure);
 
-                SqlConnection cn = new SqlConnection();
+                using SqlConnection cn = new SqlConnection();
                 cn.ConnectionString = _CardsConnection.ConnectionString;
                 cn.Open();
-                SqlCommand cmd = cn.CreateCommand();
+                using SqlCommand cmd = cn.CreateCommand();
                 cmd.CommandText = "Select * from vmgkarteaktionen where status = 0 ";
-                SqlDataAdapter adapter = new SqlDataAdapter(cmd);
+                using SqlDataAdapter adapter = new SqlDataAdapter(cmd);
                 DataTable insertTable = new DataTable();
                 SqlCommandBuilder scb = new SqlCommandBuilder(adapter);
                 adapter.Fill(insertTable);
@@ -205,8 +205,8 @@ namespace CardReader.Action {
                             insertRow["Aktionszaehler"] = row.ActionCounter;
                             insertRow["Typ"] = row.ActionBaseType;
                             insertRow["status"] = 0;
-                            insertRow["daten1"] = row.HGrp;
-                            insertRow["daten2"] = row.UGrp;
+                            insertRow["daten1"] = (row.HGrp == null ? DBNull.Value : (object)row.HGrp);
+                            insertRow["daten2"] = (row.UGrp == null ? DBNull.Value : (object)row.UGrp);
                             insertRow["Preisliste"] = (row.PriceList == null ? DBNull.Value : (object)row.PriceList);
                             insertRow["daten3"] = row.BackBookingNumber;
                             insertRow["betrag1"] = row.AmountToBook;
@@ -230,6 +230,7 @@ namespace CardReader.Action {
                 }
                 catch (Exception ex) {
                     Logger_Reader.WriteError(ex, DebugLevel.None);
+                    result = false;
                 }
             }
             else {
@@ -350,7 +351,7 @@ namespace CardReader.Action {
                         }
                         string sqlStatement2 = "update vmgkarteAktionen set status =" + Action.Status +
                             ",durchgefuehrtAm=getdate(),durchgefuehrtVon='" + LoaderID + "' where id = " + Action.TabID;
-                        return !_CardsConnection.SendUpdate(sqlStatement2);
+                        return _CardsConnection.SendUpdate(sqlStatement2);
                     case (long)ActionTypes.Sperrung:
                     case (long)ActionTypes.Kartensperrung:
                         if (Action.Status == 1) {
@@ -359,7 +360,7 @@ namespace CardReader.Action {
                             }
                             sqlStatement2 = "update vmgkarteAktionen set status =" + Action.Status +
                                 ",durchgefuehrtAm=getdate(),durchgefuehrtVon='" + LoaderID + "' where id = " + Action.TabID;
-                            return !_CardsConnection.SendUpdate(sqlStatement2);
+                            return _CardsConnection.SendUpdate(sqlStatement2);
                         }
                         break;
                 }
