@@ -4,8 +4,9 @@
 // SET FMTONLY and SET NO_BROWSETABLE (the key-info query of SqlCommandBuilder), stored procedures
 // (CREATE PROCEDURE keeps the text in the database; a call binds the parameters and runs the body's
 // statements), sysobjects with object_id and OBJECTPROPERTY, getdate, isnull, TOP, ^=, N'' and 0x
-// literals, CONVERT(datetime, ..., 120) and SCOPE_IDENTITY. Result columns are named as the select
-// list writes them; COUNT gives INT and SUM of a DECIMAL column DECIMAL, as in SQL Server.
+// literals, CONVERT(datetime, ..., 120), SCOPE_IDENTITY and SET @variable = expression (an output
+// parameter). Result columns are named as the select list writes them; COUNT gives INT and SUM of
+// a DECIMAL column DECIMAL, as in SQL Server.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -39,6 +40,8 @@ namespace SqlServerStandIn
         private static readonly Regex Hex = new Regex(@"\b0x([0-9A-F]+)\b", Options);
         // COUNT(...) AS name and SUM(column) AS name, typed in the result as SQL Server types them
         private static readonly Regex Aggregate = new Regex(@"\b(count|sum)\s*\(\s*(?:\w+\.)?\[?(\w+|\*)\]?\s*\)\s+(?:as\s+)?\[?(\w+)\]?", Options);
+        // SET @variable = expression, as a batch sets an output parameter
+        private static readonly Regex Assignment = new Regex(@"^SET\s+(@\w+)\s*=\s*(.*)$", Options | RegexOptions.Singleline);
         // T-SQL ends a number at the first letter ("1and"), SQLite refuses it
         private static readonly Regex NumberWord = new Regex(@"(?<![\w.])(?!0x)(\d+)(?=[A-Za-z_])", Options);
 
@@ -180,7 +183,13 @@ namespace SqlServerStandIn
                     return TokenWriter.DoneError;
                 }
             }
-            return Execute(procedure.Groups[3].Value, bound, w, TokenWriter.DoneInProcToken);
+            ushort status = Execute(procedure.Groups[3].Value, bound, w, TokenWriter.DoneInProcToken);
+            // what the body set goes back to the arguments, for those given as output parameters
+            foreach (SqliteParameter arg in args)
+            {
+                arg.Value = bound.Find(b => b.ParameterName.Equals("@" + arg.ParameterName.TrimStart('@'), StringComparison.OrdinalIgnoreCase)).Value;
+            }
+            return status;
         }
 
         private static object Literal(string text)
@@ -386,6 +395,21 @@ namespace SqlServerStandIn
                 Run("DELETE FROM temp.tables");
                 Run("INSERT INTO temp.tables SELECT @catalog, 'dbo', name, 'BASE TABLE' FROM main.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%' AND name <> '__procedures'", new SqliteParameter("@catalog", Database));
                 sql = Tables.Replace(sql, "temp.tables");
+            }
+            Match assignment = Assignment.Match(sql);
+            if (assignment.Success)
+            {
+                SqliteParameter variable = args.Find(a => ("@" + a.ParameterName.TrimStart('@')).Equals(assignment.Groups[1].Value, StringComparison.OrdinalIgnoreCase));
+                if (variable == null)
+                {
+                    throw new InvalidOperationException($"Must declare the scalar variable \"{assignment.Groups[1].Value}\".");
+                }
+                using (SqliteCommand cmd = Command("SELECT " + assignment.Groups[2].Value, args))
+                {
+                    variable.Value = FmtOnly ? variable.Value : cmd.ExecuteScalar() ?? DBNull.Value;
+                }
+                w.Done(done, TokenWriter.DoneMore, 0, -1);
+                return;
             }
             if (verb != "SELECT")
             {

@@ -1,7 +1,7 @@
 // Stand-in for Microsoft SQL Server: one client connection speaking TDS 7.4 - PRELOGIN (encryption
 // not supported), LOGIN7, pooled connection reset, SQL batches, sp_executesql RPCs and RPCs of the
 // stored procedures kept in the database; the statements go to SqlEngine, whose results come back
-// as COLMETADATA, ROW, DONE and ERROR tokens.
+// as COLMETADATA, ROW, DONE and ERROR tokens, and the RPC's output parameters as RETURNVALUE.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -156,13 +156,15 @@ namespace SqlServerStandIn
             string proc = nameLength == 0xFFFF ? "#" + r.UShort() : r.Ucs2(nameLength);
             r.UShort();
             ushort status = TokenWriter.DoneError;
+            List<SqliteParameter> args = new List<SqliteParameter>();
+            List<bool> output = new List<bool>();
             try
             {
-                List<SqliteParameter> args = new List<SqliteParameter>();
                 while (r.More())
                 {
                     string name = r.Ucs2(r.Byte());
-                    r.Byte();
+                    // fByRefValue: an output parameter, whose value goes back in a RETURNVALUE token
+                    output.Add((r.Byte() & 0x01) != 0);
                     args.Add(new SqliteParameter(name, r.Value()));
                 }
                 if ((proc == "#10" || proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) && args.Count > 0)
@@ -179,6 +181,13 @@ namespace SqlServerStandIn
                 w.Error(8016, ex.Message);
             }
             w.ReturnStatus(status == 0 ? 0 : -6);
+            for (int i = 0; i < args.Count && status == 0; i++)
+            {
+                if (output[i])
+                {
+                    w.ReturnValue(i, args[i].ParameterName, args[i].Value);
+                }
+            }
             w.Done(TokenWriter.DoneProcToken, status, 0, -1);
         }
 
@@ -306,6 +315,21 @@ namespace SqlServerStandIn
             Int(value);
         }
 
+        /// <summary>An output parameter's value: an integer as BIGINT, a double as FLOAT, else NVARCHAR.</summary>
+        public void ReturnValue(int ordinal, string name, object value)
+        {
+            Column c = value is double ? new Column { Type = 0x6D, Size = 8 } : value is long || value is DBNull ? new Column { Type = 0x26, Size = 8 } : new Column { Type = 0xE7, Size = 8000 };
+            c.Nullable = true;
+            Byte(0xAC);
+            UShort(ordinal);
+            BVarchar(name);
+            Byte(0x01);
+            Int(0);
+            UShort(0x01);
+            TypeInfo(c);
+            Value(c, value is DBNull ? null : value);
+        }
+
         public void ColMetadata(Column[] columns)
         {
             Byte(0x81);
@@ -315,35 +339,40 @@ namespace SqlServerStandIn
                 Int(0);
                 // nullable 0x01, identity 0x10 (read-only); others are updatable (0x08)
                 UShort((c.Nullable ? 0x01 : 0) | (c.Identity ? 0x10 : 0x08));
-                if (c.Fixed)
-                {
-                    // NOT NULL int, bigint and bit go as INT4, INT8 and BIT, without lengths
-                    Byte(c.Type == 0x68 ? 0x32 : c.Size == 4 ? 0x38 : 0x7F);
-                }
-                else if (c.Type == 0xE7)
-                {
-                    Byte(c.Type);
-                    UShort(c.Size);
-                    Bytes(Collation);
-                }
-                else if (c.Type == 0xA5)
-                {
-                    Byte(c.Type);
-                    UShort(c.Size);
-                }
-                else if (c.Type == 0x6A)
-                {
-                    Byte(c.Type);
-                    Byte(17);
-                    Byte(c.Precision);
-                    Byte(c.Scale);
-                }
-                else
-                {
-                    Byte(c.Type);
-                    Byte(c.Size);
-                }
+                TypeInfo(c);
                 BVarchar(c.Name);
+            }
+        }
+
+        private void TypeInfo(Column c)
+        {
+            if (c.Fixed)
+            {
+                // NOT NULL int, bigint and bit go as INT4, INT8 and BIT, without lengths
+                Byte(c.Type == 0x68 ? 0x32 : c.Size == 4 ? 0x38 : 0x7F);
+            }
+            else if (c.Type == 0xE7)
+            {
+                Byte(c.Type);
+                UShort(c.Size);
+                Bytes(Collation);
+            }
+            else if (c.Type == 0xA5)
+            {
+                Byte(c.Type);
+                UShort(c.Size);
+            }
+            else if (c.Type == 0x6A)
+            {
+                Byte(c.Type);
+                Byte(17);
+                Byte(c.Precision);
+                Byte(c.Scale);
+            }
+            else
+            {
+                Byte(c.Type);
+                Byte(c.Size);
             }
         }
 

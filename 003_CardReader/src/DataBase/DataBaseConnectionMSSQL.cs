@@ -56,6 +56,11 @@ namespace CardReader.DataBase
         public override bool TestConnection()
         {
             bool rvalue = true;
+            // A connection opened through Connect is left open as it is.
+            if (_ConnectionIsOpened)
+            {
+                return rvalue;
+            }
             try
             {
                 // Open and Close are called directly, so a test never changes the opened state
@@ -140,6 +145,7 @@ namespace CardReader.DataBase
                 // Any exception is logged and turns into false, with _AffectedRows left at 0; it
                 // never reaches the caller.
                 _AffectedRows = cmdstp.ExecuteNonQuery();
+                readOutputParameter(cmdstp, OutputParameter);
             }
             catch (Exception ex)
             {
@@ -182,6 +188,7 @@ namespace CardReader.DataBase
                 cmdstp.CommandText = commandprocess + "; SELECT CAST(SCOPE_IDENTITY() AS BIGINT) AS LAST_IDENTITY";
 
                 object rv = cmdstp.ExecuteScalar();
+                readOutputParameter(cmdstp, OutputParameter);
 
                 if (rv != null && !Convert.IsDBNull(rv))
                 {
@@ -233,6 +240,20 @@ namespace CardReader.DataBase
                     SqlParameter NewPara = new SqlParameter(para.Name, para.ParameterWert);
                     NewPara.Direction = ParameterDirection.Output;
                     cmdstp.Parameters.Add(NewPara);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Copies the values that the database set into the caller's output parameters.
+        /// </summary>
+        protected void readOutputParameter(SqlCommand cmdstp, List<DB_Parameter> outputParameter)
+        {
+            if (outputParameter != null)
+            {
+                foreach (DB_Parameter para in outputParameter)
+                {
+                    para.ParameterWert = cmdstp.Parameters[para.Name].Value;
                 }
             }
         }
@@ -303,6 +324,9 @@ namespace CardReader.DataBase
                         RecordCount++;
                     }
                 }
+                // The database sends the output values after the rows.
+                Reader.Close();
+                readOutputParameter(cmdstp, OutputParameter);
             }
             catch (Exception ex)
             {

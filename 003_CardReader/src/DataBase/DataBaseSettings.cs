@@ -135,20 +135,21 @@ namespace CardReader.DataBase
       }
 
       
-        // Keeps the port after a comma. For example, "(local),1433" becomes "<first IPv4>,1433".
-        // If no IPv4 address is found, the host is empty.
+        // Keeps a named instance and the port after a comma. For example, "(local)\SQLEXPRESS,1433"
+        // becomes "<first IPv4>\SQLEXPRESS,1433". If no IPv4 address is found, the host is empty.
         string[] splitted = Host_IP.Split(new char[]{','});
+        string instance = splitted[0].IndexOf('\\') < 0 ? String.Empty : splitted[0].Substring(splitted[0].IndexOf('\\'));
 
         if (splitted.Length > 1)
         {
-          ret = localIP + "," + splitted[1];
+          ret = localIP + instance + "," + splitted[1];
 
 
         }
 
         else
         {
-          ret = localIP;
+          ret = localIP + instance;
         }
 
 

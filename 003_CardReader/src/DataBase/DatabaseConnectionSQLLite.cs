@@ -308,14 +308,9 @@ namespace CardReader.DataBase
       {
         cmdstp = _Connection.CreateCommand();
         cmdstp.CommandText = commandprocess;
+        // SQLite has no stored procedures, so every statement, also a WITH query, a PRAGMA or one
+        // with leading spaces, is run as text.
         cmdstp.CommandType = CommandType.Text;
-
-        // Any text not starting with "select" is run as a stored procedure command type, so WITH
-        // queries or statements with leading spaces are also treated that way.
-        if (!commandprocess.ToLower().StartsWith("select"))
-        {
-          cmdstp.CommandType = CommandType.StoredProcedure;
-        }
 
         addParameter(ref cmdstp, inputParameter, ref outputParameter);
 
@@ -427,13 +422,17 @@ namespace CardReader.DataBase
     }
 
     /// <summary>
-    /// Opens and closes the connection directly without changing _ConnectionIsOpened. A null
-    /// _Connection throws inside the try and is reported as false.
+    /// Opens and closes the connection directly without changing _ConnectionIsOpened, unless
+    /// Connect has opened it. A null _Connection throws inside the try and is reported as false.
     /// </summary>
     public override bool TestConnection()
     {
 
       bool connected = true;
+
+      // A connection opened through Connect is left open as it is.
+      if (_ConnectionIsOpened)
+        return connected;
 
       try
       {
