@@ -1,8 +1,13 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using CardReader.Action;
 using CardReader.CardContent;
+using CardReader.Communication;
 using CardReader.Control;
 using CardReader.Device;
+using CardReader.Files;
+using CardReader.Helper;
 using CardReader.Reader;
 using CardReader.Reader.Legic;
 using Xunit;
@@ -64,6 +69,88 @@ namespace CardReader.Tests
             card.RepairCRCs();
             card.ForceCRCS();
             Assert.True(card.IsValidCard(), card.CRC_ErrorString);
+
+            // a negative balance is remembered (the card holds 0) until a balance is set again
+            card.SetBalance(-500);
+            Assert.Equal(-500m, card.GetBalance());
+            card.SetBalance(700);
+            Assert.Equal(700m, card.GetBalance());
+        }
+
+        [Fact]
+        public void MifareDefinitionInputsTakeTheirDefaultSelectionsAndAHexFieldTakesHexText()
+        {
+            string dir = WorkDir.Enter("mifareopenpayment");
+            string definition = Path.Combine(dir, "mifareopenpayment");
+            File.WriteAllText(definition, File.ReadAllText(definition)
+                .Replace("\nGroup_0\n", "\nGroup_0|1;2;3\n")
+                .Replace("| KeyCard_0 | 0 | bin |", "| KeyCard_0 | 0 | inc-bin |"));
+            OpenPayment_MifareClassic card = new OpenPayment_MifareClassic(TransportKey, TransportKey);
+
+            Dictionary<string, CardMemoryValueBase> inputs = card.ValuesForInput[999];
+            Assert.Equal(new[] { "KeyCard_0", "Group_0", "SubGroup_0", "ValidFrom_0", "ValidThrough_0" }, inputs.Keys);
+            Assert.Equal(new[] { "1", "2", "3" }, inputs["Group_0"].DefaultValueSelection);
+
+            card.SetValue("KeyCard_0", "A1B2C3");
+            Assert.Equal("A1B2C3", card.GetValue("KeyCard_0", card.GetValueIndex("KeyCard_0")));
+            Assert.Equal("A1B2C3", card.GetCardID());
+        }
+
+        [Fact]
+        public void TheKeyFileGivesTheMifareLayoutItsRootKeys()
+        {
+            string dir = WorkDir.Enter("mifareopenpayment");
+            // the key file keeps whole blocks of 8 characters of a line; the reader drops the spaces
+            BinaryHelper.SetMode(2);
+            StaticFun.PropertyDateiErzeugen(new[] { "Index=0", "KeyA=A0 A1 A2 A3 A4 A5", "KeyB=B0 B1 B2 B3 B4 B5", "ResetKeyA=FFFFFFFFFFFF", "ResetKeyB=FFFFFFFFFFFF", "AC=FF 07 80 69" }.Select(l => l.PadRight(24)).ToArray());
+            OpenPayment_MifareClassic card = new OpenPayment_MifareClassic(TransportKey, TransportKey);
+
+            Mifare_ClassicSectorAccessBlocks root = Assert.Single(card.RootKeys);
+            Assert.Equal(new byte[] { 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5, 0xFF, 0x07, 0x80, 0x69, 0xB0, 0xB1, 0xB2, 0xB3, 0xB4, 0xB5 }, root.TrailerBlock_Settings_PCMC);
+
+            // a record cut short fails the layout's set-up; the failure is logged
+            BinaryHelper.SetMode(2);
+            StaticFun.PropertyDateiErzeugen(new[] { "Index=0", "KeyA=A0 A1 A2 A3 A4 A5", "KeyB=B0 B1 B2 B3 B4 B5" }.Select(l => l.PadRight(24)).ToArray());
+            new OpenPayment_MifareClassic(TransportKey, TransportKey);
+            BinaryHelper.SetMode(0);
+            string log = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(dir, "log"), "*_error.csv", SearchOption.AllDirectories)));
+            Assert.Contains("BinaryPCCKeys.SetKeys", log);
+        }
+
+        [Fact]
+        public void CyretixBookingKeepsTheWritesOfTheCycleBeforeIt()
+        {
+            WorkDir.Enter("cyretix_prime");
+            LegicCYRETIX_Prime card = (LegicCYRETIX_Prime)new LayoutChipControl().SetMemory(CardReaderAvailableMemorys.LegigPrime_CYRETIX);
+            bool first = true;
+            LegiCardSegment segment;
+            while ((segment = card.ReadingSegments(first)) != null)
+            {
+                first = false;
+                card.FillActualReadingData(new byte[segment.Info.DataLength]);
+            }
+
+            card.CardTransliterate(new CardAction { ActionType = 1, HGrp = 12, UGrp = 3 });
+            card.SetBalance(1234);
+
+            List<string> toWrite = new List<string>();
+            while (card.GetWritingSegment() != null)
+            {
+                CardMemoryValueBase value;
+                while ((value = card.getActualWritingValue()) != null)
+                {
+                    toWrite.Add(value.ValueName);
+                }
+            }
+            Assert.Equal(1, card.GetProgressCounter());
+            Assert.Superset(new HashSet<string> { "MainGroup", "SubGroup", "CRC_Hg_UG_PL_KS", "ProgressCounter", "CRC_Progress", "Sal", "CRC_Sal" }, new HashSet<string>(toWrite));
+        }
+
+        [Fact]
+        public void AShortAtrNamesNoCardType()
+        {
+            Assert.Equal(CardTypes.Mifare1K, ISO14443_ATR.GetCardType(new byte[] { 0x3B, 0x8F, 0x80, 0x01, 0x80, 0x4F, 0x0C, 0xA0, 0x00, 0x00, 0x03, 0x06, 0x03, 0x00, 0x01, 0x00, 0x00, 0x00, 0x00, 0x6A }));
+            Assert.Equal(CardTypes.NoCard, ISO14443_ATR.GetCardType(new byte[] { 0x3B, 0x80, 0x80, 0x01, 0x01 }));
         }
 
         [Fact]
@@ -83,6 +170,7 @@ namespace CardReader.Tests
 
             // read both segments the way the reader does; the reader reports one bad checksum
             byte[][] segmentData = { new byte[31], new byte[22] };
+            segmentData[0][0] = 1; // the common segment's Segm.-Version
             segmentData[1][8] = 0x01;
             segmentData[1][9] = 0xF4;
             segmentData[1][19] = 7;
@@ -122,6 +210,12 @@ namespace CardReader.Tests
             Assert.Equal(new[] { "Value", "CRC_Cash_2", "Shadow", "S_TNI", "CRC_Cash_3" }, toWrite.Select(v => v.ValueName));
             Assert.Null(card.GetWritingSegment());
             Assert.True(card.IsWritingOK());
+
+            // both segments hold a Segm.-Version; the cash segment's changes from 0 to the common one's 1
+            card.ResetWritingValues();
+            card.SetValue(1, 1, "Segm.-Version", true);
+            Assert.Equal(new byte[] { 1 }, card.GetMemoryValueArray("Segm.-Version", 1));
+            Assert.Same(cash, card.GetWritingSegment());
 
             // the reader creates the crc16 checksum over the range the definition gives it
             SM4200_AppduHelper helper = new SM4200_AppduHelper(new CardReaderInformation { CartType = CardReaderCardTypes.LegicAdvant });
@@ -192,6 +286,12 @@ namespace CardReader.Tests
                 coded.SetCodierDatum(new System.DateTime(2026, 12, 13));
                 Assert.Equal(cardId, coded.GetGID());
                 Assert.Equal(new System.DateTime(2026, 12, 13), coded.GetCodierDatum());
+                // a shorter GID is padded with zero bytes on the card, not in the ID
+                coded.SetGID("4711");
+                Assert.Equal("4711", coded.GetGID());
+                coded.SetValue("reserved", "4660");
+                Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 0x12, 0x34 }, coded.GetMemoryValueArray("reserved"));
+                Assert.Equal("4711", coded.GetGID());
             }
             if (card is LegicCYRETIX_Prime cyretix)
             {

@@ -618,9 +618,9 @@ namespace CardReader.CardContent
 
             currentVal.Values = newBytes;
 
-            // The previous value is read by name alone, so it comes from the first segment holding
-            // that name, not necessarily from index.
-            int previousValue = MemoryValueConverter.GetInt(GetMemoryValueArray(Name));
+            // The previous value is read from the segment given by index, which may not be the
+            // first segment holding that name.
+            int previousValue = MemoryValueConverter.GetInt(GetMemoryValueArray(Name, index));
 
             if (previousValue == ValueToSet)
             {
@@ -1016,9 +1016,9 @@ namespace CardReader.CardContent
 
                     case CardMemoryBase.ValueTypes.HexString:
 
-                        // The text is converted, then left-padded with zeros to at least 8 digits
-                        // so it yields four bytes.
-                        string hex = Value.HexString_To_DecString();
+                        // The hex text, as GetValue gives it, is left-padded with zeros to at
+                        // least 8 digits so it yields four bytes.
+                        string hex = Value;
                         int leng = hex.Length;
 
                         for (int i = leng; i < 8; i++)

@@ -63,7 +63,7 @@ namespace CardReader.CardContent
 
 
 
-            // Any failure during setup is caught and dropped, so fields assigned after the failing
+            // Any failure during setup is caught and logged, so fields assigned after the failing
             // step stay null.
             try
             {
@@ -152,7 +152,7 @@ namespace CardReader.CardContent
             }
             catch (Exception err)
             {
-              
+                Logger_Reader.WriteError(err);
             }
         }
 
@@ -592,12 +592,9 @@ namespace CardReader.CardContent
                     }
 
 
-
+                    // The counter moves to the next group once the current group is empty.
+                    _actualCRCCount += 1; //bei 1 beginnend da in forceCRC auf 1 gesetzt wird.
                 }
-
-                // The counter moves to the next group after every returned CRC, even if the
-                // current group still has entries.
-                _actualCRCCount += 1; //bei 1 beginnend da in forceCRC auf 1 gesetzt wird.
 
                 return Returnvalue;
             }
@@ -647,8 +644,8 @@ namespace CardReader.CardContent
                 {
                     if (_actualCardCRCs == null)
                     {
-                        // Uses the original dictionary itself rather than a copy, so GetNextCrc
-                        // will then empty _origCardCRCs.
+                        // OrigCardCRCs hands out a copy, so GetNextCrc leaves _origCardCRCs
+                        // as it is.
                         _actualCardCRCs = OrigCardCRCs;
                     }
                 }

@@ -11,8 +11,9 @@ namespace CardReader.CardContent
     {
         static public CardTypes GetCardType(byte[] atr)
         {
-            // Bytes 13 and 14 of the ATR give the card type number, so the ATR must be at least 15
-            // bytes long.
+            // Bytes 13 and 14 of the ATR give the card type number; a shorter ATR names no type.
+            if (atr.Length < 15)
+                return CardTypes.NoCard;
             int type = MemoryValueConverter.GetInt(new byte[] { atr[13], atr[14] });
             List<string> strarr = new List<string>();
             

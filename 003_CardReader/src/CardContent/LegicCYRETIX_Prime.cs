@@ -619,8 +619,8 @@ namespace CardReader.CardContent
         /// <summary>
         /// A negative amount becomes credit instead. SetCredit calls back here with 0 and
         /// FromSetCredit true. In that case the credit is cleared only when the card holds credit
-        /// and the new balance is non-zero. Otherwise pending writes are reset. This avoids endless
-        /// recursion between the two methods.
+        /// and the new balance is non-zero. This avoids endless recursion between the two methods.
+        /// Writes already pending in this cycle are kept.
         /// </summary>
         protected void SetBalance(int balancetoset, bool FromSetCredit)
         {
@@ -633,10 +633,6 @@ namespace CardReader.CardContent
                 if (!(GetCredit() == 0 || balancetoset == 0) || !FromSetCredit)
                 {
                     SetCredit(0);
-                }
-                else
-                {
-                    ResetWritingValues();
                 }
 
                 SetValue(balancetoset,FieldNames.Balance,true);                

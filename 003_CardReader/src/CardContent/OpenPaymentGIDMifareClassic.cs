@@ -53,7 +53,8 @@ namespace CardReader.CardContent
         public string GetGID()
         {
             ASCIIEncoding ae = new ASCIIEncoding();
-            return ae.GetString(GetMemoryValueArray("GID"));
+            // A GID shorter than the field was padded with zero bytes, which are not part of it.
+            return ae.GetString(GetMemoryValueArray("GID")).TrimEnd('\0');
         }
 
         public DateTime GetCodierDatum()
@@ -161,9 +162,9 @@ namespace CardReader.CardContent
 
                     break;
                 case FieldNames.Reserve:
-                    var m3 = GetMemoryValue ("reserved");
-                    SetMemoryValue ("reserved", m3);
-                    AddWritingValue (m3, GetValueIndex (name));
+                    // Taken as any other field of the layout: a number, or "reserved=" with hex
+                    // bytes or 0xFF.
+                    SetValue(GetValueIndex(name), name, Value);
                     break;
             }
 

@@ -346,7 +346,9 @@ namespace CardReader.CardContent
                 case (int)ActualPage.B: balancestring = FieldNames.BalanceA; crc = FieldNames.CRC_5_1; newpage = (int)ActualPage.A; break;
                 default: return;
             }
-            // Negative balances are written as 0 and remembered for GetBalance.
+            // Negative balances are written as 0 and remembered for GetBalance until a balance
+            // that is not negative is set.
+            _negativeBalance = null;
             if (balancetoset < 0)
             {
                 _negativeBalance = balancetoset;

@@ -93,8 +93,7 @@ namespace CardReader.Helper
                 {
                     Mifare_ClassicSectorAccessBlocks newRootAccessblock = new Mifare_ClassicSectorAccessBlocks();
                     newRootAccessblock.KeyA = GetKey(keydata[index + 1]);
-                    // KeyB is read from the same line as KeyA.
-                    newRootAccessblock.KeyB = GetKey(keydata[index + 1]);
+                    newRootAccessblock.KeyB = GetKey(keydata[index + 2]);
                     newRootAccessblock.AccessConditions = GetKey(keydata[index + 5]);
                     newRootAccessblock.TrailerBlock_Settings_PCMC = new byte[16];
                     // Trailer layout: KeyA in bytes 0-5, access conditions from byte 6, KeyB in

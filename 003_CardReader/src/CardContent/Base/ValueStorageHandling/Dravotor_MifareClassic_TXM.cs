@@ -61,16 +61,18 @@ namespace CardReader.CardContent.Base.ValueStorageHandling
         protected void AddInputs()
         {
             Dictionary<string, CardMemoryValueBase> Inputneeded = new Dictionary<string, CardMemoryValueBase>();
-            // Each INPUTS line is matched whole against the field names of every block. A name
-            // found in two blocks makes Add throw.
+            // Each INPUTS line names a field, optionally followed by "|" and its default
+            // selection values; the name is matched against the field names of every block. A
+            // name found in two blocks makes Add throw.
             List<string> itemList = this.getCaption("INPUTS");
             foreach (var item in itemList)
             {
+                string Valuename = item.Split('|')[0];
                 foreach (var value in this.ContainingValues)
                 {
-                    if (value.Value.ContainsKey(item))
+                    if (value.Value.ContainsKey(Valuename))
                     {
-                        CardMemoryValueBase selectedCard = value.Value[item];
+                        CardMemoryValueBase selectedCard = value.Value[Valuename];
                         if (item.Contains("|"))
                         {
                             string[] anzeige = { "|" };
@@ -82,7 +84,7 @@ namespace CardReader.CardContent.Base.ValueStorageHandling
                                 selectedCard.DefaultValueSelection = defaultSelectionValuesStr;
                             }
                         }
-                        Inputneeded.Add(item, selectedCard);
+                        Inputneeded.Add(Valuename, selectedCard);
                     }
 
                 }
@@ -360,7 +362,9 @@ namespace CardReader.CardContent.Base.ValueStorageHandling
                 }
 
                 //Seperate key and value
-                if ((value.Contains("|")) && (!value.StartsWith("HexBlockNr")))
+                // Only [VALUES] holds value lines; an [INPUTS] line may carry "|" before its
+                // default selection values.
+                if ((value.Contains("|")) && (!value.StartsWith("HexBlockNr")) && Caption.ToLower() == "values")
                 {
                     this.CaptionByteCount++;
                     if (value.Contains("|"))
