@@ -118,7 +118,7 @@ namespace CardReader.Tests
         }
 
         [Fact]
-        public void CyretixBookingKeepsTheWritesOfTheCycleBeforeIt()
+        public void CyretixBookingAndGroupActionsKeepTheWritesOfTheCycleBeforeThem()
         {
             WorkDir.Enter("cyretix_prime");
             LegicCYRETIX_Prime card = (LegicCYRETIX_Prime)new LayoutChipControl().SetMemory(CardReaderAvailableMemorys.LegigPrime_CYRETIX);
@@ -132,6 +132,7 @@ namespace CardReader.Tests
 
             card.CardTransliterate(new CardAction { ActionType = 1, HGrp = 12, UGrp = 3 });
             card.SetBalance(1234);
+            card.CardTransliterate(new CardAction { ActionType = 1, PriceList = 5 });
 
             List<string> toWrite = new List<string>();
             while (card.GetWritingSegment() != null)
@@ -143,7 +144,7 @@ namespace CardReader.Tests
                 }
             }
             Assert.Equal(1, card.GetProgressCounter());
-            Assert.Superset(new HashSet<string> { "MainGroup", "SubGroup", "CRC_Hg_UG_PL_KS", "ProgressCounter", "CRC_Progress", "Sal", "CRC_Sal" }, new HashSet<string>(toWrite));
+            Assert.Superset(new HashSet<string> { "MainGroup", "SubGroup", "Price_List", "CRC_Hg_UG_PL_KS", "ProgressCounter", "CRC_Progress", "Sal", "CRC_Sal" }, new HashSet<string>(toWrite));
         }
 
         [Fact]

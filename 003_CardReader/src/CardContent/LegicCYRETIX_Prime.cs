@@ -406,9 +406,9 @@ namespace CardReader.CardContent
         }
 
         /// <summary>
-        /// ActionType 1 discards pending writes instead of changing the lock state. Groups and
-        /// price list are then written with one shared checksum, and the KS flag is kept on the
-        /// price list if it is already active.
+        /// ActionType 1 leaves the lock state as it is; writes already pending in this cycle are
+        /// kept. Groups and price list are then written with one shared checksum, and the KS flag
+        /// is kept on the price list if it is already active.
         /// </summary>
         public void CardTransliterate(CardAction Action)
         {
@@ -419,10 +419,6 @@ namespace CardReader.CardContent
 					case SperrFlags.Komplett_gesperrt: LockCard(Action);break;
 					case SperrFlags.Nicht_gesperrt: UnlockCard(Action);break;
 				}
-			}
-			else
-			{
-				ResetWritingValues();
 			}
             
 			if(Action.HGrp != null)
