@@ -406,9 +406,9 @@ namespace CardReader.CardContent
         }
 
         /// <summary>
-        /// ActionType 1 discards pending writes instead of changing the lock state. Groups and
-        /// price list are then written with one shared checksum, and the KS flag is kept on the
-        /// price list if it is already active.
+        /// ActionType 1 leaves the lock state as it is; writes already pending in this cycle are
+        /// kept. Groups and price list are then written with one shared checksum, and the KS flag
+        /// is kept on the price list if it is already active.
         /// </summary>
         public void CardTransliterate(CardAction Action)
         {
@@ -419,10 +419,6 @@ namespace CardReader.CardContent
 					case SperrFlags.Komplett_gesperrt: LockCard(Action);break;
 					case SperrFlags.Nicht_gesperrt: UnlockCard(Action);break;
 				}
-			}
-			else
-			{
-				ResetWritingValues();
 			}
             
 			if(Action.HGrp != null)
@@ -619,8 +615,8 @@ namespace CardReader.CardContent
         /// <summary>
         /// A negative amount becomes credit instead. SetCredit calls back here with 0 and
         /// FromSetCredit true. In that case the credit is cleared only when the card holds credit
-        /// and the new balance is non-zero. Otherwise pending writes are reset. This avoids endless
-        /// recursion between the two methods.
+        /// and the new balance is non-zero. This avoids endless recursion between the two methods.
+        /// Writes already pending in this cycle are kept.
         /// </summary>
         protected void SetBalance(int balancetoset, bool FromSetCredit)
         {
@@ -633,10 +629,6 @@ namespace CardReader.CardContent
                 if (!(GetCredit() == 0 || balancetoset == 0) || !FromSetCredit)
                 {
                     SetCredit(0);
-                }
-                else
-                {
-                    ResetWritingValues();
                 }
 
                 SetValue(balancetoset,FieldNames.Balance,true);                
