@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 using CardReader.Device;
+using CardReader.Helper;
 using CardReader.Reader.Legic;
 using Xunit;
 
@@ -135,6 +136,119 @@ namespace CardReader.Tests
             {
                 Assert.Equal(expected[..framesSent], received);
             }
+        }
+
+        /// <summary>
+        /// A reply that begins late and comes in two parts is read whole; after a reply longer than
+        /// the reader's buffer (256 bytes) the next commands get their own replies.
+        /// </summary>
+        [Fact]
+        public void SlowRepliesInPartsAndAnOversizedReplyLeaveTheLaterRepliesIntact()
+        {
+            WorkDir.Enter();
+            int master = posix_openpt(O_RDWR | O_NOCTTY);
+            Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+            string port = Marshal.PtrToStringAnsi(ptsname(master));
+
+            int exchange = 0;
+            bool oversized = false;
+            byte[] lastReply = null;
+            Thread device = new Thread(() =>
+            {
+                byte[] frame;
+                while ((frame = ReadFrame(master)) != null)
+                {
+                    // the replies of InitializeDeviceSpecs, numbered in their last data byte
+                    byte[] reply = frame[1] == 0x00
+                        ? WithCrc(6, 0x00, 0x00, 0x01, (byte)exchange)
+                        : WithCrc(10, 0x0A, 0x00, 0x05, frame[2], 0x01, 0x00, 0x00, (byte)exchange);
+                    if (Volatile.Read(ref oversized))
+                    {
+                        Volatile.Write(ref oversized, false);
+                        reply = new byte[256];
+                        reply[0] = 0xFF;
+                    }
+                    Volatile.Write(ref lastReply, reply);
+                    if (exchange++ == 0)
+                    {
+                        // the first reply begins after a second, its data 300 ms after its head
+                        Thread.Sleep(1000);
+                        write(master, reply, 3);
+                        Thread.Sleep(300);
+                        write(master, reply[3..], reply.Length - 3);
+                    }
+                    else
+                    {
+                        write(master, reply, reply.Length);
+                    }
+                }
+            });
+            device.IsBackground = true;
+            device.Start();
+
+            SM4200_SerielPort reader = new SM4200_SerielPort(new DeviceSettings { Port = port });
+            try
+            {
+                reader.InitializeDevice();
+                Assert.Equal(3, reader.AvailableCards);
+
+                Volatile.Write(ref oversized, true);
+                reader.InitializeDevice();
+                reader.InitializeDevice();
+                Assert.Equal(Volatile.Read(ref lastReply), (byte[])Steps.Field(reader, "_Response"));
+            }
+            finally
+            {
+                reader.DisposeDevice();
+                close(master);
+            }
+        }
+
+        /// <summary>
+        /// Threads of one group take turns through ThreadPoolManager, as the serial ports do: at
+        /// the same time each adds itself to the waiting list, finds itself there and leaves it.
+        /// </summary>
+        [Fact]
+        public void ThreadsOfOneGroupWaitAndResumeAtTheSameTime()
+        {
+            const int group = 4711;
+            List<Exception> errors = new List<Exception>();
+            int notWaiting = 0;
+            Thread[] threads = new Thread[8];
+            for (int t = 0; t < threads.Length; t++)
+            {
+                threads[t] = new Thread(() =>
+                {
+                    try
+                    {
+                        int id = ThreadPoolManager.AddThreadMember(new ThreadMemberInfo { ThreadGroup = group, Initialized = 1 });
+                        for (int i = 0; i < 20000; i++)
+                        {
+                            ThreadPoolManager.AddThreadWaiting(id);
+                            if (!ThreadPoolManager.ThreadIsWaiting(id))
+                            {
+                                Interlocked.Increment(ref notWaiting);
+                            }
+                            ThreadPoolManager.RemoveWaitingThread(id);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        lock (errors)
+                        {
+                            errors.Add(e);
+                        }
+                    }
+                });
+                threads[t].Start();
+            }
+            foreach (Thread thread in threads)
+            {
+                thread.Join();
+            }
+            Assert.Empty(errors);
+            Assert.Equal(0, notWaiting);
+            Assert.Empty(ThreadPoolManager._WaitingThreads[group]);
         }
     }
 }

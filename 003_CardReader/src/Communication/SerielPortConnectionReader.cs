@@ -170,25 +170,24 @@ namespace CardReader.Communication
                             // Gives the device time to answer before the first poll of
                             // BytesToRead.
                             Thread.Sleep(100);
-                            // The loop only ends when the timer sets _stopreadingByte; the waiting
-                            // and timeout counters below only log, clear the buffer or set ERROR,
-                            // they never leave the loop.
+                            // The loop ends when the byte handler has the whole reply or the
+                            // timer sets _stopreadingByte; the waiting and timeout counters below
+                            // only log, clear the buffer or set ERROR, they never leave the loop.
                             while (!_stopreadingByte)
                             {
                                 if (!ReadFromPort())
                                 {
                                     _WaitingCounter++;
                                     Thread.Sleep(WaitingTime);
-                                    if (_WaitingCounter > _WaitingMax)
+                                    // The waiting limit is for the start of the reply: once the
+                                    // device has begun to answer, idle waits keep what came.
+                                    if (_WaitingCounter > _WaitingMax && _responseByteCounter == 0)
                                     {
                                         // After TimeOUTMAX timeouts the buffer is no longer
                                         // cleared; the device is marked ERROR on every further
                                         // idle wait until the timer ends the loop.
                                         if (_TimeOutCounter < TimeOUTMAX)
                                         {
-                                            // Each timeout drops any partial reply, so only bytes
-                                            // arriving after the last timeout reach the returned
-                                            // Response.
                                             ResponseBufferunset();
                                             Response = new Byte[0];
                                             Logger_Reader.WriteEntry("Kommunikation WriteCommand", "ReceivedTimeOut2 Timeout++", DebugLevel.Debug, "");
@@ -219,6 +218,9 @@ namespace CardReader.Communication
                     {
                         Logger_Reader.WriteError(exp, DebugLevel.None);
                         Status = DeviceStatus.ERROR;
+                        // A failed exchange has no reply, and the next one starts at index zero.
+                        Response = new Byte[0];
+                        this.ResponseBufferunset();
                     }
                 }
                 finally

@@ -5,11 +5,14 @@ using System.Linq;
 namespace CardReader.Helper
 {
     /// <summary>
-    /// Shared, unsynchronised state that lets threads of the same group take turns: a thread adds
-    /// itself to its group's waiting list, and others poll until that list clears.
+    /// Shared state that lets threads of the same group take turns: a thread adds itself to its
+    /// group's waiting list, and others poll until that list clears. Its lists and dictionaries
+    /// are read and changed under _Sync only.
     /// </summary>
     public static class ThreadPoolManager
     {
+        private static readonly object _Sync = new object();
+
         public static List<int> _ExistingThreads = new List<int>();
 
         public static Dictionary<int, List<int>> _WaitingThreads = new Dictionary<int, List<int>>();
@@ -28,19 +31,22 @@ namespace CardReader.Helper
         /// </summary>
         public static int AddThreadMember(ThreadMemberInfo memberinfo)
         {
-            int identifier = ThreadCount;
-
-            _Threadmembers.Add(identifier, memberinfo);
-            _ExistingThreads.Add(identifier);
-
-            if (!_WaitingThreads.ContainsKey(memberinfo.ThreadGroup))
+            lock (_Sync)
             {
-                _WaitingThreads.Add(memberinfo.ThreadGroup, new List<int>());
+                int identifier = ThreadCount;
+
+                _Threadmembers.Add(identifier, memberinfo);
+                _ExistingThreads.Add(identifier);
+
+                if (!_WaitingThreads.ContainsKey(memberinfo.ThreadGroup))
+                {
+                    _WaitingThreads.Add(memberinfo.ThreadGroup, new List<int>());
+                }
+
+                ThreadCount = identifier + 1;
+
+                return identifier;
             }
-
-            ThreadCount = identifier + 1;
-
-            return identifier;
         }
 
         /// <summary>
@@ -49,7 +55,7 @@ namespace CardReader.Helper
         /// </summary>
         public static void WaitIfWorkInProgress(int identifiere)
         {
-            if (!_ExistingThreads.Contains(identifiere)) return;
+            lock (_Sync) { if (!_ExistingThreads.Contains(identifiere)) return; }
 
             ThreadMemberInfo memberinfo = GetInfo(identifiere);
 
@@ -64,7 +70,7 @@ namespace CardReader.Helper
         /// </summary>
         public static void ResumeWaitingThread(int identifiere)
         {
-            if (!_ExistingThreads.Contains(identifiere)) return;
+            lock (_Sync) { if (!_ExistingThreads.Contains(identifiere)) return; }
             RemoveWaitingThread(identifiere);
         }
 
@@ -74,7 +80,7 @@ namespace CardReader.Helper
         /// </summary>
         public static bool LetThreadWait(int identifiere)
         {
-            if (!_ExistingThreads.Contains(identifiere)) return true;
+            lock (_Sync) { if (!_ExistingThreads.Contains(identifiere)) return true; }
 
             ThreadMemberInfo memberinfo = GetInfo(identifiere);
 
@@ -97,29 +103,40 @@ namespace CardReader.Helper
 
         public static ThreadMemberInfo GetInfo(int identifier)
         {
-            return _Threadmembers[identifier];
+            lock (_Sync)
+            {
+                return _Threadmembers[identifier];
+            }
         }
 
         public static void AddThreadWaiting(int identifier)
         {
-            ThreadMemberInfo memberinfo = GetInfo(identifier);
-            _WaitingThreads[memberinfo.ThreadGroup].Add(identifier);
+            lock (_Sync)
+            {
+                ThreadMemberInfo memberinfo = GetInfo(identifier);
+                _WaitingThreads[memberinfo.ThreadGroup].Add(identifier);
+            }
         }
 
         public static void RemoveWaitingThread(int identifier)
         {
-
-            ThreadMemberInfo memberinfo = GetInfo(identifier);
-            // LastWaiter records the last thread removed, which IfPoolWorkInProgress checks when
-            // more than one thread is waiting.
-            LastWaiter = identifier;
-            _WaitingThreads[memberinfo.ThreadGroup].Remove(identifier);
+            lock (_Sync)
+            {
+                ThreadMemberInfo memberinfo = GetInfo(identifier);
+                // LastWaiter records the last thread removed, which IfPoolWorkInProgress checks
+                // when more than one thread is waiting.
+                LastWaiter = identifier;
+                _WaitingThreads[memberinfo.ThreadGroup].Remove(identifier);
+            }
         }
 
         public static bool ThreadIsWaiting(int Identifier)
         {
-            ThreadMemberInfo memberinfo = GetInfo(Identifier);
-            return (_WaitingThreads[memberinfo.ThreadGroup].Contains(Identifier));
+            lock (_Sync)
+            {
+                ThreadMemberInfo memberinfo = GetInfo(Identifier);
+                return (_WaitingThreads[memberinfo.ThreadGroup].Contains(Identifier));
+            }
         }
 
         /// <summary>
@@ -128,21 +145,24 @@ namespace CardReader.Helper
         /// </summary>
         public static bool IfPoolWorkInProgress(int Identifier)
         {
-            ThreadMemberInfo memberinfo = GetInfo(Identifier);
-            int Count = _WaitingThreads[memberinfo.ThreadGroup].Count;
-            if (Count == 0)
-                return false;
-            else
+            lock (_Sync)
             {
-                if (Count > 1)
+                ThreadMemberInfo memberinfo = GetInfo(Identifier);
+                int Count = _WaitingThreads[memberinfo.ThreadGroup].Count;
+                if (Count == 0)
+                    return false;
+                else
                 {
-                    if (LastWaiter != Identifier)
+                    if (Count > 1)
                     {
-                        return false;
+                        if (LastWaiter != Identifier)
+                        {
+                            return false;
+                        }
                     }
-                }
 
-                return true;
+                    return true;
+                }
             }
         }
     }
