@@ -122,6 +122,15 @@ namespace CardReader.Tests
             }
 
             /// <summary>
+            /// The reader goes away with pcscd.
+            /// </summary>
+            public void StopPcscd()
+            {
+                Pcscd.StandardInput.Close();
+                Assert.True(Pcscd.WaitForExit(5000), "pcscd did not stop");
+            }
+
+            /// <summary>
             /// Stops pcscd whatever else fails: it is system-wide.
             /// </summary>
             public void Dispose()
@@ -133,8 +142,7 @@ namespace CardReader.Tests
                 }
                 finally
                 {
-                    Pcscd.StandardInput.Close();
-                    Assert.True(Pcscd.WaitForExit(5000), "pcscd did not stop");
+                    StopPcscd();
                 }
             }
         }
@@ -189,6 +197,31 @@ namespace CardReader.Tests
 
                 bench.Slot.Insert();
                 Assert.Equal((uint)rc.SCARD_STATE_PRESENT, WaitForState(bench.Communication, rc.SCARD_STATE_PRESENT));
+
+                // listing the readers names each once and keeps the connected one
+                string[] readers = { "ACS ACR122U PICC Interface 00 00", "ACS ACR122U PICC Interface 00 01" };
+                Assert.Equal(readers, bench.Communication.GetReaderList());
+                Assert.Equal(readers, bench.Communication.GetReaderList());
+                Assert.Equal("C3B2A104", bench.SelectCard());
+
+                // a reader that looks again and again for a model that is not there keeps one
+                // PC/SC context, so pcscd still lets others in
+                WinSmartCard absent = new WinSmartCard(new DeviceSettings { DeviceTyp = "ACS", Port = "ACR1281" });
+                for (int i = 0; i < 250; i++)
+                {
+                    absent.Connect();
+                }
+                Assert.Equal(DeviceStatus.NOTAVAILABLE, absent.Status);
+                WinSmartCard another = new WinSmartCard(new DeviceSettings { DeviceTyp = "ACS", Port = "ACR122" });
+                another.Connect();
+                Assert.Equal("ACS ACR122U PICC Interface 00 01", Field(another, "_ReaderName"));
+                another.Disconnect();
+
+                // once the reader is gone, connecting again finds none
+                bench.Communication.Disconnect();
+                bench.StopPcscd();
+                bench.Communication.Connect();
+                Assert.Equal(DeviceStatus.NOTAVAILABLE, bench.Communication.Status);
             }
         }
 

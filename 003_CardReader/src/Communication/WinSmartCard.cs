@@ -156,11 +156,12 @@ namespace CardReader.Communication
             return 0;
         }
         /// <summary>
-        /// Appends to ReadcdferList without clearing it, so repeated calls collect duplicate names.
+        /// The readers PC/SC lists now, each once.
         /// </summary>
         public List<string> GetReaderList()
         {
             FillReaderList();
+            ReadcdferList = new List<string>();
             String readername = "";
             int ptr = 0;
             if (ReadersList != null)
@@ -279,6 +280,7 @@ namespace CardReader.Communication
                     Logger_Reader.WriteEntry("Winsmartcard", "ReleaseContext", DebugLevel.None);
                     return;
                 }
+                _point_DrvContext = IntPtr.Zero;
             }
             _ConnectionOpen = false;
         }
@@ -286,19 +288,28 @@ namespace CardReader.Communication
         #region private und protected Methoden
 
         /// <summary>
-        /// Establishes a new context on every call, overwriting _point_DrvContext, and clears
-        /// _ReaderName so only a fresh match in Connect sets it.
+        /// Without an open connection it establishes a new context in place of the previous one,
+        /// which it releases, and clears _ReaderName so only a fresh match in Connect sets it; an
+        /// open connection keeps its reader and context. ReadersList stays null when listing fails.
         /// </summary>
         private void FillReaderList()
         {
-            _ReaderName = string.Empty;
+            ReadersList = null;
             string cString = Convert.ToChar(0).ToString() ?? "";
             uint Count = 0;
 
 
             int dwRet = 0;
 
-            dwRet = PCSC_Wrapper.SCardEstablishContext(rc.SCARD_SCOPE_USER, 0, 0, ref _point_DrvContext);
+            if (!_ConnectionOpen)
+            {
+                _ReaderName = string.Empty;
+                if (_point_DrvContext != IntPtr.Zero)
+                {
+                    PCSC_Wrapper.ReleaseContext(_point_DrvContext);
+                }
+                dwRet = PCSC_Wrapper.SCardEstablishContext(rc.SCARD_SCOPE_USER, 0, 0, ref _point_DrvContext);
+            }
             if (dwRet != 0)
             {
                 Logger_Reader.WriteEntry("Winsmartcard", "SCardEstablishContext" + PCSC_Wrapper.GetScardErrMsg(dwRet), DebugLevel.None);
