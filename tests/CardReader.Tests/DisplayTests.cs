@@ -83,6 +83,18 @@ namespace CardReader.Tests
             Assert.Equal(new[] { "<clear>", "Willkomme", "n!", "<clear>", "Saldo:  1", "2.50EURBe", "trag:  2.", "50EUR", "<clear>" }, shown);
         }
 
+        /// <summary>
+        /// The HID display is looked for by the vendor and product id it is made with: the stand-in's
+        /// display (16C0/05DF) is found, one with another product id is not there.
+        /// </summary>
+        [Fact]
+        public void HidDisplayIsFoundByItsVendorAndProductIdOnly()
+        {
+            WorkDir.Enter("ika_hid.dll");
+            Assert.True(new OutPutDevice_Ikahid("16C0", "05DF").InitializeDevice());
+            Assert.False(new OutPutDevice_Ikahid("16C0", "05E0").InitializeDevice());
+        }
+
         private const int O_RDWR = 2;
         private const int O_NOCTTY = 0x100;
         private const int O_NONBLOCK = 0x800;

@@ -61,6 +61,9 @@ namespace CardReader.OutputDevice
         protected const string LCDLogic_VID = "16C0"; //Wichtig: in Großbuchstaben!!!
         protected const string LCDLogic_PID = "05DF";
 
+        private string _vid = LCDLogic_VID;
+        private string _pid = LCDLogic_PID;
+
         private Ika_hid_wraper LCD
         {
             get;
@@ -84,6 +87,8 @@ namespace CardReader.OutputDevice
         /*Override Constructor*/
         public OutPutDevice_Ikahid(string vid, string pid)
         {
+            _vid = vid;
+            _pid = pid;
             LCD = new Ika_hid_wraper();
             LCD.TryInstanziate();
         }
@@ -241,7 +246,7 @@ namespace CardReader.OutputDevice
         {
             
             // The detection result decides DeviceAvailable.
-            _available = DetectDevice(LCDLogic_VID, LCDLogic_PID);
+            _available = DetectDevice(_vid, _pid);
             return _available;
         }
 

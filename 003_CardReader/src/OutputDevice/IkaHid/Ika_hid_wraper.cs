@@ -62,7 +62,7 @@ namespace CardReader.OutputDevice.IkaHid
 
                     object ret_tmp = IkaHid.GetType().InvokeMember("detect_device", BindingFlags.InvokeMethod, null, IkaHid, parameters);
                     Int32.TryParse(ret_tmp.ToString(), out ret);
-                    return 1;
+                    return ret;
                 }
             }
             catch (Exception ex)
